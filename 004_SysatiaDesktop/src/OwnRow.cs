@@ -1,0 +1,13 @@
+using Sysatia.Core;
+
+namespace Sysatia.Desktop;
+
+/// <summary>Un de ses dossiers, tel qu'il apparaît dans la fenêtre « Mes dossiers ».</summary>
+internal sealed record OwnRow(LocalShare Share, string Grants)
+{
+    /// <summary>
+    /// Passed straight through from the share so the list can bind to Name and Root.
+    /// </summary>
+    public string Name => Share.Name;
+    public string Root => Share.Root;
+}
