@@ -268,7 +268,7 @@ internal sealed class ConcurrentRequestSession : IRequestSession
         try
         {
             var response = ExecuteObserved(request);
-            OperationDiagnostics.Received(request, response, started);
+            OperationDiagnostics.Received(request, response, started, server: true);
             return response;
         }
         catch (Exception exception)

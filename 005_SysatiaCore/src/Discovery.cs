@@ -18,7 +18,7 @@ public sealed record DiscoveredComputer(string Name, string Host, int Port, int 
 /// <summary>
 /// Mask is optional and null when not given.
 /// </summary>
-internal sealed record DiscoveryInterface(IPAddress Address, IPAddress Broadcast, IPAddress? Mask = null);
+internal sealed record DiscoveryInterface(IPAddress Address, IPAddress? Broadcast, IPAddress? Mask = null);
 /// <summary>
 /// LegacyBind and LegacyPort stay separate from MulticastPort, and interfaces are fetched fresh
 /// from a delegate.

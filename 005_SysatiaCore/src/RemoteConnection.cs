@@ -200,7 +200,7 @@ public sealed partial class RemoteConnection : IDisposable
         {
             DiagnosticEvents.RecordFailure("read-admission", exception,
                 Stopwatch.GetElapsedTime(readStarted),
-                new DiagnosticStages(BarrierWait:
+                new DiagnosticStages(ClientAdmission:
                     Stopwatch.GetElapsedTime(readStarted)));
             throw;
         }
@@ -218,7 +218,7 @@ public sealed partial class RemoteConnection : IDisposable
             {
                 DiagnosticEvents.RecordFailure("read-admission", exception,
                     barrierWaitTime + Stopwatch.GetElapsedTime(readStarted),
-                    new DiagnosticStages(BarrierWait: barrierWaitTime));
+                    new DiagnosticStages(ClientAdmission: barrierWaitTime));
                 throw;
             }
             try
@@ -228,7 +228,7 @@ public sealed partial class RemoteConnection : IDisposable
                     barrierWaitTime += Stopwatch.GetElapsedTime(readStarted);
                     OperationDiagnostics.ReadStage("read-admission",
                         barrierWaitTime,
-                        new DiagnosticStages(BarrierWait: barrierWaitTime));
+                        new DiagnosticStages(ClientAdmission: barrierWaitTime));
                 }
                 // Cancellation arriving while the writer was awaited still stops the call before
                 // an identity is reserved or bytes are sent.
