@@ -37,7 +37,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         readonly SafeFileHandle directory;
         readonly bool ownsDirectory;
         readonly Stopwatch idle = Stopwatch.StartNew();
-        readonly IEnumerator<Entry> steps;
+        readonly IEnumerator<Entry?> steps;
         readonly int scanLimit;
         int visible;
         internal long Handle { get; }
@@ -282,7 +282,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                         if (nativeRead != 0)
                         {
                             var failed = Stopwatch.GetElapsedTime(nativeRead);
-                            DiagnosticEvents.RecordFailure("serve-read-native", exception, failed, new DiagnosticStages(Total: failed));
+                            DiagnosticEvents.RecordFailure("serve-read-native", exception, failed, new DiagnosticStages(OwnerRead: failed));
                         }
                         throw;
                     }
@@ -290,7 +290,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                     {
                         var elapsed = Stopwatch.GetElapsedTime(nativeRead);
                         DiagnosticEvents.Record("serve-read-native", "ok",
-                            elapsed, read, "none", stages: new DiagnosticStages(Total: elapsed));
+                            elapsed, read, "none", stages: new DiagnosticStages(OwnerRead: elapsed));
                     }
                     // A short read near end of file is trimmed to the bytes actually read.
                     return new Response { Data = data[..read] };
@@ -404,6 +404,22 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         }
     }
     Opened Find(long id) => handles.TryGetValue(id, out var found) ? found : throw new Win32Exception(6);
+    /// <summary>
+    /// Opens the object at path, for attributes only and sharing everything, and keeps it open for
+    /// the request so its identity cannot be reused. Null when it is absent and may be (a create).
+    /// </summary>
+    ObjectProbe? ProbeObject(string path, bool mayBeAbsent)
+    {
+        SafeFileHandle handle;
+        try
+        {
+            using var guard = new PathGuard(root, path);
+            handle = guard.Open((uint)FileAccessRights.ReadAttributes, ReadSharing, (uint)FileMode.Open, 0, false);
+        }
+        catch (Win32Exception failure) when (mayBeAbsent && failure.NativeErrorCode is 2 or 3) { return null; }
+        try { return new ObjectProbe(handle, FileObjectId.From(handle)); }
+        catch { handle.Dispose(); throw; }
+    }
     FileObjectId? ProbeTargetObjectId(string target)
     {
         using var guard = new PathGuard(root, target);

@@ -30,13 +30,7 @@ internal sealed class PathGuard:IDisposable{
  internal PathGuard(string root,string path,SafeFileHandle? rootAnchor=null){
   rootPath=root;this.rootAnchor=rootAnchor;
   try{
-   // Forward slashes, colons and NUL are refused outright so alternate separators, drive letters
-   // and streams never reach the split below.
-   if(path.Length>2048||path.Contains('/')||path.Contains(':')||path.IndexOf('\0')>=0)throw new Win32Exception(123);
-   var parts=path.TrimStart('\\').Split('\\',StringSplitOptions.RemoveEmptyEntries);
-   // Trailing dots and spaces are rejected because the file system strips them, letting two
-   // different names reach one file.
-   foreach(var part in parts)if(part is"."or".."||part.EndsWith('.')||part.EndsWith(' ')||part.IndexOfAny(Path.GetInvalidFileNameChars())>=0||Reserved(part))throw new Win32Exception(123);
+   var parts=Parts(path);
    FullPath=parts.Length==0?root:Path.Combine([root,.. parts]);
    if(rootAnchor is not null){
     rootEntry=parts.Length==0;
@@ -64,6 +58,18 @@ internal sealed class PathGuard:IDisposable{
  /// outside the shared folder.
  /// </summary>
  internal static void CheckLeaf(SafeFileHandle handle){var a=NativeFiles.Information(handle);if((a.Attributes&0x400u)!=0||a.Links>1)throw new Win32Exception(5);}
+ /// <summary>The components of a share-relative path; a path the guard refuses throws 123.</summary>
+ internal static string[] Parts(string path){
+  // Forward slashes, colons and NUL are refused outright so alternate separators, drive letters
+  // and streams never reach the split below.
+  if(path.Length>2048||path.Contains('/')||path.Contains(':')||path.IndexOf('\0')>=0)throw new Win32Exception(123);
+  var parts=path.TrimStart('\\').Split('\\',StringSplitOptions.RemoveEmptyEntries);
+  foreach(var part in parts)if(!ValidName(part))throw new Win32Exception(123);
+  return parts;
+ }
+ // Trailing dots and spaces are rejected because the file system strips them, letting two
+ // different names reach one file.
+ internal static bool ValidName(string part)=>part is not("."or"..")&&!part.EndsWith('.')&&!part.EndsWith(' ')&&part.IndexOfAny(Path.GetInvalidFileNameChars())<0&&!Reserved(part);
  internal static bool Reserved(string name)
  {
   var stem=name.Split('.')[0].ToUpperInvariant();
