@@ -653,6 +653,8 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                 using var backing = new HandleScope(root, file.Handle);
                 NativeFiles.Disposition(file.Handle, true);
             }
+            // Linux has no delete-on-close: the deletion asked for is done here, before the close.
+            if ((file.DeleteOnClose || file.PendingDisposition) && !OperatingSystem.IsWindows()) LinuxNativeFiles.Delete(file.Handle);
         }
         finally { try { file.Handle.Dispose(); } finally { gate?.Dispose(); } }
     }

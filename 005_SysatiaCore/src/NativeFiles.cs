@@ -25,6 +25,7 @@ internal static unsafe class NativeFiles
 
     internal static Info Information(SafeFileHandle handle)
     {
+        if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.Information(handle);
         Check(GetFileInformationByHandle(handle, out var info));
         return new Info(info.Attributes, info.VolumeSerial, info.IndexHigh, info.IndexLow, info.Links);
     }
@@ -35,6 +36,7 @@ internal static unsafe class NativeFiles
     /// </summary>
     internal static SafeFileHandle Open(string path, uint access, FileShare share, uint disposition, uint attributes)
     {
+        if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.OpenRelative(null, path, access, share, out _, disposition, attributes, false, false);
         const uint backupSemantics = 0x02000000;
         var handle = CreateFile(path, access | ReadAttributes, (uint)share & 7, 0, disposition, attributes | backupSemantics | OpenReparsePoint, 0);
         if (!handle.IsInvalid) return handle;
@@ -56,6 +58,7 @@ internal static unsafe class NativeFiles
     internal static SafeFileHandle OpenRelative(SafeFileHandle parent, string name, uint access, FileShare share,
         out bool created, uint disposition, uint attributes, bool directory, bool asynchronous)
     {
+        if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.OpenRelative(parent, name, access, share, out created, disposition, attributes, directory, asynchronous);
         uint ntDisposition = disposition switch { 1 => 2, 2 => 5, 3 => 1, 4 => 3, 5 => 4, _ => throw new Win32Exception(87) };
         // FILE_DIRECTORY_FILE for a folder; FILE_SYNCHRONOUS_IO_NONALERT unless the caller wants overlapped I/O.
         uint options = OpenReparsePoint | (directory ? 1u : 0) | (asynchronous ? 0 : 0x20u);
@@ -86,6 +89,7 @@ internal static unsafe class NativeFiles
     /// </summary>
     internal static IEnumerable<Entry?> EnumerateSteps(SafeFileHandle directory, Action unverified)
     {
+        if (!OperatingSystem.IsWindows()) { foreach (var listed in LinuxNativeFiles.Records(directory)) yield return listed.Name is "." or ".." ? null : Verify(directory, listed, unverified); yield break; }
         var buffer = new byte[64 * 1024];
         for (var restart = true; ; restart = false)
         {
@@ -149,6 +153,7 @@ internal static unsafe class NativeFiles
     /// <summary>The entry of an open object under the name the caller gives it.</summary>
     internal static Entry Describe(SafeFileHandle handle, string name)
     {
+        if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.Describe(handle, name);
         Check(GetFileInformationByHandle(handle, out var info));
         return new Entry(name, (long)info.SizeHigh << 32 | info.SizeLow, (FileAttributes)info.Attributes,
             Time(info.Creation), Time(info.Access), Time(info.Write));
@@ -157,8 +162,10 @@ internal static unsafe class NativeFiles
     /// <summary>A time of 0 (never set) or beyond DateTime is reported as unknown.</summary>
     static DateTime? Time(long fileTime) => fileTime > 0 && fileTime <= LastFileTime ? DateTime.FromFileTimeUtc(fileTime) : null;
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    internal static extern bool FlushFileBuffers(SafeFileHandle handle);
+    internal static bool FlushFileBuffers(SafeFileHandle handle) => OperatingSystem.IsWindows() ? Flush(handle) : LinuxNativeFiles.FlushFileBuffers(handle);
+
+    [DllImport("kernel32.dll", EntryPoint = "FlushFileBuffers", SetLastError = true)]
+    static extern bool Flush(SafeFileHandle handle);
 
     /// <summary>Throws the last Windows error when a kernel32 call failed.</summary>
     internal static void Check(bool succeeded)
@@ -172,6 +179,7 @@ internal static unsafe class NativeFiles
     /// </summary>
     internal static void SetBasic(SafeFileHandle handle, Request request)
     {
+        if (!OperatingSystem.IsWindows()) { LinuxNativeFiles.SetBasic(handle, request); return; }
         var basic = new BasicInformation
         {
             Creation = request.CreationUtc?.ToFileTimeUtc() ?? 0,
@@ -185,6 +193,7 @@ internal static unsafe class NativeFiles
     /// <summary>Marks the object to be deleted when its last handle closes, or clears the mark.</summary>
     internal static void Disposition(SafeFileHandle handle, bool delete)
     {
+        if (!OperatingSystem.IsWindows()) { LinuxNativeFiles.Disposition(handle, delete); return; }
         var deleteFile = delete ? (byte)1 : (byte)0;
         Check(SetFileInformationByHandle(handle, 4 /* FileDispositionInfo */, &deleteFile, 1));
     }
@@ -195,6 +204,7 @@ internal static unsafe class NativeFiles
     /// </summary>
     internal static void Lock(SafeFileHandle handle, long offset, long length, bool unlock = false)
     {
+        if (!OperatingSystem.IsWindows()) { LinuxNativeFiles.Lock(handle, offset, length, unlock); return; }
         // The low bit of the event keeps the completion of an overlapped handle off the thread
         // pool's port; the call is waited for here instead.
         using var done = new ManualResetEvent(false);
@@ -230,6 +240,7 @@ internal static unsafe class NativeFiles
     /// </summary>
     internal static void Rename(SafeFileHandle handle, SafeFileHandle parent, string name, bool replace)
     {
+        if (!OperatingSystem.IsWindows()) { LinuxNativeFiles.Rename(handle, parent, name, replace); return; }
         var nameOffset = (int)Marshal.OffsetOf<RenameInformation>(nameof(RenameInformation.FileNameLength)) + sizeof(uint);
         var buffer = new byte[Math.Max(nameOffset + (name.Length + 1) * sizeof(char), sizeof(RenameInformation))];
         var added = false;
@@ -252,6 +263,7 @@ internal static unsafe class NativeFiles
     /// <summary>The path Windows resolves the open object to, in the form \\?\C:\folder\name.</summary>
     internal static string FinalPath(SafeFileHandle handle)
     {
+        if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.FinalPath(handle);
         var buffer = new char[512];
         while (true)
         {

@@ -34,7 +34,7 @@ internal sealed class PathGuard:IDisposable{
    FullPath=parts.Length==0?root:Path.Combine([root,.. parts]);
    if(rootAnchor is not null){
     rootEntry=parts.Length==0;
-    LeafName=parts.Length==0?Path.GetFileName(root.TrimEnd('\\')):parts[^1];
+    LeafName=parts.Length==0?Path.GetFileName(root.TrimEnd(Path.DirectorySeparatorChar)):parts[^1];
     // The anchor must be a directory and not a reparse point; mask 0x410 checks both bits at once.
     if((NativeFiles.Information(rootAnchor).Attributes&0x410u)!=0x10u)throw new Win32Exception(5);
     // Every intermediate folder is opened relative to the previous handle and kept open, so no
@@ -43,7 +43,7 @@ internal sealed class PathGuard:IDisposable{
    }else{
     // Without an anchor the whole chain from the volume root down is pinned, one component at a
     // time.
-    var normalized=Path.GetFullPath(root);var base0=Path.GetPathRoot(normalized)!;var components=normalized[base0.Length..].Split('\\',StringSplitOptions.RemoveEmptyEntries).Concat(parts).ToArray();
+    var normalized=Path.GetFullPath(root);var base0=Path.GetPathRoot(normalized)!;var components=normalized[base0.Length..].Split(Path.DirectorySeparatorChar,StringSplitOptions.RemoveEmptyEntries).Concat(parts).ToArray();
     if(components.Length==0)throw new Win32Exception(5);
     LeafName=components[^1];var prefix=base0;var chain=components[..^1];
     for(var i=0;i<=chain.Length;i++){
