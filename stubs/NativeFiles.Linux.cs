@@ -137,9 +137,9 @@ internal static unsafe class LinuxNativeFiles
     }
 
     /// <summary>
-    /// An open-file-description lock: exclusive (shared on a handle that cannot write, which Linux
-    /// allows no other), never waited for, 33 when another handle holds the range. A range of no
-    /// bytes locks nothing, as on Windows.
+    /// An open-file-description lock, never waited for: 33 when another handle holds the range. It is
+    /// exclusive, except on a handle that cannot write, where Linux allows only a shared lock (it
+    /// still conflicts with the exclusive locks of other handles). A range of no bytes locks nothing.
     /// </summary>
     internal static void Lock(SafeFileHandle handle, long offset, long length, bool unlock = false)
     {
