@@ -135,9 +135,9 @@ internal sealed class RemovalWindow : Window
         close.Click += (_, _) => Close();
         keepRemaining.Click += async (_, _) => await Run(preserveRemainingSettings: true);
         continueWithoutDokany.Click += async (_, _) => await Run(dokanyRecovery: DokanyRecoveryChoice.ContinueWithoutRemoval);
-        confirmDokany.Click += async (_, _) => await Run(dokanyRecovery: DokanyRecoveryChoice.AcknowledgeWindowsRestart);
+        confirmDokany.Click += async (_, _) => await Run(dokanyRecovery: DokanyRecoveryChoice.ConfirmNewRequest);
         continueWithoutCertificate.Click += async (_, _) => await Run(certificateRecovery: CertificateRecoveryChoice.ContinueWithoutRemoval);
-        confirmCertificate.Click += async (_, _) => await Run(certificateRecovery: CertificateRecoveryChoice.RetryRemoval);
+        confirmCertificate.Click += async (_, _) => await Run(certificateRecovery: CertificateRecoveryChoice.ConfirmNewRequest);
         // The window cannot close while an operation is in progress. Closing mid-step would
         // dispose the MSI protections that Run is still using.
         Closing += (_, e) => { if (working) { e.Cancel = true;
@@ -281,7 +281,7 @@ internal sealed class RemovalWindow : Window
 
     /// <summary>
     /// A null pending value keeps the fields already recorded and only hides the buttons. Retrying
-    /// with a restart acknowledgement is offered only after AccessDenied or Failed; other pending
+    /// with a restart acknowledgement is offered only after RestartRequired or Failed; other pending
     /// states only allow keeping the driver.
     /// </summary>
     private void SetDokanyRecovery(RemovalPreferences? pending)
@@ -292,7 +292,7 @@ internal sealed class RemovalWindow : Window
         continueWithoutDokany.Visibility = pending?.DokanyPending == true
             ? Visibility.Visible : Visibility.Collapsed;
         confirmDokany.Visibility = pending?.DokanyPending == true &&
-            pending.DokanyStatus is DokanyRemovalStatus.AccessDenied or DokanyRemovalStatus.Failed
+            pending.DokanyStatus is DokanyRemovalStatus.RestartRequired or DokanyRemovalStatus.Failed
                 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -307,7 +307,7 @@ internal sealed class RemovalWindow : Window
         continueWithoutCertificate.Visibility = pending?.CertificatePending == true
             ? Visibility.Visible : Visibility.Collapsed;
         confirmCertificate.Visibility = pending?.CertificatePending == true &&
-            pending.CertificateStatus is CertificateRemovalStatus.AccessDenied or CertificateRemovalStatus.Failed
+            pending.CertificateStatus is CertificateRemovalStatus.ConfirmationRequired or CertificateRemovalStatus.Failed
                 ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -327,8 +327,8 @@ internal sealed class RemovalWindow : Window
 
     private async Task Run(
         bool preserveRemainingSettings = false,
-        DokanyRecoveryChoice dokanyRecovery = DokanyRecoveryChoice.None,
-        CertificateRecoveryChoice certificateRecovery = CertificateRecoveryChoice.None)
+        DokanyRecoveryChoice dokanyRecovery = DokanyRecoveryChoice.Retry,
+        CertificateRecoveryChoice certificateRecovery = CertificateRecoveryChoice.Retry)
     {
         // Nothing runs until preparation has succeeded, and clicks that arrive while an operation
         // is in progress are dropped. If CaptureRecovery failed in the constructor,

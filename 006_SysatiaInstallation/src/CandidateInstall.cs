@@ -237,9 +237,9 @@ public static class CandidateInstall
             // resume sees both at once.
             if (phase == "Complete") journal = journal with { PreviousCleanupComplete = true };
             journal = journal.Record(root, phase, error);
-            string diagnostic = InstallationDiagnostics.Operation(phase);
+            string diagnostic = InstallationDiagnostics.Operation(phase, false);
             if (diagnostic.Length != 0) diagnosticOperation = diagnostic;
-            InstallationDiagnostics.Phase(phase);
+            InstallationDiagnostics.Phase(phase, false);
         }
         async Task Machine(string executable, PayloadManifest release, MachineOperation operation)
         {
@@ -571,10 +571,10 @@ public static class CandidateInstall
             try { system.EnsureDriverReady(); }
             catch (InstallationRestartRequiredException)
             {
-                Sysatia.Diagnostics.DiagnosticEvents.UpdateMetadata(driverState: "restart-required");
+                Sysatia.Diagnostics.DiagnosticEvents.UpdateMetadata(dokanyState: "restart-required");
                 Phase("RestartRequired"); throw;
             }
-            Sysatia.Diagnostics.DiagnosticEvents.UpdateMetadata(driverState: "available");
+            Sysatia.Diagnostics.DiagnosticEvents.UpdateMetadata(dokanyState: "available");
             InstallationDiagnostics.Record(diagnosticOperation, "ok");
             Phase("MachinePrepared");
             progress.Report("Installation du menu Frérèche…");

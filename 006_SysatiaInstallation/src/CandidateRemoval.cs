@@ -96,7 +96,7 @@ public static class CandidateRemoval
                 var existing = journal?.Dokany;
                 // Recovery choices are accepted only when a Dokany step was actually interrupted,
                 // is unresolved, and the package is already gone.
-                if (existing is null || existing.Resolved || current is not null || existing.Phase is not ("DokanyRemovalAttempted" or "DokanyPending")) throw new IOException("Aucun retrait Dokany interrompu ne correspond à ce choix.");
+                if (existing is null || existing.Resolved || current is not null || journal!.Phase is not ("DokanyRemovalAttempted" or "DokanyPending")) throw new IOException("Aucun retrait Dokany interrompu ne correspond à ce choix.");
                 if (dokanyRecovery == DokanyRecoveryChoice.ConfirmNewRequest && !existing.NeedsConfirmation) throw new IOException("Aucune nouvelle demande de retrait Dokany n’est nécessaire.");
                 // ContinueWithoutRemoval keeps the existing result and flags it. Any other choice
                 // starts a new plan with a fresh request id and no result, so the helper treats it
@@ -106,7 +106,7 @@ public static class CandidateRemoval
             }
             if (certificateRecovery != CertificateRecoveryChoice.Retry) {
                 var existing = journal?.Certificate;
-                if (existing is null || existing.Resolved || current is not null || existing.Phase is not ("CertificateRemovalAttempted" or "CertificatePending")) throw new IOException("Aucun retrait de certificat interrompu ne correspond à ce choix.");
+                if (existing is null || existing.Resolved || current is not null || journal!.Phase is not ("CertificateRemovalAttempted" or "CertificatePending")) throw new IOException("Aucun retrait de certificat interrompu ne correspond à ce choix.");
                 if (certificateRecovery == CertificateRecoveryChoice.ConfirmNewRequest && !existing.NeedsConfirmation) throw new IOException("Aucune nouvelle demande de retrait du certificat n’est nécessaire.");
                 // Same rule as Dokany: either keep the recorded result and stop pursuing it, or
                 // start a new request with a fresh id.

@@ -104,7 +104,7 @@ internal sealed class InstallationBrokerSession(
     internal Task<MachineResult> RemoveOptional(
         string helper, string hash, MachineOperation operation, string request)
     {
-        if (operation is not (MachineOperation.RemoveVersionedCertificateAuthority or MachineOperation.RemoveVersionedDokanyMountManager))
+        if (operation is not (MachineOperation.RemoveCertificate or MachineOperation.RemoveDokany))
         {
             throw new ArgumentException("Opération de retrait facultatif attendue.", nameof(operation));
         }
@@ -179,7 +179,7 @@ internal sealed class InstallationBrokerSession(
     {
         ReleaseHistory.Validate(current, history);
         var cataloguedHistory = package.Helpers.Count > 1;
-        package.RequireReleases(current, current: null, cataloguedHistory ? history : [], versions: null);
+        package.RequireReleases(current, previous: null, cataloguedHistory ? history : [], upgrades: null);
         var historicalHashes = history
             .Where(release => release.Manifest.MachinePayloadProtocol == 1)
             .Select(release => release.Manifest.MachineSHA256)

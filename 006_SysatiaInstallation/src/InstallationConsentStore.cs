@@ -9,11 +9,11 @@ public sealed class InstallationConsentStore(string configuration)
     private string FilePath => Path.Combine(DirectoryPath, "installation-consent.json");
 
     /// <summary>
-    /// Missing is true only when the file is readable and the family matches but the certificate
-    /// digest differs, so callers can tell a changed certificate from an unreadable or foreign
-    /// receipt.
+    /// Matches tells that the terms were accepted, CertificateAccepted that the certificate was;
+    /// each is true only when the file is readable, the family matches and that digest is the one
+    /// recorded. An unreadable or foreign receipt gives neither.
     /// </summary>
-    public (bool Matches, bool Missing) Read(string family, string termsDigest, string certificateDigest)
+    public (bool Matches, bool CertificateAccepted) Read(string family, string termsDigest, string certificateDigest)
     {
         if (!File.Exists(FilePath))
         {

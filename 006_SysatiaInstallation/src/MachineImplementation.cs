@@ -112,6 +112,12 @@ static class InstallationDiagnostics
     }
 
     /// <summary>
+    /// Records one outcome of an operation; an exit code is kept with its owner as the native kind.
+    /// </summary>
+    internal static void Record(string operation, string outcome, int? exitCode = null, string? owner = null) =>
+        DiagnosticEvents.Record(operation, outcome, nativeCode: exitCode, nativeKind: owner);
+
+    /// <summary>
     /// A missing source version is recorded as "unknown"; the target is passed as given.
     /// </summary>
     internal static void Versions(string? from, string? to) =>
@@ -231,7 +237,7 @@ public static class InstallationLayout
         // the x86 folder.
         if (!Environment.Is64BitProcess)
             throw new PlatformNotSupportedException("L'installation requiert Windows x64.");
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Priritor", "versions", version);
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Frérèche", "versions", version);
     }
     public static string Application(PayloadManifest trusted, string userVersion)
     {

@@ -66,7 +66,7 @@ static class InstallationNetwork
                 // one; 0 and 65536 are rejected, and a missing Port keeps 48732.
                 if (port || property.Value.ValueKind is not JsonValueKind.Number ||
                     !property.Value.TryGetInt32(out value) || value is < 1 or > ushort.MaxValue)
-                    throw new InvalidDataException("Port Priritor invalide. Les réglages sont conservés.");
+                    throw new InvalidDataException("Port Frérèche invalide. Les réglages sont conservés.");
                 port = true;
             }
             return value;

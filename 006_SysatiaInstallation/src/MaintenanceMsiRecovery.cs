@@ -102,7 +102,7 @@ internal static class MaintenanceMsiRecovery
       manifest,
       package.Descriptor.Identity,
       prefix,
-      mutation: true
+      repair: true
     );
     if (key is null)
     {
@@ -117,7 +117,7 @@ internal static class MaintenanceMsiRecovery
         manifest,
         package.Descriptor.Identity,
         prefix,
-        mutation: false
+        repair: false
       );
       return false;
     }

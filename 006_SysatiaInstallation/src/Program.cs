@@ -34,11 +34,12 @@ internal sealed record CertificateRetirementPlan(
         => ContinueWithoutRemoval || Result?.RemovedOrAbsent == true || Result?.Preserved == true;
 
     /// <summary>
-    /// Gets a value indicating whether the user still needs to resolve a preserved certificate.
+    /// Gets a value indicating whether the user still needs to confirm a new attempt on a
+    /// certificate still present after an unconfirmed or failed attempt.
     /// </summary>
     internal bool NeedsConfirmation
-        => !ContinueWithoutRemoval && Result?.Status is CertificateRemovalStatus.Preserved
-            or CertificateRemovalStatus.PreservedBecauseInUse;
+        => !ContinueWithoutRemoval && Result?.Status is CertificateRemovalStatus.ConfirmationRequired
+            or CertificateRemovalStatus.Failed;
 
     /// <summary>
     /// Rejects inconsistent persisted retirement state before it can influence rollback.
@@ -57,10 +58,10 @@ internal sealed record CertificateRetirementPlan(
             throw new IOException("Le suivi du retrait du certificat est invalide.", exception);
         }
 
-        // A stored result must carry a defined status other than None; a value cast from unknown
+        // A stored result must carry a defined status other than Skipped; a value cast from unknown
         // persisted data would otherwise pass through.
         if (this.Result is not null
-            && (!Enum.IsDefined(Result.Status) || Result.Status == CertificateRemovalStatus.None))
+            && (!Enum.IsDefined(Result.Status) || Result.Status == CertificateRemovalStatus.Skipped))
         {
             throw new IOException("Le résultat enregistré du certificat est invalide.");
         }

@@ -156,7 +156,7 @@ public static class UpdateDownloadCache
     public static int CleanUnused(string directory)
     {
         if (!Directory.Exists(directory)) return 0;
-        using var _ = ExecutableLease.ProtectDirectory(directory);
+        using var protection = ExecutableLease.ProtectDirectory(directory);
         var deleted = 0;
         foreach (var file in Directory.EnumerateFiles(directory, Prefix + "*.exe", SearchOption.TopDirectoryOnly))
         {
