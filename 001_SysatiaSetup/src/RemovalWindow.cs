@@ -67,7 +67,8 @@ internal sealed class RemovalWindow : Window
 
     public RemovalWindow(PayloadManifest manifest, string container,
         TrustedRelease[] history, InstallationBrokerPackage? broker, MaintenanceMsiIdentity? msiIdentity,
-        MaintenanceMsiController? msiProtection, bool externalUi, bool resumeRemoval)
+        MaintenanceMsiController? msiProtection, bool externalUi, bool resumeRemoval,
+        RemovalRecoveryAuthority? recoveryAuthority = null)
     {
         this.manifest = manifest;
         this.container = container;
@@ -86,21 +87,11 @@ internal sealed class RemovalWindow : Window
             catch (IOException ex) { preparationTask = Task.FromException(ex); }
         }
         // The maintenance recovery context needs a token, so it exists only when the capture above
-        // returned one. It pins the setup executable, the installed maintenance file, this process
-        // id and its creation time. The pair of process id and creation time identifies this
-        // process even if the id is later reused.
-        if (msiIdentity != null && msiProtection == null && recoveryToken != null)
+        // returned one and the build's recovery authority was handed in. It pins every file of
+        // this setup's runtime copy until the window closes.
+        if (msiIdentity != null && msiProtection == null && recoveryToken != null && recoveryAuthority != null)
         {
-            var knownProcess = Process.GetCurrentProcess().Id;
-            knownRecovery = new MaintenanceRecoveryContext(
-                manifest, msiIdentity, recoveryToken, history, container,
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Programs", "Sysatia", "maintenance", manifest.Version),
-                MaintenanceMsiDescriptor.Capture(Environment.ProcessPath ??
-                    Path.Combine(AppContext.BaseDirectory, "Sysatia.Setup.exe"),
-                    Path.Combine(AppContext.BaseDirectory,
-                        MaintenanceMsiController.FullInstalledMaintenanceFileName),
-                    Environment.ProcessId, ProcessIdleStorage.CreationFileTimeUtc(knownProcess)));
+            knownRecovery = MaintenanceRecoveryContext.Open(recoveryAuthority, manifest, history, AppContext.BaseDirectory);
         }
         Title = "Désinstaller Frérèche";
         Width = 600;
