@@ -48,13 +48,14 @@ public sealed class ExecutableLease : IDisposable
                 if (info.LinkTarget is not null) throw new IOException("Le dossier à protéger est un lien : " + directory);
                 return;
             }
-            const uint readAttributes = 0x80;
+            // Listing access takes part in sharing, which attribute access alone would not.
+            const uint listAndReadAttributes = 0x1 | 0x80;
             // Read and write sharing keep the files inside usable; without delete sharing the
             // directory itself can be neither renamed nor removed.
             const uint shareReadWrite = 0x1 | 0x2;
             const uint openExisting = 3;
             const uint backupSemantics = 0x02000000, openReparsePoint = 0x00200000;
-            handle = CreateFileW(directory, readAttributes, shareReadWrite, nint.Zero, openExisting,
+            handle = CreateFileW(directory, listAndReadAttributes, shareReadWrite, nint.Zero, openExisting,
                 backupSemantics | openReparsePoint, nint.Zero);
             if (handle.IsInvalid)
             {
