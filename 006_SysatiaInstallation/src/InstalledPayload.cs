@@ -8,19 +8,18 @@ public static class InstalledPayload
     private static readonly string[] MetadataNames = ["payload.json", "machine-result.json", "installation-owner.json"];
 
     /// <summary>
-    /// The registration must be this release's package (family and version, read from its full
-    /// name Name_Version_Architecture_ResourceId_PublisherId) with its external location at the
-    /// application folder.
+    /// The registration must be this release's package: its family and version, read from its full
+    /// name Name_Version_Architecture_ResourceId_PublisherId, and its recorded version. The record
+    /// holds no folder: the application folder is the one this version's layout gives, which is
+    /// what callers pass.
     /// </summary>
     internal static bool Matches(PackageRegistration? registration, PayloadManifest manifest, string application)
     {
-        if (registration?.FullName is null || registration.Location is null) return false;
+        if (registration?.FullName is null) return false;
         var parts = registration.FullName.Split('_');
         return parts.Length == 5 &&
             parts[0] + "_" + parts[4] == manifest.PackageFamilyName &&
-            parts[1] == manifest.Version && registration.Version == manifest.Version &&
-            string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(registration.Location)),
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(application)), StringComparison.OrdinalIgnoreCase);
+            parts[1] == manifest.Version && registration.Version == manifest.Version;
     }
 
     /// <summary>

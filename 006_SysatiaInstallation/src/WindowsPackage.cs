@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace Sysatia.Installation;
 
@@ -18,7 +17,7 @@ public static class WindowsPackage
     {
         var found = new[] { ReleaseIdentity.ProductFamily, ReleaseIdentity.LaboratoryFamily }
             .SelectMany(FullNames)
-            .Select(fullName => new PackageRegistration(fullName, fullName.Split('_')[1], ExternalLocation(fullName)))
+            .Select(fullName => new PackageRegistration(fullName, fullName.Split('_')[1]))
             .ToArray();
         return found.Length switch
         {
@@ -47,26 +46,10 @@ public static class WindowsPackage
         finally { handle.Free(); }
     }
 
-    /// <summary>The application folder the identity was registered with, its external location.</summary>
-    private static string ExternalLocation(string fullName)
-    {
-        const int effectiveExternal = 5;
-        uint length = 0;
-        var status = GetPackagePathByFullName2(fullName, effectiveExternal, ref length, null);
-        if (status != 122) throw Failure(status);
-        var path = new StringBuilder((int)length);
-        status = GetPackagePathByFullName2(fullName, effectiveExternal, ref length, path);
-        if (status != 0) throw Failure(status);
-        return path.ToString();
-    }
-
     private static IOException Failure(int status) =>
         new("Windows ne permet pas de lire l'identité installée de Frérèche.", new Win32Exception(status));
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetPackagesByPackageFamily(string family, ref uint count, nint[]? fullNames,
         ref uint bufferLength, nint buffer);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetPackagePathByFullName2(string fullName, int pathType, ref uint length, StringBuilder? path);
 }

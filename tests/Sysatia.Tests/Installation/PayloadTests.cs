@@ -51,7 +51,7 @@ public sealed class PayloadTests : PayloadFixture
     {
         var manifest = Manifest();
         var target = await Install(manifest);
-        var registration = new PackageRegistration($"Sysatia.Desktop_1.2.0.0_x64__xpa1j3kvf18x6", "1.2.0.0", Path.Combine(target, "app"));
+        var registration = new PackageRegistration("Sysatia.Desktop_1.2.0.0_x64__xpa1j3kvf18x6", "1.2.0.0");
         await InstalledPayload.Verify(manifest, target, registration);
 
         await File.WriteAllTextAsync(Path.Combine(target, "app", "Sysatia.exe"), "autre programme");
@@ -63,8 +63,8 @@ public sealed class PayloadTests : PayloadFixture
     {
         var manifest = Manifest();
         var target = await Install(manifest);
-        var elsewhere = new PackageRegistration($"Sysatia.Desktop_1.2.0.0_x64__xpa1j3kvf18x6", "1.2.0.0", Path.Combine(Root, "ailleurs"));
-        await Assert.ThrowsAsync<IOException>(() => InstalledPayload.Verify(manifest, target, elsewhere));
+        var product = new PackageRegistration("Sysatia.Desktop_1.2.0.0_x64__tr8tyty5r1v8p", "1.2.0.0");
+        await Assert.ThrowsAsync<IOException>(() => InstalledPayload.Verify(manifest, target, product));
 
         await File.WriteAllTextAsync(Path.Combine(target, "app", "version.dll"), "ajout");
         await Assert.ThrowsAsync<IOException>(() => InstalledPayload.VerifyFiles(manifest, target));
