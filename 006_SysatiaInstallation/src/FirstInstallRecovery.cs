@@ -58,7 +58,7 @@ internal static class FirstInstallRecovery
             // The metadata files are recorded before anything is removed, so a repeated recovery
             // still knows them by their hashes.
             var metadata = File.Exists(Path.Combine(target, "installation-owner.json")) && journal.Owns(target)
-                ? new[] { "payload.json", "machine-result.json", "installation-owner.json" }
+                ? PayloadRemoval.MetadataNames
                     .Where(name => File.Exists(Path.Combine(target, name)))
                     .Select(name => Snapshot(Path.Combine(target, name), name)).ToArray()
                 : [];

@@ -5,8 +5,6 @@ namespace Sysatia.Installation;
 /// </summary>
 public static class InstalledPayload
 {
-    private static readonly string[] MetadataNames = ["payload.json", "machine-result.json", "installation-owner.json"];
-
     /// <summary>
     /// The registration must be this release's package: its family and version, read from its full
     /// name Name_Version_Architecture_ResourceId_PublisherId, and its recorded version. The record
@@ -51,7 +49,7 @@ public static class InstalledPayload
         foreach (var entry in new DirectoryInfo(directory).EnumerateFileSystemInfos("*", options))
         {
             var relative = Path.GetRelativePath(directory, entry.FullName).Replace(Path.DirectorySeparatorChar, '/');
-            var known = entry is DirectoryInfo ? folders.Contains(relative) : files.Contains(relative) || MetadataNames.Contains(relative);
+            var known = entry is DirectoryInfo ? folders.Contains(relative) : files.Contains(relative) || PayloadRemoval.MetadataNames.Contains(relative);
             if (!known || entry.LinkTarget is not null || (entry.Attributes & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Un élément inconnu se trouve parmi les fichiers de Frérèche. Il est conservé : " + relative);
         }

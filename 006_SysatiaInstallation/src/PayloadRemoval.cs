@@ -14,7 +14,8 @@ internal sealed record PayloadRemovalResult(string[] Retained);
 /// </summary>
 internal static class PayloadRemoval
 {
-    private static readonly string[] MetadataNames = ["payload.json", "machine-result.json", "installation-owner.json"];
+    /// <summary>The files the installer itself writes beside a release's payload.</summary>
+    internal static readonly string[] MetadataNames = ["payload.json", "machine-result.json", "installation-owner.json"];
 
     internal static bool Exists(string path) => File.Exists(path) || Directory.Exists(path);
 
