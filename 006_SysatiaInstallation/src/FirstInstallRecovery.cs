@@ -91,7 +91,7 @@ internal static class FirstInstallRecovery
                 else await PayloadRemoval.RemoveKnownFile(currentFile, pointer);
             }
             catch (Exception error) when (error is IOException or JsonException or KeyNotFoundException or InvalidOperationException)
-            { retained.Add("current.json : " + error.Message); }
+            { retained.Add(PayloadRemoval.Line("current.json", error)); }
         }
         if (retained.Count == 0) journal.Record(root, "FirstInstallRolledBack");
         else if (requireComplete)

@@ -78,7 +78,7 @@ internal static class PayloadRemoval
             {
                 try { await RemoveKnownFile(Path.Combine(directory, file.Path.Replace('/', Path.DirectorySeparatorChar)), file); }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException or Win32Exception or CryptographicException)
-                { retained.Add($"{file.Path} : {error.Message}"); }
+                { retained.Add(Line(file.Path, error)); }
             }
         }
         foreach (var folder in Folders(manifest.Files).OrderByDescending(f => f.Count(c => c == '/')))
@@ -100,6 +100,10 @@ internal static class PayloadRemoval
         }
         return new(retained.ToArray());
     }
+
+    /// <summary>One line for the user about an element kept, naming it once.</summary>
+    internal static string Line(string path, Exception error) =>
+        error.Message.StartsWith(path + " : ", StringComparison.Ordinal) ? error.Message : $"{path} : {error.Message}";
 
     /// <summary>Every folder that the listed paths need, as relative paths with '/'.</summary>
     internal static IEnumerable<string> Folders(IEnumerable<PayloadFile> files) => files

@@ -6,15 +6,16 @@ using System.Text;
 namespace Sysatia.Installation;
 
 /// <summary>
-/// The account's Frérèche settings folder, held exclusively while a removal may delete it.
+/// The account's Frérèche settings folder, held exclusively while a removal may delete it. Setup
+/// names the folder too, to find the settings of the application it closes.
 /// </summary>
-internal sealed class ProfileUsage : IDisposable
+public sealed class ProfileUsage : IDisposable
 {
     private readonly FileStream hold;
 
     private ProfileUsage(FileStream hold) => this.hold = hold;
 
-    internal static string DefaultDirectory =>
+    public static string DefaultDirectory =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sysatia");
 
     /// <summary>
