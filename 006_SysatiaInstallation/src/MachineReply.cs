@@ -59,10 +59,7 @@ internal sealed record MachineReply(JsonElement[] Messages, bool Context, bool C
         if (exitCode != 0 && exitCode != 3010 || !Context || !Complete || Error)
         {
             IOException cause = new(
-                $"L'installation système n'a pas abouti ({exitCode}). "
-                + string.Join(" ", Messages.Where(m => m.GetProperty("Phase").GetString() == "error")
-                    .Select(m => m.TryGetProperty("Message", out JsonElement value)
-                        && value.ValueKind == JsonValueKind.String ? value.GetString() : null)));
+                $"L'installation système n'a pas abouti ({exitCode}). " + Errors(Messages));
             // The native code is classed as "machine-helper" only when the helper itself returned
             // a failing code; otherwise the failure came from the reply and is classed "none".
             throw InstallationDiagnostics.AnnotateNative(
@@ -83,6 +80,11 @@ internal sealed record MachineReply(JsonElement[] Messages, bool Context, bool C
             || completed != exitCode) throw new InvalidDataException("Résultats d'installation contradictoires.");
         return new MachineResult(exitCode, Messages);
     }
+
+    internal static string Errors(JsonElement[] messages) =>
+        string.Join(" ", messages.Where(m => m.GetProperty("Phase").GetString() == "error")
+            .Select(m => m.TryGetProperty("Message", out JsonElement value)
+                && value.ValueKind == JsonValueKind.String ? value.GetString() : null));
 
     private static async IAsyncEnumerable<string> Lines(Stream stream)
     {

@@ -177,7 +177,7 @@ internal sealed class WindowsMaintenanceMsiState : IMaintenanceMsiState
         "Windows n'a pas pu vérifier si une installation est encore en cours.",
         new Win32Exception(Marshal.GetLastWin32Error()));
 
-    private static class Native
+    internal static class Native
     {
         internal const uint UserUnmanaged = 2;
         internal const uint MoreData = 234;
