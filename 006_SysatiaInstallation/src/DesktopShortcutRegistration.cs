@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace Sysatia.Installation;
 
 /// <summary>
@@ -18,7 +16,7 @@ internal static class DesktopShortcutRegistration
     internal static bool? ChoiceDefault(string root, string executable, string? previous)
     {
         if (!File.Exists(Location)) return previous is null ? null : false;
-        return Opens(Target(), executable, previous) ? true : null;
+        return Opens(ShellShortcut.Target(Location) ?? "", executable, previous) ? true : null;
     }
 
     /// <summary>
@@ -29,7 +27,7 @@ internal static class DesktopShortcutRegistration
     internal static Task<string?> ApplyDefault(string root, string executable, string? previous, bool? desired)
     {
         var exists = File.Exists(Location);
-        if (exists && !Opens(Target(), executable, previous))
+        if (exists && !Opens(ShellShortcut.Target(Location) ?? "", executable, previous))
             return Task.FromResult(desired == true
                 ? "Un autre raccourci « Frérèche » est déjà sur le Bureau. Il est conservé."
                 : null);
@@ -39,12 +37,7 @@ internal static class DesktopShortcutRegistration
         }
         else if (desired == true || exists)
         {
-            Shortcut(link =>
-            {
-                link.TargetPath = executable;
-                link.WorkingDirectory = Path.GetDirectoryName(executable);
-                link.Save();
-            });
+            ShellShortcut.Save(Location, executable);
         }
         return Task.FromResult<string?>(null);
     }
@@ -52,26 +45,4 @@ internal static class DesktopShortcutRegistration
     private static bool Opens(string target, string executable, string? previous) =>
         string.Equals(target, executable, StringComparison.OrdinalIgnoreCase) ||
         previous is not null && string.Equals(target, previous, StringComparison.OrdinalIgnoreCase);
-
-    private static string Target()
-    {
-        string target = "";
-        Shortcut(link => target = (string)link.TargetPath);
-        return target;
-    }
-
-    /// <summary>Opens the shortcut file through the Windows Script Host shell object.</summary>
-    private static void Shortcut(Action<dynamic> use)
-    {
-        var type = Type.GetTypeFromProgID("WScript.Shell")
-            ?? throw new IOException("Windows ne permet pas de gérer le raccourci du Bureau.");
-        dynamic shell = Activator.CreateInstance(type)!;
-        try
-        {
-            dynamic link = shell.CreateShortcut(Location);
-            try { use(link); }
-            finally { Marshal.FinalReleaseComObject(link); }
-        }
-        finally { Marshal.FinalReleaseComObject(shell); }
-    }
 }
