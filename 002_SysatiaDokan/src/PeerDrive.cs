@@ -105,7 +105,7 @@ public sealed class PeerDrive : IDokanOperations
       failure is IOException or System.Net.Sockets.SocketException or AuthenticationException or
         ObjectDisposedException or OperationCanceledException)
     {
-      return NtStatus.DeviceNotConnected;
+      return unchecked((NtStatus)0xC000009DL);
     }
     return NtStatus.Success;
   }
@@ -379,7 +379,7 @@ public sealed class PeerDrive : IDokanOperations
       failure is IOException or OperationCanceledException or System.Net.Sockets.SocketException or
         AuthenticationException or ObjectDisposedException)
     {
-      return NtStatus.DeviceNotConnected;
+      return unchecked((NtStatus)0xC000009DL);
     }
   }
 

@@ -38,7 +38,7 @@ internal sealed class ReadPatternTracker(TimeProvider? clock = null)
         // A negative elapsed time from the clock is treated as no history.
         var pattern = previousEnd is { } end && clock.GetElapsedTime(previousAt, at) is { } elapsed &&
                       elapsed >= TimeSpan.Zero && elapsed < TimeSpan.FromSeconds(30)
-            ? end == offset ? ReadPattern.Sequential : ReadPattern.Random
+            ? end == offset ? ReadPattern.Contiguous : ReadPattern.Noncontiguous
             : ReadPattern.Unknown;
         previousEnd = offset + bytes; previousAt = at;
         return pattern;

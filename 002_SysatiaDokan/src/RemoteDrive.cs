@@ -247,7 +247,7 @@ public sealed class RemoteDrive(MountSessions sessions,
                 Stopwatch.GetElapsedTime(started),
                 bytesRead,
                 rpc,
-                failure: status == NtStatus.Success ? "none" : "unknown",
+                nativeKind: status == NtStatus.Success ? "none" : "unknown",
                 pattern: status == NtStatus.Success ? observedPattern : ReadPattern.Unknown,
                 stages: new DiagnosticStages(leaseWait, null, null, null, null, null));
         }
