@@ -184,6 +184,19 @@ public sealed class PeerDriveTests : IDisposable
     }
 
     [Fact]
+    public void TheRootAndTheShareRootsStayAndAHandleServesOnlyItsShare()
+    {
+        var folder = Opened(@"\Documents", Read, directory: true);
+        var elsewhere = drive.FindFiles(@"\Photos", out _, folder);
+        Close(@"\Documents", folder);
+
+        Assert.Equal(NtStatus.AccessDenied, Open(@"\", Write, directory: true).Status);
+        Assert.Equal(NtStatus.CannotDelete, Open(@"\Documents", Delete, directory: true).Status);
+        Assert.Equal(NtStatus.InvalidHandle, elsewhere);
+        Assert.True(Directory.Exists(documents));
+    }
+
+    [Fact]
     public void TheVolumeReportsItsLabelAndTheSharesFreeSpace()
     {
         var root = Opened(@"\", Read, directory: true);
