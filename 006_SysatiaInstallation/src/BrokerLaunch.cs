@@ -157,7 +157,7 @@ internal static class BrokerProtocol
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
     };
 
-    private sealed record CommandMessage(int Protocol, int Version, uint Helper, string Operation, string Nonce,
+    internal sealed record CommandMessage(int Protocol, int Version, uint Helper, string Operation, string Nonce,
         bool Consent, int? Port, string? RemovalRequest, bool RemovalConsent);
 
     private sealed record AnswerMessage(int Protocol, int Version, string Nonce, int ExitCode, string Reply);
@@ -173,8 +173,20 @@ internal static class BrokerProtocol
         if (nonce is not { Length: 32 } || !nonce.All(char.IsAsciiHexDigit))
             throw new ArgumentException("Identifiant de commande invalide.", nameof(nonce));
         MachineClient.Arguments(operation, consent, port, false, removalRequest, removalConsent);
-        byte[] body = JsonSerializer.SerializeToUtf8Bytes(new CommandMessage(
-            protocol, version, helper, operation.ToString(), nonce, consent, port, removalRequest, removalConsent), Json);
+        return Frame(new CommandMessage(
+            protocol, version, helper, operation.ToString(), nonce, consent, port, removalRequest, removalConsent));
+    }
+
+    /// <summary>
+    /// The broker's answer to the command with this nonce: the helper's exit code and JSON lines.
+    /// </summary>
+    internal static byte[] AnswerFrame(string nonce, int exitCode, string reply) =>
+        Frame(new AnswerMessage(Protocol, Version, nonce, exitCode, reply));
+
+    private static byte[] Frame<T>(T message)
+    {
+        byte[] body = JsonSerializer.SerializeToUtf8Bytes(message, Json);
+        if (body.Length > MaxFrame) throw new InvalidDataException("Message du lanceur d'installation hors limites.");
         byte[] frame = new byte[4 + body.Length];
         BinaryPrimitives.WriteInt32LittleEndian(frame, body.Length);
         body.CopyTo(frame, 4);
@@ -182,17 +194,40 @@ internal static class BrokerProtocol
     }
 
     /// <summary>
+    /// The broker's side: reads the next command and the helper arguments it stands for, checked
+    /// as Command checks them; null when the installer has closed the connection between commands.
+    /// </summary>
+    internal static async Task<(CommandMessage Command, string[] Arguments)?> ReadCommand(Stream connection, CancellationToken cancellationToken)
+    {
+        if (await ReadFrame(connection, true, cancellationToken) is not { } body) return null;
+        CommandMessage command = JsonSerializer.Deserialize<CommandMessage>(body, Json)
+            ?? throw new InvalidDataException("Commande du lanceur d'installation absente.");
+        if (command.Protocol != Protocol || command.Version != Version || command.Nonce is not { Length: 32 } || !command.Nonce.All(char.IsAsciiHexDigit)
+            || !Enum.TryParse(command.Operation, false, out MachineOperation operation) || operation.ToString() != command.Operation)
+            throw new InvalidDataException("Commande du lanceur d'installation invalide.");
+        return (command, MachineClient.Arguments(operation, command.Consent, command.Port, false, command.RemovalRequest, command.RemovalConsent));
+    }
+
+    private static async Task<byte[]?> ReadFrame(Stream connection, bool endAllowed, CancellationToken cancellationToken)
+    {
+        byte[] header = new byte[4];
+        int read = await connection.ReadAtLeastAsync(header, 4, false, cancellationToken);
+        if (read == 0 && endAllowed) return null;
+        if (read != 4) throw new EndOfStreamException();
+        int length = BinaryPrimitives.ReadInt32LittleEndian(header);
+        if (length is < 1 or > MaxFrame)
+            throw new InvalidDataException("Message du lanceur d'installation hors limites.");
+        byte[] body = new byte[length];
+        await connection.ReadExactlyAsync(body, cancellationToken);
+        return body;
+    }
+
+    /// <summary>
     /// Reads one answer frame; an answer of another protocol or for another command is refused.
     /// </summary>
     internal static async Task<(int ExitCode, byte[] Reply)> Answer(Stream connection, string nonce, CancellationToken cancellationToken)
     {
-        byte[] header = new byte[4];
-        await connection.ReadExactlyAsync(header, cancellationToken);
-        int length = BinaryPrimitives.ReadInt32LittleEndian(header);
-        if (length is < 1 or > MaxFrame)
-            throw new InvalidDataException("Réponse du lanceur d'installation hors limites.");
-        byte[] body = new byte[length];
-        await connection.ReadExactlyAsync(body, cancellationToken);
+        byte[] body = (await ReadFrame(connection, false, cancellationToken))!;
         AnswerMessage answer = JsonSerializer.Deserialize<AnswerMessage>(body, Json)
             ?? throw new InvalidDataException("Réponse du lanceur d'installation absente.");
         if (answer.Protocol != Protocol || answer.Version != Version || answer.Nonce != nonce || answer.Reply is null)

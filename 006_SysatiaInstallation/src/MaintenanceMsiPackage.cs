@@ -364,6 +364,16 @@ public sealed class MaintenanceMsiPackage : IDisposable
     private static bool SameGuid(string? actual, string expected)
         => Guid.TryParseExact(actual, "B", out var value) && value == Guid.ParseExact(expected, "B");
 
+    /// <summary>
+    /// One property of a package's Property table, null when the package does not set it.
+    /// </summary>
+    internal static string? ReadProperty(string package, string name)
+    {
+        Require(Native.MsiOpenDatabaseW(package, IntPtr.Zero, out var raw));
+        using var database = new MsiHandle(raw);
+        return Property(database, name);
+    }
+
     private static string? Property(MsiHandle database, string name)
     {
         // Parameterised query keeps the property name out of the SQL text.
