@@ -8,11 +8,13 @@ using Sysatia.Dokan;
 using DokanNet;
 using Media = System.Windows.Media;
 using System.Text.Json;
-using Windows = System.Windows;
 using Controls = System.Windows.Controls;
 using Threading = System.Threading;
 
 namespace Sysatia.Desktop;
+
+// Inside the namespace, so the alias does not clash with the global Windows namespace.
+using Windows = System.Windows;
 
 internal sealed class ComputerActionConfirmationWindow : Windows.Window
 {

@@ -23,7 +23,7 @@ internal sealed class DesktopRuntime : IAsyncDisposable
     private readonly DiscoveryService discovery;
     private readonly int filePort;
     private string? discoveryStartError;
-    private Dokan? dokan;
+    private DokanNet.Dokan? dokan;
     private readonly NullLogger logger = new();
     private readonly object mountGate = new();
     private readonly object openGate = new();
@@ -88,7 +88,7 @@ internal sealed class DesktopRuntime : IAsyncDisposable
                 discoveryStartError =
                     "Le canal de détection locale est indisponible. Les accès déjà associés restent utilisables si leur adresse est inchangée. Quittez puis rouvrez Frérèche pour réessayer.";
                 DiagnosticLog.Error(
-                    DiagnosticEvent.DesktopOperationFailed,
+                    DiagnosticEvent.DiscoveryStart,
                     exception);
             }
         }
@@ -281,7 +281,7 @@ internal sealed class DesktopRuntime : IAsyncDisposable
             try
             {
                 access.RefreshFromOwner();
-                dokan ??= new Dokan(logger);
+                dokan ??= new DokanNet.Dokan(logger);
                 var occupied = DriveInfo.GetDrives()
                     .Select(d => char.ToUpperInvariant(d.Name[0])).ToHashSet();
                 // Drive letters are tried from R onward, then G to Q, skipping letters Windows

@@ -3,6 +3,11 @@ using Sysatia.Diagnostics;
 using Sysatia.Installation;
 using Sysatia.Installation.Updates;
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Automation;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
@@ -112,7 +117,7 @@ public partial class MainWindow:Window{
   var presentation=activity.Begin(message);
   Alert.Visibility=Visibility.Collapsed;
   try{await action();DiagnosticEvents.Record("ui-action","ok",System.Diagnostics.Stopwatch.GetElapsedTime(started));}
-  catch(Exception error){DiagnosticLog.Error(DiagnosticEvent.ActionFailed,error);AlertText.Text=PeerActionError.Describe(error,computer,item);Alert.Visibility=Visibility.Visible;StatusText.Text="L'action n'a pas abouti.";}
+  catch(Exception error){DiagnosticLog.Error(DiagnosticEvent.UiAction,error);AlertText.Text=PeerActionError.Describe(error,computer,item);Alert.Visibility=Visibility.Visible;StatusText.Text="L'action n'a pas abouti.";}
   finally{activity.Stop();await presentation;busy=false;ContentArea.IsEnabled=true;RefreshButton.IsEnabled=true;UpdateActions();}
  }
  /// <summary>
@@ -395,7 +400,7 @@ public partial class MainWindow:Window{
   // A running tour does not block the request, because Quit ends the tour first.
   if(busy&&!GuidedTour.IsRunning)return"busy";
   quitRequestPending=true;
-  Dispatcher.BeginInvoke(async()=>{try{await Quit(!forRemoval);}catch(Exception error){DiagnosticLog.Error(DiagnosticEvent.ShutdownFailed,error);System.Windows.MessageBox.Show(this,"Frérèche n’a pas pu se fermer. Vos applications de documents restent ouvertes.\n\n"+error.Message,"Fermer Frérèche",MessageBoxButton.OK,MessageBoxImage.Information);}finally{quitRequestPending=false;}});
+  Dispatcher.BeginInvoke(async()=>{try{await Quit(!forRemoval);}catch(Exception error){DiagnosticLog.Error(DiagnosticEvent.Shutdown,error);System.Windows.MessageBox.Show(this,"Frérèche n’a pas pu se fermer. Vos applications de documents restent ouvertes.\n\n"+error.Message,"Fermer Frérèche",MessageBoxButton.OK,MessageBoxImage.Information);}finally{quitRequestPending=false;}});
   return"accepted";}
  internal async Task Quit(bool confirm=true){
   // The tour is ended and the dispatcher yielded so the tour's Run releases busy before the check
@@ -417,7 +422,7 @@ public partial class MainWindow:Window{
    await StopSearches();
    await Task.Run(async()=>await runtime.DisposeAsync());
    DiagnosticEvents.Record("shutdown","ok");
-  }catch(Exception error){exit=1;DiagnosticLog.Error(DiagnosticEvent.ShutdownFailed,error);System.Windows.MessageBox.Show(this,"Certaines connexions n'ont pas pu être arrêtées proprement. Frérèche va se fermer. Vérifiez les documents restés ouverts.\n\n"+error.Message,"Fermeture de Frérèche",MessageBoxButton.OK,MessageBoxImage.Error);}
+  }catch(Exception error){exit=1;DiagnosticLog.Error(DiagnosticEvent.Shutdown,error);System.Windows.MessageBox.Show(this,"Certaines connexions n'ont pas pu être arrêtées proprement. Frérèche va se fermer. Vérifiez les documents restés ouverts.\n\n"+error.Message,"Fermeture de Frérèche",MessageBoxButton.OK,MessageBoxImage.Error);}
   finally{
    // Close and Shutdown always run, even after a failed stop; exit code 1 reports the failure.
    activity.Stop();await shutdownPresentation;canClose=true;Close();

@@ -1,6 +1,10 @@
 using Sysatia.Core;
 using Sysatia.Installation;
 using Sysatia.Installation.Updates;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 namespace Sysatia.Desktop;
 public partial class MainWindow:Window{
  private bool darkAppearance;

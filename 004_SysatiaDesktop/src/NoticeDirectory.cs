@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Sysatia.Desktop;
 
 /// <summary>Dossier actif des notices livrées avec l'installation.</summary>

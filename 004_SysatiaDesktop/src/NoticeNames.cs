@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Sysatia.Desktop;
 
 static internal class NoticeNames

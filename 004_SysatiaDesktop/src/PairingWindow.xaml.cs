@@ -43,7 +43,7 @@ public partial class PairingWindow : Window
         }
         else
         {
-            Instruction.Text = $"Sur « {peer.Name} », cliquez sur « Afficher un code d'association ». Saisissez ici ses 8 chiffres :";
+            Instruction.Text = $"Sur « {peer.Name} », cliquez sur « Associer un ordinateur… ». Saisissez ici ses 8 chiffres :";
             Expiry.Text = "Le propriétaire confirmera ensuite votre demande sur son PC.";
             Loaded += (_, _) => Code.Focus();
         }

@@ -6,7 +6,7 @@ namespace Sysatia.Desktop;
 /// Being a record, two rows compare equal when every positional value and HasNew match.
 /// </summary>
 internal sealed record SearchRow(string Name, string RelativePath, bool Directory, string Folder,
-    Guid ShareId, string OwnerName, KnownComputer Computer, LocalShare? OwnShare, ShareDescription? RemoteShare)
+    Guid ShareId, string OwnerName, KnownComputer? Computer, LocalShare? OwnShare, ShareDescription? RemoteShare)
 {
     public string Location => $"{OwnerName} · {Folder}";
     public bool HasNew { get; init; }

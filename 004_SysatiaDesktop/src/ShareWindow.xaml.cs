@@ -41,10 +41,10 @@ public partial class ShareWindow : Window
             var read = MakeRight("Lecture", false, computerName);
             var modify = MakeRight("Modification", true, computerName);
             // A computer with no entry in Permissions starts with both boxes clear. Any stored
-            // right checks Read, and only ReadWrite also checks Modify.
+            // right checks Read, and only Modify also checks Modify.
             var selected = share.Permissions.TryGetValue(computer.Fingerprint, out var right);
             read.IsChecked = selected;
-            modify.IsChecked = selected && right == ShareRight.ReadWrite;
+            modify.IsChecked = selected && right == ShareRight.Modify;
             // Keeps the rule that Modify implies Read. Checking Modify checks Read, and unchecking
             // Read clears Modify, so the pair never reads as modify-without-read.
             modify.Checked += (_, _) => read.IsChecked = true;
@@ -182,7 +182,7 @@ public partial class ShareWindow : Window
     /// Read alone decides whether a computer is granted at all. Rows hidden by the search still
     /// count, so filtering never drops an existing grant.
     /// </summary>
-    internal Dictionary<string, ShareRight> SelectedPermissions() => choices.Where(c => c.Value.Read.IsChecked == true).ToDictionary(c => c.Key, c => c.Value.Modify.IsChecked == true ? ShareRight.ReadWrite : ShareRight.ReadOnly);
+    internal Dictionary<string, ShareRight> SelectedPermissions() => choices.Where(c => c.Value.Read.IsChecked == true).ToDictionary(c => c.Key, c => c.Value.Modify.IsChecked == true ? ShareRight.Modify : ShareRight.Read);
 
     sealed record Choice(string Name, FrameworkElement Row, CheckBox Read, CheckBox Modify);
 
@@ -226,7 +226,7 @@ public partial class ShareWindow : Window
         }
         catch (Exception ex)
         {
-            DiagnosticLog.Error(DiagnosticEvent.ConfigurationPersistence, ex);
+            DiagnosticLog.Error(DiagnosticEvent.ShareSave, ex);
             ErrorText.Text = "Non enregistré : " + ex.Message;
         }
         finally

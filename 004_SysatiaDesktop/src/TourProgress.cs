@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Sysatia.Desktop;
 
 /// <summary>Keeps the first-run tour state outside the tester-visible configuration file.</summary>

@@ -248,7 +248,7 @@ internal sealed class UpdatesWindow : Window
                 {
                     this.services.Invalidated?.Invoke();
                     release = null;
-                    Diagnostics.DiagnosticEvents.Record("update-verify", "failed", errorClass: "signature");
+                    Diagnostics.DiagnosticEvents.Record("update-verify", "failed", error: "signature");
                 }
                 throw;
             }
