@@ -56,7 +56,7 @@ internal sealed class NoveltyDiagnosticCounters
       case NoveltyDiagnosticEvent.CacheOverlayWriteFailed:
       case NoveltyDiagnosticEvent.CacheOverlayDeleteFailed:
       case NoveltyDiagnosticEvent.CacheLoopFailed:
-        Sysatia.Diagnostics.DiagnosticEvents.Record("novelty-observe", "failed", operation: "io");
+        Sysatia.Diagnostics.DiagnosticEvents.Record("novelty-observe", "failed", error: "io");
         break;
     }
   }

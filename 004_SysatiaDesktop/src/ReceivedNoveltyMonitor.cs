@@ -353,6 +353,256 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
     private (string Key, Tracked Owner, ShareNoveltyState State) StateOf(string key) =>
         (key, tracked[key], tracked[key].Tracker.State);
 
+    /// <summary>
+    /// The monitor as the program runs it: each scan asks the owner over a new connection, and the
+    /// worker polls once a second.
+    /// </summary>
+    internal ReceivedNoveltyMonitor(
+        string directory,
+        Func<KnownComputer, RemoteConnection> connect,
+        Func<HostConfiguration?> configuration)
+        : this(directory, peer =>
+            {
+                var connection = connect(peer);
+                return (connection.Call, connection);
+            }, () => configuration()!, () => DateTime.UtcNow, true)
+    {
+    }
+
+    private static readonly TimeSpan ScanInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan RetryInterval = TimeSpan.FromMinutes(2);
+    private long queuedCleanup;
+
+    /// <summary>
+    /// Reads the share's paths from its owner and applies them to the tracker, after its saved
+    /// state is read on the first scan. The next scan falls due 30 seconds later, or 2 minutes
+    /// after a failure; a share whose owner refuses access has its news suppressed until a scan
+    /// succeeds again.
+    /// </summary>
+    private void Scan(Tracked item)
+    {
+        string key;
+        lock (gate) key = Key(item.Peer.Fingerprint, item.Share);
+        // A computer no longer paired is not asked; the next reconcile drops its shares.
+        var peer = configuration()?.Computers.FirstOrDefault(p =>
+            p.Fingerprint.Equals(item.Peer.Fingerprint, StringComparison.OrdinalIgnoreCase));
+        if (peer is null || !item.Loaded && !Load(key, item))
+        {
+            lock (gate) item.Due = utcNow() + RetryInterval;
+            return;
+        }
+        string[] snapshot;
+        try
+        {
+            var (call, close) = connect(peer);
+            using (close)
+            {
+                var selected = call(new Request { Op = "select", ShareId = item.Share });
+                if (selected.Error == 5) throw new UnauthorizedAccessException();
+                if (selected.Error != 0) throw new IOException("Relevé des nouveautés indisponible.");
+                snapshot = ShareNoveltyScan.Read(call, stopping.Token);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+            InvalidDataException or ObjectDisposedException or OperationCanceledException or
+            System.Net.Sockets.SocketException or System.Security.Authentication.AuthenticationException)
+        {
+            lock (gate)
+            {
+                var refused = exception is UnauthorizedAccessException;
+                if (item.Suppressed != refused) { item.Suppressed = refused; presentationGeneration++; }
+                item.Status = refused
+                    ? "Nouveautés masquées : l'autre PC refuse l'accès à ce dossier"
+                    : "Relevé des nouveautés impossible pour le moment, nouvel essai dans 2 minutes";
+                item.Due = utcNow() + RetryInterval;
+            }
+            return;
+        }
+        lock (gate)
+        {
+            // A share dropped while it was read keeps nothing of that read.
+            if (!tracked.TryGetValue(key, out var current) || current != item) return;
+            if (item.Tracker.ApplySnapshot(snapshot)) { dirty.Add(key); presentationGeneration++; }
+            if (item.Suppressed) { item.Suppressed = false; presentationGeneration++; }
+            var count = item.Tracker.NewPaths.Count;
+            item.Status = count == 0 ? "Aucune nouveauté" : $"{count} nouveauté(s) à consulter";
+            item.Due = utcNow() + ScanInterval;
+        }
+    }
+
+    /// <summary>
+    /// Reads the share's saved state into its tracker. A missing state starts a new baseline, and
+    /// so does one that is unreadable as a state; false leaves it unloaded when the file could not
+    /// be read at all.
+    /// </summary>
+    private bool Load(string key, Tracked item)
+    {
+        ShareNoveltyTracker tracker;
+        try
+        {
+            using var file = File.OpenRead(StatePath(key));
+            if (file.Length > MaxStateBytes) throw new InvalidDataException("État des nouveautés trop grand.");
+            tracker = new(System.Text.Json.JsonSerializer.Deserialize<ShareNoveltyState>(file)
+                ?? throw new InvalidDataException("État des nouveautés absent."));
+        }
+        catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) { tracker = new(null); }
+        catch (Exception exception) when (exception is InvalidDataException or System.Text.Json.JsonException)
+        {
+            NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheHistoryFailed);
+            tracker = new(null);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheHistoryFailed);
+            return false;
+        }
+        lock (gate)
+        {
+            if (!item.Loaded) { item.Tracker = tracker; item.Loaded = true; }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Deletes the states of shares no longer followed, saves those that changed, then rewrites the
+    /// overlay that Explorer's markers read and tells the shell which items gained or lost one.
+    /// </summary>
+    private void PersistAndPublish()
+    {
+        try { Directory.CreateDirectory(directory); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheDirectoryFailed);
+            return;
+        }
+        QueueUnretainedStates();
+        string[] deletes;
+        lock (gate) deletes = pendingDeletes.ToArray();
+        foreach (var key in deletes)
+        {
+            try
+            {
+                DeleteState(key);
+                lock (gate) pendingDeletes.Remove(key);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheWriteFailed);
+            }
+        }
+        (string Key, Tracked Owner, ShareNoveltyState State)[] changes;
+        lock (gate)
+        {
+            changes = dirty.Where(key => tracked.TryGetValue(key, out var item) && item.Loaded).Select(StateOf).ToArray();
+            dirty.Clear();
+        }
+        foreach (var (key, owner, state) in changes)
+        {
+            try
+            {
+                var bytes = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(state);
+                if (bytes.Length > MaxStateBytes) throw new InvalidDataException("État des nouveautés trop grand.");
+                AtomicWrite(StatePath(key), bytes);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
+            {
+                NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheWriteFailed);
+                // A write that may succeed later is tried again while the same share is followed.
+                lock (gate)
+                    if (exception is not InvalidDataException && tracked.TryGetValue(key, out var current) && current == owner)
+                        dirty.Add(key);
+            }
+        }
+        string[] marked;
+        lock (gate)
+        {
+            marked = mounts
+                .Where(m => tracked.TryGetValue(m.Key, out var item) && item.Loaded && Visible(item))
+                .SelectMany(m => Marked(m.Mount, tracked[m.Key].Tracker.NewPaths))
+                .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase)
+                .Take(10000).ToArray();
+        }
+        if (marked.SequenceEqual(published, StringComparer.OrdinalIgnoreCase)) return;
+        try
+        {
+            if (marked.Length == 0) File.Delete(overlayPath);
+            else AtomicWrite(overlayPath, System.Text.Encoding.UTF8.GetBytes(string.Join("\r\n", marked)));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            NoveltyDiagnosticCounters.Shared.Record(marked.Length == 0
+                ? NoveltyDiagnosticEvent.CacheOverlayDeleteFailed
+                : NoveltyDiagnosticEvent.CacheOverlayWriteFailed);
+            return;
+        }
+        var changed = published.Union(marked, StringComparer.OrdinalIgnoreCase)
+            .Except(published.Intersect(marked, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase).ToArray();
+        published = marked;
+        NoveltyShellRefresh.Notify(changed);
+    }
+
+    /// <summary>
+    /// The items Explorer marks for the new paths of one mounted share: each path, every folder
+    /// above it and the mounted folder itself.
+    /// </summary>
+    private static IEnumerable<string> Marked(string mount, IEnumerable<string> relatives)
+    {
+        foreach (var relative in relatives)
+        {
+            for (var path = relative; path.Length != 0; path = path[..path.LastIndexOf('\\')])
+                yield return mount + path;
+            yield return mount;
+        }
+    }
+
+    /// <summary>
+    /// Once per reconcile, queues for deletion the saved states that no reconcile retained: those
+    /// of a computer no longer paired and those of a share its owner stopped listing, including
+    /// states left by an earlier session that this one does not follow.
+    /// </summary>
+    private void QueueUnretainedStates()
+    {
+        long generation;
+        lock (gate)
+        {
+            if (retainedPeers is null || queuedCleanup == cleanupGeneration) return;
+            generation = cleanupGeneration;
+        }
+        string[] keys;
+        try { keys = Directory.GetFiles(directory, "*.json").Select(Path.GetFileNameWithoutExtension).OfType<string>().ToArray(); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            NoveltyDiagnosticCounters.Shared.Record(NoveltyDiagnosticEvent.CacheHistoryFailed);
+            return;
+        }
+        lock (gate)
+        {
+            foreach (var key in keys)
+            {
+                var cut = key.IndexOf('-');
+                if (cut < 0 || !ValidPin(key[..cut]) || !Guid.TryParseExact(key[(cut + 1)..], "N", out var share) ||
+                    key != Key(key[..cut], share) || tracked.ContainsKey(key))
+                    continue;
+                var pin = key[..cut];
+                if (!retainedPeers.Contains(pin) || retainedShares.TryGetValue(pin, out var shares) && !shares.Contains(share))
+                    pendingDeletes.Add(key);
+            }
+            queuedCleanup = generation;
+        }
+    }
+
+    /// <summary>Forgets the folders mounted on a drive that is closed, so no marker points into it.</summary>
+    internal void Unmount(string drive)
+    {
+        lock (gate)
+        {
+            var kept = mounts.Where(m => !Within(m.Mount, drive)).ToArray();
+            if (kept.Length == mounts.Length) return;
+            mounts = kept;
+            presentationGeneration++;
+        }
+    }
+
     private sealed class Tracked(KnownComputer peer, Guid share)
     {
         public KnownComputer Peer = peer; public Guid Share = share;

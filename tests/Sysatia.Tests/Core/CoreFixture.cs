@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Sysatia.Core;
@@ -38,5 +39,23 @@ public sealed class CoreFixture : IDisposable
             Shares = []
         }, 0);
         return store;
+    }
+
+    /// <summary>
+    /// A FileServer on loopback whose owner, "Hôte", shares each folder with the guest for reading,
+    /// and the owner's store.
+    /// </summary>
+    public (FileServer Server, ConfigurationStore Store) Serve(X509Certificate2 owner, X509Certificate2 guest, params (Guid Id, string Root)[] shares)
+    {
+        var store = Store("Hôte", owner, Known("Invité", guest));
+        var current = store.Read();
+        store.Save(current with
+        {
+            Shares = shares.Select(share => new LocalShare(share.Id, Path.GetFileName(share.Root), share.Root,
+                new() { [Fingerprint(guest)] = ShareRight.Read })).ToArray()
+        }, current.Revision);
+        var server = new FileServer(store, owner);
+        server.Start(IPAddress.Loopback, 0);
+        return (server, store);
     }
 }
