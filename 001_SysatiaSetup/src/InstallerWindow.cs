@@ -32,19 +32,20 @@ sealed partial class InstallerWindow : Window
     readonly CheckBox desktopShortcut;
     readonly CheckBox startWithWindows;
     readonly TextBlock dokanyUpgradeNotice;
-    string dokanyUpgradeRequest;
+    string? dokanyUpgradeRequest;
     bool dokanyUpgradeRequired;
-    readonly PayloadManifest manifest, previous;
-    readonly MaintenancePackage maintenance;
-    readonly MaintenanceMsiDescriptor msiMaintenance;
+    readonly PayloadManifest manifest;
+    readonly PayloadManifest? previous;
+    readonly MaintenancePackage? maintenance;
+    readonly MaintenanceMsiDescriptor? msiMaintenance;
     readonly TrustedRelease[] history;
-    readonly InstallationBrokerPackage broker;
-    readonly InstallationUpgradeCatalogue upgrades;
+    readonly InstallationBrokerPackage? broker;
+    readonly InstallationUpgradeCatalogue? upgrades;
     bool working, failed;
-    string removalToFinish;
+    string? removalToFinish;
     bool removalFinished;
-    string installedApplication;
-    string installationMessage;
+    string? installedApplication;
+    string? installationMessage;
     Action<bool> saveAppearance;
     readonly Task preparationTask;
     readonly bool updateMode;
@@ -53,13 +54,13 @@ sealed partial class InstallerWindow : Window
     bool acceptedTerms;
     bool acceptedCertificate;
     bool windowClosed;
-    InstalledUpdateSource updateSource;
+    InstalledUpdateSource? updateSource;
     readonly InstallerOperations operations;
     bool previousAvailable;
-    readonly InstallationResumeChoice resume;
+    readonly InstallationResumeChoice? resume;
     bool resumeStarted;
     bool restartReady;
-    DiagnosticSession diagnostics;
+    DiagnosticSession? diagnostics;
     Action startDiagnostics;
     bool informationRendered;
 
@@ -97,7 +98,7 @@ sealed partial class InstallerWindow : Window
     /// Le texte de confirmation doit être peint au moins une fois avant le
     /// lancement (potentiellement modal) du contrôleur.
     /// </summary>
-    async void AfterInformationRendered(object sender, System.EventArgs args)
+    async void AfterInformationRendered(object? sender, System.EventArgs args)
     {
         // Rendering can be reported more than once. The flag makes diagnostics start once and the
         // resume or update preparation begin once.
@@ -249,7 +250,7 @@ sealed partial class InstallerWindow : Window
     /// needed.
     /// </summary>
     void PresentDokanyUpgrade() {
-        string request = operations.PendingDokanyUpgrade();
+        string? request = operations.PendingDokanyUpgrade();
         if (request is not null) {
             if (dokanyUpgradeRequest is not null && dokanyUpgradeRequest != request)
                 throw new IOException("Une autre reprise Dokany est enregistrée pour ce " +
@@ -458,7 +459,7 @@ sealed partial class InstallerWindow : Window
 
     async Task OpenUpdateSource()
     {
-        updateSource = await InstalledUpdateSource.Open(manifest, upgrades);
+        updateSource = await InstalledUpdateSource.Open(manifest, upgrades!);
     }
 
     (bool, bool) ReadStoredConsent() =>
@@ -545,7 +546,7 @@ sealed partial class InstallerWindow : Window
         await RunAfterChoice(true);
     }
 
-    void OnWindowClosing(object sender, CancelEventArgs args)
+    void OnWindowClosing(object? sender, CancelEventArgs args)
     {
         // While working is set, closing is refused. The operation keeps running until Windows
         // reports a result.
@@ -556,7 +557,7 @@ sealed partial class InstallerWindow : Window
         }
     }
 
-    void OnWindowClosed(object sender, EventArgs args)
+    void OnWindowClosed(object? sender, EventArgs args)
     {
         // Marks the window closed for the pending awaits and disposes diagnostics. The null check
         // covers a close before diagnostics started.

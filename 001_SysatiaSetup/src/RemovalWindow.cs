@@ -1,6 +1,5 @@
 using Sysatia.Installation;
 using Sysatia.Diagnostics;
-using Sysatia.Core;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -32,17 +31,17 @@ internal sealed class RemovalWindow : Window
         "Certains réglages n’ont pas pu être supprimés. Vous pouvez réessayer, ou conserver ces éléments restants et terminer. Les réglages déjà supprimés ne seront pas restaurés. Vos documents restent conservés.";
     private readonly CheckBox removeSettings = new()
     {
-        Content = new StackPanel { Children = { CheckMark(), Text("Réinitialiser Frérèche sur cet ordinateur", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Réinitialiser Frérèche sur cet ordinateur", Font.SubtleSize, "Ink"),
             Text("Accessibilité, estimation des temps de lecture, volume, raccourcis, favoris et ouvrages récents sur cet ordinateur.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly CheckBox removeDokany = new()
     {
-        Content = new StackPanel { Children = { CheckMark(), Text("Retirer le pilote Dokany fourni avec Frérèche", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Retirer le pilote Dokany fourni avec Frérèche", Font.SubtleSize, "Ink"),
             Text("Laissez ce choix décoché si une autre application installée sur cet ordinateur utilise Dokany.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly CheckBox removeCertificate = new()
     {
-        Content = new StackPanel { Children = { CheckMark(), Text("Retirer le certificat de signature fourni avec Frérèche", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Retirer le certificat de signature fourni avec Frérèche", Font.SubtleSize, "Ink"),
             Text("Vérifiez qu’aucun logiciel du fabricant ou d’un tiers ne comporte une signature lisible avec ce certificat.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly Button continueWithoutCertificate;
@@ -50,7 +49,7 @@ internal sealed class RemovalWindow : Window
     private readonly Button continueWithoutDokany;
     private readonly Button confirmDokany;
     private readonly TextBlock status = Text("Opération en attente.", Font.BodySize, "TextSecondary");
-    private readonly Button remove = new() { Content = "Désinstaller", Style = SetupSurface.PrimaryStyle(), Margin = new Thickness(8, 0, 0, 0) };
+    private readonly Button remove = new() { Content = "Désinstaller", Margin = new Thickness(8, 0, 0, 0) };
     private readonly Button close = new() { Content = "Fermer", IsCancel = true };
     private readonly Button keepRemaining = new() {
         Content = "Conserver les réglages restants", Visibility = Visibility.Collapsed
@@ -59,8 +58,8 @@ internal sealed class RemovalWindow : Window
     private bool working;
     private bool restartRequired;
     private bool removalFinalized;
-    private Func<Task>? requestWindowsRestart;
-    private readonly Task preparationTask;
+    private Func<Task>? requestWindowsRestart = WindowsRestart.Request;
+    private readonly Task preparationTask = Task.CompletedTask;
     private readonly DiagnosticSession? diagnostics;
 
     public int ExitCode { get; private set; } = 1;
@@ -104,7 +103,6 @@ internal sealed class RemovalWindow : Window
         confirmDokany = new Button
         {
             Content = "Accepter le redémarrage Windows",
-            Style = SetupSurface.DangerStyle(),
             Margin = new Thickness(8, 0, 0, 0), Visibility = Visibility.Collapsed
         };
         continueWithoutCertificate = new Button
@@ -113,14 +111,26 @@ internal sealed class RemovalWindow : Window
         };
         confirmCertificate = new Button
         {
-            Content = "Retirer le certificat", Style = SetupSurface.DangerStyle(),
+            Content = "Retirer le certificat",
             Margin = new Thickness(8, 0, 0, 0), Visibility = Visibility.Collapsed
         };
-        Content = SetupSurface.Shell("Désinstaller Frérèche", new TextBlock
+        SetupSurface.Primary(remove);
+        Danger(confirmDokany);
+        Danger(confirmCertificate);
+        foreach (var option in new[] { removeSettings, removeDokany, removeCertificate })
         {
-            Text = "Voici ce qui sera supprimé du poste. Vos documents, réglages et ouvrages ajoutés restent en place sauf si vous cochez une option ci-dessous.",
-            Style = SetupSurface.BodyStyle()
-        }, status, [continueWithoutDokany, remove, keepRemaining, close, confirmDokany, continueWithoutCertificate, confirmCertificate], progress, out _);
+            option.Margin = new Thickness(0, 0, 0, 12);
+        }
+        Content = SetupSurface.Compose(this, "Désinstaller Frérèche", new TextBlock
+        {
+            Text = "Voici ce qui sera supprimé du poste. Vos documents, réglages et ouvrages ajoutés restent en place sauf si vous cochez une option ci-dessous."
+        }, new StackPanel { Children = { removeSettings, removeDokany, removeCertificate } },
+            new WrapPanel
+            {
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Children = { continueWithoutDokany, remove, keepRemaining, close, confirmDokany, continueWithoutCertificate, confirmCertificate }
+            }, status, progress);
+        SetupSurface.Busy(progress, false);
 
         remove.Click += async (_, _) => await RunPrimaryAction();
         close.Click += (_, _) => Close();
@@ -133,6 +143,9 @@ internal sealed class RemovalWindow : Window
         // dispose the MSI protections that Run is still using.
         Closing += (_, e) => { if (working) { e.Cancel = true;
             status.Text = "Windows termine l’opération en cours. Attendez son résultat avant de fermer cette fenêtre."; } };
+        diagnostics = DiagnosticEvents.Start(AppearancePreference.DefaultConfiguration, manifest.Version, "uninstaller",
+            manifest.Version);
+        SetupDiagnosticClose.Attach(this, diagnostics);
         // Resources are released only after the window has actually closed, which the Closing
         // guard holds back until no operation is running. Each field is cleared after disposal so
         // later code never sees a disposed object.
@@ -144,6 +157,39 @@ internal sealed class RemovalWindow : Window
             temporaryProtection?.Dispose();
             temporaryProtection = null;
         };
+        // A failed preparation is shown at once; an interrupted removal shows the choices it keeps.
+        if (preparationTask.Exception?.InnerException is { } failure)
+        {
+            ShowFailure(failure);
+        }
+        else if (CandidateRemoval.PendingPreferences(manifest, history, msiIdentity) is { } pending)
+        {
+            ShowPendingRemoval(pending);
+        }
+    }
+
+    /// <summary>
+    /// The sizes of the option texts: a title, and its explanation below it.
+    /// </summary>
+    private static class Font
+    {
+        internal const double BodySize = 14, SubtleSize = 15, SmallSize = 12;
+    }
+
+    private static TextBlock Text(string text, double size, string brush)
+    {
+        var block = new TextBlock { Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap };
+        block.SetResourceReference(TextBlock.ForegroundProperty, brush);
+        return block;
+    }
+
+    /// <summary>
+    /// A confirmation that cannot be undone: the primary look, on the error colour.
+    /// </summary>
+    private static void Danger(Button button)
+    {
+        SetupSurface.Primary(button);
+        button.SetResourceReference(BackgroundProperty, "ErrorInk");
     }
 
     /// <summary>
@@ -234,9 +280,8 @@ internal sealed class RemovalWindow : Window
     }
 
     /// <summary>
-    /// requestWindowsRestart is non-null whenever restartRequired is true is assumed here; nothing
-    /// in the shown code assigns it. On failure the restart state is left in place, so the user can
-    /// try again or choose "Plus tard".
+    /// requestWindowsRestart asks Windows for the restart (WindowsRestart.Request). On failure the
+    /// restart state is left in place, so the user can try again or choose "Plus tard".
     /// </summary>
     private async Task RestartWindows()
     {
@@ -387,9 +432,9 @@ internal sealed class RemovalWindow : Window
                         // a LaboratoryOnly build), only needs the recovery copy. A first run also
                         // protects the local install folder.
                         temporaryProtection = resumeRemoval || applicationRemoved && !manifest.LaboratoryOnly
-                            ? MaintenanceMsiExternalUi.ProtectRecovery(manifest, msiIdentity,
+                            ? MaintenanceMsiExternalUi.ProtectRecovery(manifest, msiIdentity!,
                                 AppContext.BaseDirectory, container)
-                            : MaintenanceMsiExternalUi.Protect(manifest, msiIdentity, local,
+                            : MaintenanceMsiExternalUi.Protect(manifest, msiIdentity!, local,
                                 AppContext.BaseDirectory, container);
                     }
                     // When the application was already removed, only the external MSI finalisation
@@ -473,7 +518,7 @@ internal sealed class RemovalWindow : Window
                 if (result.Complete && externalUi)
                 {
                     applicationRemoved = true;
-                    msiProtection!.Dispose();
+                    msiProtection?.Dispose();
                     msiProtection = null;
                     await FinalizeExternalRemoval(updates);
                 }
