@@ -128,6 +128,8 @@ sealed partial class InstallerWindow
 
         Content = SetupSurface.Compose(this, "Installer Frérèche", step, preparationPages, actions, status, progressBar);
         SetupSurface.Busy(progressBar, false);
+        if (removalToFinish is not null || updateMode || resume is not null)
+            optionsPage.Visibility = Visibility.Collapsed;
         if (removalToFinish is not null)
         {
             preparationPages.Visibility = Visibility.Collapsed;
