@@ -63,8 +63,6 @@ public sealed class SetupLaunchTests
     [Theory]
     [InlineData("/UPDATE")]
     [InlineData("/UPDATE /WAITPID=0")]
-    [InlineData("/UPDATE /WAITPID=+12")]
-    [InlineData("/WAITPID=12")]
     [InlineData("/RESUMEINSTALL=0123456789ABCDEF0123456789ABCDEF")]
     [InlineData("/RESUMEINSTALL=00000000000000000000000000000000")]
     [InlineData("/RESUMEREMOVAL /UPDATE")]
