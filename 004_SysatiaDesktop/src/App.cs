@@ -167,7 +167,6 @@ public sealed class App : Application
                 {
                     DesktopActivation.ActivateKind => ExternalActivation(request.Folder),
                     DesktopActivation.RemovalKind => window!.RequestQuitFromInstaller(true),
-                    DesktopActivation.QuitKind => window!.RequestQuitFromInstaller(),
                     _ => "unknown",
                 };
                 await DesktopActivation.Write(pipe, new DesktopActivation.Answer(reply), stop);

@@ -11,13 +11,12 @@ namespace Sysatia.Installation;
 /// The channel to the Frérèche running for this Windows account: a named pipe named after the
 /// account's settings file, so each account has its own. A client writes one JSON line and the
 /// program answers one: {"Kind":"activate","Folder":…} is answered "activated" once its window is
-/// brought forward, {"Kind":"quit-for-removal"} (or "quit") "stopping", "accepted" or "busy".
+/// brought forward, {"Kind":"quit-for-removal"} "stopping", "accepted" or "busy".
 /// </summary>
 public static class DesktopActivation
 {
     internal const string ActivateKind = "activate";
     internal const string RemovalKind = "quit-for-removal";
-    internal const string QuitKind = "quit";
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
     private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan ExitTimeout = TimeSpan.FromMinutes(1);
