@@ -32,8 +32,8 @@ public static class DesktopActivation
     /// Hands a launch's folder (or none) to the program already running; its answer, or null when
     /// none answers.
     /// </summary>
-    public static Task<string?> Activate(string settingsPath, string? folder, CancellationToken cancellation = default) =>
-        Send(settingsPath, new(ActivateKind, folder), cancellation);
+    public static Task<string?> Activate(string settingsPath, string? folder) =>
+        Send(settingsPath, new(ActivateKind, folder));
 
     /// <summary>
     /// Asks the running program to quit before a removal and waits until the processes of this
@@ -41,7 +41,7 @@ public static class DesktopActivation
     /// </summary>
     public static async Task RequestRemovalShutdown(string settingsPath, string executable)
     {
-        var reply = await Send(settingsPath, new(RemovalKind), CancellationToken.None);
+        var reply = await Send(settingsPath, new(RemovalKind));
         if (reply == "busy")
             throw new IOException("Frérèche termine une action en cours. Attendez qu’elle s’achève ou quittez Frérèche, puis réessayez.");
         if (reply is not ("stopping" or "accepted")) return;
@@ -64,21 +64,19 @@ public static class DesktopActivation
         }
     }
 
-    private static async Task<string?> Send(string settingsPath, Request request, CancellationToken cancellation)
+    private static async Task<string?> Send(string settingsPath, Request request)
     {
         using var pipe = new NamedPipeClientStream(".", ChannelName(settingsPath), PipeDirection.InOut,
             PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         try
         {
-            await pipe.ConnectAsync(ConnectTimeout, cancellation);
-            limit.CancelAfter(AnswerTimeout);
+            await pipe.ConnectAsync(ConnectTimeout, CancellationToken.None);
+            using var limit = new CancellationTokenSource(AnswerTimeout);
             await Write(pipe, request, limit.Token);
             return (await Read<Answer>(pipe, limit.Token))?.Reply;
         }
         // No program listening, one that went away, or one that did not answer in time.
-        catch (Exception error) when (error is TimeoutException or IOException or JsonException ||
-            error is OperationCanceledException && !cancellation.IsCancellationRequested)
+        catch (Exception error) when (error is TimeoutException or IOException or JsonException or OperationCanceledException)
         {
             return null;
         }
