@@ -127,10 +127,7 @@ public sealed partial class FileServer : IAsyncDisposable
                 lock (operations) snapshot = activeSessions.Where(s => !s.Retired).ToArray();
                 foreach (var live in snapshot)
                 {
-                    bool allowed;
-                    try { allowed = authorized(live.Peer); }
-                    catch (Exception exception) when (exception is not OutOfMemoryException)
-                    { Console.Error.WriteLine($"{DateTime.UtcNow:O} authorization-read-failed; reason={exception.GetType().Name}"); allowed = false; }
+                    var allowed = Authorized(live.Peer);
                     // A peer no longer authorized, or whose authorization check throws, has every
                     // live session retired.
                     if (!allowed) { lock (operations) RetireLocked(live); continue; }

@@ -15,8 +15,6 @@ public sealed record PeerResult(KnownComputer Computer, ShareDescription[] Share
 public static class PeerCatalog
 {
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(3);
-    /// <summary>RemoteConnection's answers for a lost connection and for a reply that never came.</summary>
-    private const int ConnectionLost = 64, ReplyTimeout = 121;
 
     /// <summary>
     /// Probes every paired computer at once, each through the routes discovery sees for its
@@ -57,7 +55,7 @@ public static class PeerCatalog
                 continue;
             }
             // Lost connections and timeouts leave the next route to try; an answer is final.
-            if (catalogue.Error is ConnectionLost or ReplyTimeout) continue;
+            if (catalogue.Error is RemoteConnection.ProtocolFailure or RemoteConnection.ReplyTimeout) continue;
             if (catalogue.Error != 0 || catalogue.Shares is null)
                 return new(computer, [], $"Accès refusé par ce PC (code {catalogue.Error}).", checkedAt);
             try { ShareCatalogue.Validate(catalogue.Shares); }

@@ -6,7 +6,7 @@ namespace Sysatia.Core;
 public sealed partial class RemoteConnection
 {
     /// <summary>ERROR_SEM_TIMEOUT, which the drive reports as an I/O timeout.</summary>
-    private const int ReplyTimeout = 121;
+    internal const int ReplyTimeout = 121;
 
     /// <summary>
     /// Sends one request and waits for its reply within the connection's timeout. A reply returns

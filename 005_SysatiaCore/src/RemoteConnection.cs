@@ -38,7 +38,7 @@ public sealed partial class RemoteConnection : IDisposable
     /// the whole connection instead.
     /// </summary>
     private const int MaximumUncertainHandles = 4096;
-    private const int ProtocolFailure = 64;
+    internal const int ProtocolFailure = 64;
     private const FileAttributes VirtualAttribute = (FileAttributes)0x10000;
     private static readonly TimeSpan FrameTimeout =
         TimeSpan.FromSeconds(10);
