@@ -434,7 +434,7 @@ public sealed class PeerAccess : IDisposable
         using var lease = Pool.Acquire(id);
         // A stale cached session is repaired before the stat that decides whether the open
         // succeeds.
-        Recover(id, lease.Sessions!);
+        Recover(id, lease.Sessions);
         int error = lease.Sessions.Current.Call(new() { Op = "stat" }).Error;
         return error == 0 ? folder : throw new IOException(
             $"Le dossier « {folder.Name} » sur « {Computer.Name} » est inaccessible. Code Windows : {error}.");

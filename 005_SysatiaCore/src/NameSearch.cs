@@ -47,7 +47,7 @@ public sealed class NameSearch : IDisposable
     /// The next page. A folder that cannot be opened, has left the share or holds an entry that
     /// could not be verified makes the search Incomplete; Complete comes with the last page.
     /// </summary>
-    internal SearchPage Next(SafeFileHandle? rootHandle = null)
+    internal SearchPage Next(SafeFileHandle? rootHandle)
     {
         idle.Restart();
         var hits = new List<SearchHit>();

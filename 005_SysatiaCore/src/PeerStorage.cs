@@ -10,8 +10,8 @@ using System.Linq;
 internal static class PeerStorage
 {
     /// <summary>
-    /// Each volume counts once however many shares it holds; a volume that is not ready is left
-    /// out. Value carries the free bytes and Handle the total.
+    /// Each volume counts once however many shares it holds. Value carries the free bytes and
+    /// Handle the total.
     /// </summary>
     internal static Response Query(IEnumerable<string> roots)
     {
@@ -19,7 +19,6 @@ internal static class PeerStorage
         foreach (var volume in roots.Select(root => Path.GetPathRoot(Path.GetFullPath(root))!).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             var drive = new DriveInfo(volume);
-            if (!drive.IsReady) continue;
             free += drive.AvailableFreeSpace;
             total += drive.TotalSize;
         }
