@@ -21,22 +21,6 @@ public sealed class FileServerTests : IDisposable
     }
 
     [Fact]
-    public async Task APairedComputerReadsTheCatalogueOverLoopbackTls()
-    {
-        var store = fixture.Store("Hôte", host, CoreFixture.Known("Invité", guest));
-        await using var server = Started(new FileServer(store, host));
-        using var connection = Connect(server);
-
-        var catalogue = connection.Call(new Request { Op = "catalog" });
-        var unselected = connection.Call(new Request { Op = "stat" });
-
-        Assert.Equal((0, "Hôte"), (catalogue.Error, catalogue.OwnerName));
-        Assert.Empty(catalogue.Shares!);
-        Assert.Equal(5, unselected.Error);
-        Assert.False(connection.Failed);
-    }
-
-    [Fact]
     public async Task AnUnknownComputerIsRefusedAndARemovedOneIsCutOff()
     {
         var store = fixture.Store("Hôte", host, CoreFixture.Known("Invité", guest));

@@ -55,11 +55,12 @@ public sealed class ShareFileTests : IDisposable
         await using var served = Serve(ShareRight.Modify, select: false);
 
         var catalogue = served.Call(new Request { Op = "catalog" });
+        var unselected = served.Call(new Request { Op = "stat" });
         var unknown = served.Call(new Request { Op = "select", ShareId = Guid.NewGuid() });
         var selected = served.Call(new Request { Op = "select", ShareId = shareId });
 
         Assert.Equal(new ShareDescription(shareId, "Partage", ShareRight.Modify), Assert.Single(catalogue.Shares!));
-        Assert.Equal(5, unknown.Error);
+        Assert.Equal((5, 5), (unselected.Error, unknown.Error));
         Assert.Equal((0, true), (selected.Error, selected.Flag));
         Assert.Equal(87, served.Call(new Request { Op = "select", ShareId = shareId }).Error);
     }

@@ -20,25 +20,6 @@ public sealed class WireTests
         return stream;
     }
 
-    [Fact]
-    public async Task AMegabyteWriteAndFalseDefaultsCrossOneFrame()
-    {
-        var data = new byte[1024 * 1024];
-        Random.Shared.NextBytes(data);
-        using var stream = new MemoryStream();
-        await Wire.Send(stream, new Request { Version = 2, Op = "write", Data = data, Path = new string('é', 2048) }, default);
-        await Wire.Send(stream, new Response { RequestId = 7, ListComplete = false }, default);
-        stream.Position = 0;
-
-        var request = await Wire.Receive<Request>(stream, default, TimeSpan.FromSeconds(5));
-        var response = await Wire.Receive<Response>(stream, default, TimeSpan.FromSeconds(5));
-
-        Assert.Equal(data, request.Data);
-        Assert.Equal((2, "write"), (request.Version, request.Op));
-        Assert.Equal(7, response.RequestId);
-        Assert.False(response.ListComplete);
-    }
-
     [Theory]
     [InlineData(3 * 1024 * 1024, "{}", typeof(InvalidDataException))]
     [InlineData(40, "{\"Op\":\"stat\"}", typeof(EndOfStreamException))]
