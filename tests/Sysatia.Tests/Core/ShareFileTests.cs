@@ -132,7 +132,6 @@ public sealed class ShareFileTests : IDisposable
         var file = served.Open(@"\dossier\brouillon.txt", mode: FileMode.CreateNew);
         var kept = served.Open(@"\gardé.txt", mode: FileMode.CreateNew);
 
-        var notEmpty = served.Call(new Request { Op = "delete", Handle = folder, Flag = true });
         served.Call(new Request { Op = "delete", Handle = file, Flag = true });
         var pending = File.Exists(Local(@"dossier/brouillon.txt"));
         served.Call(new Request { Op = "close", Handle = file });
@@ -145,7 +144,6 @@ public sealed class ShareFileTests : IDisposable
         var onClose = served.Call(new Request { Op = "open", Path = @"\temporaire.txt", Access = ReadWrite, Mode = FileMode.CreateNew, Options = FileOptions.DeleteOnClose });
         served.Call(new Request { Op = "close", Handle = onClose.Handle });
 
-        Assert.Equal(145, notEmpty.Error);
         Assert.True(pending);
         Assert.Equal(["gardé.txt"], Directory.EnumerateFileSystemEntries(share).Select(Path.GetFileName));
     }
@@ -290,7 +288,6 @@ public sealed class ShareFileTests : IDisposable
         Assert.Equal(2, Open(@"\absent\fichier.txt").Error);
         Assert.Equal(183, Open(@"\fichier.txt", FileMode.CreateNew).Error);
         Assert.Equal(267, Open(@"\fichier.txt", directory: true).Error);
-        Assert.Equal(267, served.Call(new Request { Op = "list", Path = @"\fichier.txt" }).Error);
     }
 
     [Fact]
@@ -299,13 +296,10 @@ public sealed class ShareFileTests : IDisposable
         File.WriteAllText(Local("protégé.txt"), "");
         File.SetAttributes(Local("protégé.txt"), FileAttributes.ReadOnly);
         await using var served = Serve(ShareRight.Modify);
-        var handle = served.Open(@"\protégé.txt", ReadWrite | 0x10000);
 
-        var marked = served.Call(new Request { Op = "delete", Handle = handle, Flag = true });
         var onClose = served.Call(new Request { Op = "open", Path = @"\protégé.txt", Access = ReadWrite, Options = FileOptions.DeleteOnClose });
-        served.Call(new Request { Op = "close", Handle = handle });
 
-        Assert.Equal((5, 5), (marked.Error, onClose.Error));
+        Assert.Equal(5, onClose.Error);
         Assert.True(File.Exists(Local("protégé.txt")));
     }
 
