@@ -7,7 +7,8 @@ using Sysatia.Installation;
 namespace Sysatia.Setup;
 
 /// <summary>
-/// The start of Sysatia.Install.exe, and of Uninstall.exe, which opens the removal through it.
+/// The start of Sysatia.Install.exe, and of Uninstall.exe, which opens the removal through it, or
+/// hands it to a temporary copy of the setup started with --removal.
 /// </summary>
 internal static class SetupProgram
 {
@@ -20,11 +21,16 @@ internal static class SetupProgram
         try
         {
             SetupLaunchArguments arguments = SetupLaunchArguments.Parse(args);
+            removal |= arguments.Container is not null;
             SetupRelease release = SetupRelease.Read(removal);
             if (removal)
             {
                 MaintenanceMsiDescriptor? msi = release.Current.MsiMaintenance;
-                RemovalWindow removalWindow = new(release.Manifest, Environment.ProcessPath!, release.History,
+                // A removal with its own window (the MSI's external UI) refuses to run from the
+                // folders it removes, where Windows and recovery start Uninstall.exe.
+                if (msi?.ExternalUiProtocol == 1 && arguments.Container is null)
+                    return HandOnRemoval(release.Manifest, msi.Identity, arguments);
+                RemovalWindow removalWindow = new(release.Manifest, arguments.Container ?? Environment.ProcessPath!, release.History,
                     release.Broker, msi?.Identity, null, msi?.ExternalUiProtocol == 1, arguments.ResumeRemoval,
                     release.RecoveryAuthority);
                 application.Run(removalWindow);
@@ -53,6 +59,71 @@ internal static class SetupProgram
             MessageBox.Show(error.Message, "Frérèche", MessageBoxButton.OK, MessageBoxImage.Error);
             return 1;
         }
+    }
+
+    /// <summary>
+    /// Uninstall.exe copies what the removal runs into a new temporary folder apart from the
+    /// installation, as MaintenanceMsiExternalUi requires: the files of the maintenance catalogue in
+    /// prepared-recovery\controller, where MaintenanceRecoveryContext also looks for them, and itself
+    /// beside them, the copy that the removal checks and keeps as recovery's launcher. The copied
+    /// setup shows the window.
+    /// This process ends at once: Windows removes the file it runs from at the end of the removal,
+    /// and so does recovery's cleanup with its launcher. The folder stays in use until the removal
+    /// ends; Windows' cleanup of temporary files removes it.
+    /// </summary>
+    private static int HandOnRemoval(PayloadManifest manifest, MaintenanceMsiIdentity identity,
+        SetupLaunchArguments arguments)
+    {
+        string copy = Path.Combine(Path.GetTempPath(), "Sysatia-" + Guid.NewGuid().ToString("N"));
+        string runtime = Path.Combine(copy, "prepared-recovery", "controller");
+        string package, source;
+        if (arguments.ResumeRemoval)
+        {
+            // Recovery's launcher lies beside its copy of the package, apart from the maintenance
+            // it runs; once Windows has removed that, the package's own files stand for it.
+            package = Path.Combine(AppContext.BaseDirectory, "Sysatia.Maintenance.msi");
+            source = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "Programs", "Sysatia", "maintenance", manifest.Version);
+            if (!Directory.Exists(source))
+                source = Extract(package, Path.Combine(copy, "package"));
+        }
+        else
+        {
+            package = MaintenanceMsiController.InstalledCache(identity, true);
+            source = AppContext.BaseDirectory;
+        }
+        foreach (PayloadFile file in MaintenanceMsiPackage.ReadInstalledCatalogue(package, identity).Files)
+        {
+            if (file.Path == "Uninstall.exe")
+                continue;
+            string relative = file.Path.Replace('/', Path.DirectorySeparatorChar);
+            string target = Path.Combine(runtime, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(Path.Combine(source, relative), target);
+        }
+        string container = Path.Combine(copy, "Uninstall.exe");
+        File.Copy(Environment.ProcessPath!, container);
+        ProcessStartInfo start = new(Path.Combine(runtime, "Sysatia.Install.exe")) { UseShellExecute = false };
+        foreach (string argument in arguments.RemovalHandedOn(container))
+            start.ArgumentList.Add(argument);
+        using Process removal = Process.Start(start) ?? throw new IOException("La désinstallation n’a pas démarré.");
+        return 0;
+    }
+
+    /// <summary>
+    /// The Windows Installer's administrative installation writes out a package's files without
+    /// installing it; the catalogue's files lie in the folder of Sysatia.Install.exe.
+    /// </summary>
+    private static string Extract(string package, string image)
+    {
+        using Process msiexec = Process.Start(new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "msiexec.exe"),
+                $"/a \"{package}\" /qn TARGETDIR=\"{image}\"") { UseShellExecute = false, CreateNoWindow = true }) ??
+            throw new IOException("Windows n’a pas pu ouvrir la copie de reprise.");
+        msiexec.WaitForExit();
+        if (msiexec.ExitCode != 0)
+            throw new IOException($"Windows n’a pas pu ouvrir la copie de reprise (Windows {msiexec.ExitCode}).");
+        return Path.GetDirectoryName(
+            Directory.EnumerateFiles(image, "Sysatia.Install.exe", SearchOption.AllDirectories).Single())!;
     }
 
     private static int HandOn(SetupLaunchArguments arguments)

@@ -61,6 +61,22 @@ public sealed class SetupLaunchTests
     }
 
     [Theory]
+    [InlineData("")]
+    [InlineData("/RESUMEREMOVAL")]
+    public void UninstallerHandsTheRemovalOnToItsTemporaryCopy(string sent)
+    {
+        // SetupProgram.HandOnRemoval starts the copied setup with the copy of Uninstall.exe.
+        var outer = SetupLaunchArguments.Parse(sent.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+
+        var inner = SetupLaunchArguments.Parse(outer.RemovalHandedOn(@"C:\Temp\Sysatia-1\Uninstall.exe"));
+
+        Assert.Equal(@"C:\Temp\Sysatia-1\Uninstall.exe", inner.Container);
+        Assert.Equal(outer.ResumeRemoval, inner.ResumeRemoval);
+        Assert.False(inner.Update);
+        Assert.Null(inner.Nonce);
+    }
+
+    [Theory]
     [InlineData("/UPDATE")]
     [InlineData("/UPDATE /WAITPID=0")]
     [InlineData("/RESUMEINSTALL=0123456789ABCDEF0123456789ABCDEF")]
