@@ -4,7 +4,8 @@ namespace Sysatia.Setup;
 /// Sysatia.Uninstall.exe, installed as maintenance\&lt;version&gt;\Uninstall.exe. Windows starts it
 /// with no arguments to remove Frérèche; recovery starts it with /RESUMEREMOVAL to finish the
 /// removal left pending. It opens the removal window of Sysatia.Install, which lies beside it, or,
-/// for a removal with its own window, starts it from a temporary copy (SetupProgram.HandOnRemoval).
+/// for a removal with its own window, starts it from a temporary copy, and without MSI maintenance
+/// starts a temporary copy of itself (SetupProgram.HandOnRemoval).
 /// </summary>
 internal static class UninstallProgram
 {

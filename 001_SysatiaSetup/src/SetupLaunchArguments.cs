@@ -16,7 +16,7 @@ internal sealed record SetupLaunchArguments(
 
     /// <summary>
     /// The copy of Uninstall.exe that stands for it when it hands the removal to a temporary copy of
-    /// the setup.
+    /// the setup, or of itself.
     /// </summary>
     internal string? Container { get; init; }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Windows;
 using Sysatia.Installation;
 
@@ -8,7 +9,7 @@ namespace Sysatia.Setup;
 
 /// <summary>
 /// The start of Sysatia.Install.exe, and of Uninstall.exe, which opens the removal through it, or
-/// hands it to a temporary copy of the setup started with --removal.
+/// hands it to a temporary copy of the setup, or of itself, started with --removal.
 /// </summary>
 internal static class SetupProgram
 {
@@ -27,9 +28,10 @@ internal static class SetupProgram
             {
                 MaintenanceMsiDescriptor? msi = release.Current.MsiMaintenance;
                 // A removal with its own window (the MSI's external UI) refuses to run from the
-                // folders it removes, where Windows and recovery start Uninstall.exe.
-                if (msi?.ExternalUiProtocol == 1 && arguments.Container is null)
-                    return HandOnRemoval(release.Manifest, msi.Identity, arguments);
+                // folders it removes, where Windows and recovery start Uninstall.exe; one without MSI
+                // maintenance ends by removing the Uninstall.exe it checks (MaintenanceRegistration).
+                if ((msi is null || msi.ExternalUiProtocol == 1) && arguments.Container is null)
+                    return HandOnRemoval(release, msi?.Identity, arguments);
                 RemovalWindow removalWindow = new(release.Manifest, arguments.Container ?? Environment.ProcessPath!, release.History,
                     release.Broker, msi?.Identity, null, msi?.ExternalUiProtocol == 1, arguments.ResumeRemoval,
                     release.RecoveryAuthority);
@@ -66,16 +68,48 @@ internal static class SetupProgram
     /// installation, as MaintenanceMsiExternalUi requires: the files of the maintenance catalogue in
     /// prepared-recovery\controller, where MaintenanceRecoveryContext also looks for them, and itself
     /// beside them, the copy that the removal checks and keeps as recovery's launcher. The copied
-    /// setup shows the window.
+    /// setup shows the window; without MSI maintenance, the copy of Uninstall.exe shows it.
     /// This process ends at once: Windows removes the file it runs from at the end of the removal,
     /// and so does recovery's cleanup with its launcher. The folder stays in use until the removal
     /// ends; Windows' cleanup of temporary files removes it.
     /// </summary>
-    private static int HandOnRemoval(PayloadManifest manifest, MaintenanceMsiIdentity identity,
+    private static int HandOnRemoval(SetupRelease release, MaintenanceMsiIdentity? identity,
         SetupLaunchArguments arguments)
     {
         string copy = Path.Combine(Path.GetTempPath(), "Sysatia-" + Guid.NewGuid().ToString("N"));
+        string container = Path.Combine(copy, "Uninstall.exe");
+        Directory.CreateDirectory(copy);
+        File.Copy(Environment.ProcessPath!, container);
+        string program = identity is null ? container : PrepareRuntime(release, identity, arguments, copy);
+        ProcessStartInfo start = new(program) { UseShellExecute = false };
+        foreach (string argument in arguments.RemovalHandedOn(container))
+            start.ArgumentList.Add(argument);
+        using Process removal = Process.Start(start) ?? throw new IOException("La désinstallation n’a pas démarré.");
+        return 0;
+    }
+
+    /// <summary>
+    /// Writes out the runtime of an MSI removal in copy\prepared-recovery\controller and gives its
+    /// Sysatia.Install.exe.
+    /// </summary>
+    private static string PrepareRuntime(SetupRelease release, MaintenanceMsiIdentity identity,
+        SetupLaunchArguments arguments, string copy)
+    {
+        PayloadManifest manifest = release.Manifest;
         string runtime = Path.Combine(copy, "prepared-recovery", "controller");
+        // Where the release has recovery's authority, the window resumes a pending removal from
+        // the runtime archive (MaintenanceRecoveryContext: copy\Recovery.Runtime.msi, whose folder is
+        // controller), which a release build embeds in Uninstall.exe; without it, as below.
+        using Stream? archive = Assembly.GetEntryAssembly()?.GetManifestResourceStream("Sysatia.Setup.Recovery.Runtime.msi");
+        if (archive is not null && release.RecoveryAuthority is not null &&
+            CandidateRemoval.CaptureRecovery(manifest, release.History, identity) is not null)
+        {
+            string written = Path.Combine(copy, "Recovery.Runtime.msi");
+            using (FileStream output = File.Create(written))
+                archive.CopyTo(output);
+            Extract(written, Path.GetDirectoryName(runtime)!);
+            return Path.Combine(runtime, "Sysatia.Install.exe");
+        }
         string package, source;
         if (arguments.ResumeRemoval)
         {
@@ -101,13 +135,7 @@ internal static class SetupProgram
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(Path.Combine(source, relative), target);
         }
-        string container = Path.Combine(copy, "Uninstall.exe");
-        File.Copy(Environment.ProcessPath!, container);
-        ProcessStartInfo start = new(Path.Combine(runtime, "Sysatia.Install.exe")) { UseShellExecute = false };
-        foreach (string argument in arguments.RemovalHandedOn(container))
-            start.ArgumentList.Add(argument);
-        using Process removal = Process.Start(start) ?? throw new IOException("La désinstallation n’a pas démarré.");
-        return 0;
+        return Path.Combine(runtime, "Sysatia.Install.exe");
     }
 
     /// <summary>
