@@ -39,6 +39,16 @@ public static class StartupRegistration
         SettingsFile.Set(configuration, "StartWithWindows", enabled);
     }
 
+    /// <summary>
+    /// Withdraws the Run value only while it starts this very executable, and records no choice:
+    /// a removal is no choice not to start, and may be about to delete the settings file.
+    /// </summary>
+    internal static void Unregister(string executable)
+    {
+        using var key = Registry.CurrentUser.OpenSubKey(RunKey, true);
+        if (key is not null && Matches(key, RegistrationName, Command(executable))) key.DeleteValue(RegistrationName, false);
+    }
+
     /// <summary>The Run key decides: enabled only while its value starts this very executable.</summary>
     public static bool IsEnabled(string configuration, string executable)
     {
