@@ -82,15 +82,7 @@ internal sealed class BrokerHelpers(string directory, BrokerCatalogue? catalogue
     {
         // The lease keeps the verified helper from being replaced until it has ended.
         using ExecutableLease helper = await Prepare(index);
-        string name = "Sysatia.Machine." + Guid.NewGuid().ToString("N");
-        using NamedPipeServerStream pipe = new(name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var (process, connected) = await BrokerLaunch.Launch(pipe, helper.Path, string.Join(' ', [.. arguments, "--reply=" + name]));
-        using (process)
-        {
-            string reply = connected ? await Reply(pipe) : "";
-            await process.WaitForExitAsync();
-            return (process.ExitCode, reply);
-        }
+        return await BrokerLaunch.RunHelper(helper.Path, arguments, Reply);
     }
 
     private static async Task<string> Reply(Stream pipe)
@@ -122,14 +114,10 @@ internal sealed class BrokerHelpers(string directory, BrokerCatalogue? catalogue
             storage ??= new BrokerStorage(directory, stored, catalogue.RetainedPredecessors ? catalogue.Helpers[..1] : catalogue.Helpers);
             return await storage.Prepare(helper);
         }
-        InstallationBrokerHelper expected = catalogue.Helpers[helper];
         string path = catalogue.MaintenanceHelper
             ? Path.Combine(Path.GetDirectoryName(directory)!, "Sysatia.Machine.exe")
             : Path.Combine(directory, $"helper-{helper}.exe");
-        ExecutableLease lease = await BrokerLaunch.Verify(path, expected.SHA256);
-        if (lease.Stream.Length == expected.Length) return lease;
-        lease.Dispose();
-        throw new InvalidDataException("Taille d'auxiliaire inattendue.");
+        return await BrokerStorage.Verify(path, catalogue.Helpers[helper], CancellationToken.None);
     }
 
     public void Dispose() => storage?.Dispose();

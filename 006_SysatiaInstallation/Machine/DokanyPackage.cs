@@ -81,24 +81,7 @@ internal static class DokanyPackage
         return process.ExitCode;
     }
 
-    private static bool ServicePresent()
-    {
-        const uint Connect = 0x0001, Query = 0x0004, ServiceMissing = 1060;
-        IntPtr manager = WindowsMaintenanceMsiState.Native.OpenSCManagerW(null, null, Connect);
-        if (manager == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error(), "Windows n'a pas permis de vérifier le pilote Dokany.");
-        try
-        {
-            IntPtr service = WindowsMaintenanceMsiState.Native.OpenServiceW(manager, "dokan2", Query);
-            if (service != IntPtr.Zero)
-            {
-                WindowsMaintenanceMsiState.Native.CloseServiceHandle(service);
-                return true;
-            }
-            int error = Marshal.GetLastWin32Error();
-            return error == ServiceMissing ? false : throw new Win32Exception(error, "Windows n'a pas permis de vérifier le pilote Dokany.");
-        }
-        finally { WindowsMaintenanceMsiState.Native.CloseServiceHandle(manager); }
-    }
+    private static bool ServicePresent() => WindowsInstallationSystem.DriverServiceState() is not null;
 
     [DllImport("msi.dll", CharSet = CharSet.Unicode)]
     private static extern int MsiQueryProductStateW(string product);

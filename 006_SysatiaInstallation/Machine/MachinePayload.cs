@@ -30,7 +30,7 @@ internal static class MachinePayload
         PayloadManifest manifest = Manifest();
         string target = InstallationLayout.MachineVersion(manifest.Version);
         if (!Directory.Exists(target)) return new(0, Files: nameof(PayloadFilesStatus.Absent));
-        try { await RequireFiles(target, manifest); }
+        try { await InstalledPayload.RequireFiles(target, InstallationLayout.MachineFiles(manifest)); }
         catch (IOException) { return new(0, Files: nameof(PayloadFilesStatus.Incomplete)); }
         return new(0, Files: nameof(PayloadFilesStatus.Complete));
     }
@@ -51,7 +51,7 @@ internal static class MachinePayload
         claims.Owners[owner] = claims.Owners.GetValueOrDefault(owner) == "Active" ? "Active" : "Pending";
         Write(key, manifest.Version, claims);
         string target = InstallationLayout.MachineVersion(manifest.Version);
-        if (Directory.Exists(target)) await RequireFiles(target, manifest);
+        if (Directory.Exists(target)) await InstalledPayload.RequireFiles(target, InstallationLayout.MachineFiles(manifest));
         else await Place(manifest, target);
         return new(0);
     }
@@ -62,7 +62,7 @@ internal static class MachinePayload
         using RegistryKey key = MachineRegistry.Create(Key);
         Claims claims = Read(key, manifest.Version, owner) is { } read && read.Owners.ContainsKey(owner)
             ? read : throw new IOException("Les fichiers communs de cette version n'ont pas été préparés pour ce compte.");
-        await RequireFiles(InstallationLayout.MachineVersion(manifest.Version), manifest);
+        await InstalledPayload.RequireFiles(InstallationLayout.MachineVersion(manifest.Version), InstallationLayout.MachineFiles(manifest));
         claims.Owners[owner] = "Active";
         Write(key, manifest.Version, claims);
         return new(0);
@@ -139,15 +139,6 @@ internal static class MachinePayload
         {
             if (Directory.Exists(partial)) Directory.Delete(partial, true);
             throw;
-        }
-    }
-
-    private static async Task RequireFiles(string target, PayloadManifest manifest)
-    {
-        foreach (PayloadFile file in InstallationLayout.MachineFiles(manifest))
-        {
-            using ExecutableLease lease = new(Path.Combine(target, file.Path.Replace('/', Path.DirectorySeparatorChar)));
-            await PayloadRemoval.Require(lease.Stream, file);
         }
     }
 

@@ -246,7 +246,7 @@ internal sealed class BrokerStorage : IDisposable
         }
     }
 
-    private static async Task<ExecutableLease> Verify(string path, InstallationBrokerHelper helper, CancellationToken cancellation)
+    internal static async Task<ExecutableLease> Verify(string path, InstallationBrokerHelper helper, CancellationToken cancellation)
     {
         var lease = await BrokerLaunch.Verify(path, helper.SHA256, cancellation);
         // BrokerLaunch.Verify is given only the checksum, so the expected length is checked here

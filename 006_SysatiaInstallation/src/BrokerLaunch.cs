@@ -108,6 +108,23 @@ internal sealed class BrokerLaunch : IAsyncDisposable
         return (process, connection.IsCompletedSuccessfully);
     }
 
+    /// <summary>
+    /// Starts a verified helper with its arguments and the pipe it answers on (--reply=NAME, last)
+    /// and reads what it writes there; a helper that ends without connecting gives an empty stream.
+    /// </summary>
+    internal static async Task<(int ExitCode, T Reply)> RunHelper<T>(string path, string[] arguments, Func<Stream, Task<T>> read)
+    {
+        string name = "Sysatia.Machine." + Guid.NewGuid().ToString("N");
+        using NamedPipeServerStream pipe = new(name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var (process, connected) = await Launch(pipe, path, string.Join(' ', [.. arguments, "--reply=" + name]));
+        using (process)
+        {
+            T reply = await read(connected ? pipe : Stream.Null);
+            await process.WaitForExitAsync();
+            return (process.ExitCode, reply);
+        }
+    }
+
     private static async Task Abandon(Task connection)
     {
         try { await connection; }

@@ -478,7 +478,7 @@ public static class CandidateRemoval
         return journal.Phase == "Complete" && journal.ManifestHash == InstallJournal.Digest(manifest) &&
                MaintenanceRegistration.PendingFinalization(root, journal.Version, journal.ManifestHash);
     }
-    private static PayloadFile Snapshot(string full, string relative)
+    internal static PayloadFile Snapshot(string full, string relative)
     {
         using var lease = new ExecutableLease(full);
         // Both snapshots reject files over 1 MiB before hashing them, the same bound Verify

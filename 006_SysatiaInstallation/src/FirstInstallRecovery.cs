@@ -60,7 +60,7 @@ internal static class FirstInstallRecovery
             var metadata = File.Exists(Path.Combine(target, "installation-owner.json")) && journal.Owns(target)
                 ? PayloadRemoval.MetadataNames
                     .Where(name => File.Exists(Path.Combine(target, name)))
-                    .Select(name => Snapshot(Path.Combine(target, name), name)).ToArray()
+                    .Select(name => CandidateRemoval.Snapshot(Path.Combine(target, name), name)).ToArray()
                 : [];
             journal = (journal with { FirstInstallRollbackMetadata = metadata }).Record(root, "FirstInstallRollbackPending");
         }
@@ -98,19 +98,14 @@ internal static class FirstInstallRecovery
             throw new IOException("La tentative n'a pas pu être entièrement retirée :\n" + string.Join("\n", retained));
     }
 
-    private static PayloadFile Snapshot(string path, string name) => Snapshot(path, name, null)!;
-
     /// <summary>Length and SHA-256 of a small file, or null when its JSON fails the check.</summary>
-    private static PayloadFile? Snapshot(string path, string name, Func<JsonElement, bool>? accept)
+    private static PayloadFile? Snapshot(string path, string name, Func<JsonElement, bool> accept)
     {
         using var lease = new ExecutableLease(path);
         if (lease.Stream.Length > 1024 * 1024) throw new IOException("Le suivi de la tentative est trop volumineux.");
-        if (accept is not null)
-        {
-            using var document = JsonDocument.Parse(lease.Stream);
+        using (var document = JsonDocument.Parse(lease.Stream))
             if (!accept(document.RootElement)) return null;
-            lease.Stream.Position = 0;
-        }
+        lease.Stream.Position = 0;
         return new(name, lease.Stream.Length, Convert.ToHexString(SHA256.HashData(lease.Stream)));
     }
 }

@@ -56,7 +56,8 @@ public static class InstalledPayload
         await RequireFiles(directory, manifest.Files, cancellation);
     }
 
-    private static async Task RequireFiles(string directory, IEnumerable<PayloadFile> files, CancellationToken cancellation)
+    /// <summary>Each file must be in the directory with its length and SHA-256; the machine helper checks the Program Files copy so.</summary>
+    internal static async Task RequireFiles(string directory, IEnumerable<PayloadFile> files, CancellationToken cancellation = default)
     {
         foreach (var file in files)
         {

@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
@@ -102,10 +101,9 @@ internal static class MachineClient
     }
 
     /// <summary>
-    /// Starts the verified helper with Windows' authorisation prompt and reads its reply from a pipe
-    /// named on its command line (--reply=NAME). A refused prompt throws Win32Exception 1223. A
-    /// helper that ends without connecting leaves an empty reply, which Finish refuses with its exit
-    /// code.
+    /// Starts the verified helper with Windows' authorisation prompt and reads its reply. A refused
+    /// prompt throws Win32Exception 1223. A helper that ends without connecting leaves an empty
+    /// reply, which Finish refuses with its exit code.
     /// </summary>
     internal static async Task<MachineResult> Run(string helper, string hash, MachineOperation operation, bool consent, int? port = null, bool laboratory = false, string? removalRequest = null, bool removalConsent = false)
     {
@@ -113,15 +111,8 @@ internal static class MachineClient
         var (owner, localAppData) = Account();
         // The lease keeps the verified file from being replaced until the helper has ended.
         using ExecutableLease lease = await BrokerLaunch.Verify(helper, hash);
-        string name = "Sysatia.Machine." + Guid.NewGuid().ToString("N");
-        using NamedPipeServerStream pipe = new(name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-        var (process, connected) = await BrokerLaunch.Launch(pipe, lease.Path, string.Join(' ', [.. arguments, "--reply=" + name]));
-        using (process)
-        {
-            MachineReply reply = await MachineReply.Read(connected ? pipe : Stream.Null, owner, localAppData);
-            await process.WaitForExitAsync();
-            return reply.Finish(process.ExitCode);
-        }
+        var (exitCode, reply) = await BrokerLaunch.RunHelper(lease.Path, arguments, pipe => MachineReply.Read(pipe, owner, localAppData));
+        return reply.Finish(exitCode);
     }
 
     internal static async Task<MachineResult> RunViaBroker(Stream connection, uint index, MachineOperation operation, bool consent, int? port, CancellationToken cancellationToken, string? removalRequest = null, bool removalConsent = false)
