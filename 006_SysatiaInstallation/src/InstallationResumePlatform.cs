@@ -45,7 +45,7 @@ internal static class InstallationResumePlatform
         if (status != 0) throw new IOException("Le programme qui a lancé l'installateur est inconnu.", new Win32Exception(RtlNtStatusToDosError(status)));
         var parent = checked((int)information.InheritedFromUniqueProcessId);
         using var handle = OpenProcess(0x1000, false, parent);
-        if (handle.IsInvalid || ProcessIdleStorage.CreationFileTimeUtc(parent) > ProcessIdleStorage.CreationFileTimeUtc(current.Id))
+        if (handle.IsInvalid || Created(handle) > Created(current.SafeHandle))
             throw new IOException("Le programme qui a lancé l'installateur n'est plus ouvert. Relancez l'installateur.");
         var path = new StringBuilder(32768);
         var length = path.Capacity;
@@ -53,6 +53,11 @@ internal static class InstallationResumePlatform
             throw new IOException("Le programme qui a lancé l'installateur est illisible.", new Win32Exception(Marshal.GetLastWin32Error()));
         return path.ToString();
     }
+
+    /// <summary>The creation time of a running process as a UTC FILETIME.</summary>
+    private static long Created(SafeProcessHandle process) =>
+        GetProcessTimes(process, out var created, out _, out _, out _) ? created
+            : throw new IOException("Windows ne permet pas de lire le démarrage de ce programme.", new Win32Exception(Marshal.GetLastWin32Error()));
 
     [StructLayout(LayoutKind.Sequential)]
     private struct BasicInformation
@@ -67,24 +72,11 @@ internal static class InstallationResumePlatform
     private static extern int RtlNtStatusToDosError(int status);
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    internal static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int processId);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, uint flags, StringBuilder path, ref int length);
-}
-
-/// <summary>Process start times, read from Windows, that tell a process from a later one with the same number.</summary>
-internal static class ProcessIdleStorage
-{
-    /// <summary>The creation time of a running process as a UTC FILETIME.</summary>
-    internal static long CreationFileTimeUtc(int processId)
-    {
-        using var process = InstallationResumePlatform.OpenProcess(0x1000, false, processId);
-        if (process.IsInvalid || !GetProcessTimes(process, out var created, out _, out _, out _))
-            throw new IOException("Windows ne permet pas de lire le démarrage de ce programme.", new Win32Exception(Marshal.GetLastWin32Error()));
-        return created;
-    }
+    private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int processId);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool QueryFullProcessImageNameW(SafeProcessHandle process, uint flags, StringBuilder path, ref int length);
 }
