@@ -94,8 +94,8 @@ internal static class MaintenanceMsiRecovery
     using RegistryKey? key = Registry.CurrentUser.OpenSubKey(
       MaintenanceMsiApplicationEntry.KeyPath(package.Descriptor.Identity)
     );
-    // The first check runs with mutation allowed and may throw before the entry is judged; the
-    // second check, without mutation, decides the answer.
+    // The first check runs with repair set and may throw before the entry is judged; the
+    // second check, without repair, decides the answer.
     MaintenanceMsiApplicationEntry.Require(
       key,
       root,
