@@ -1,14 +1,13 @@
-using System.Buffers.Binary;
 using System.IO.Pipes;
-using System.Text;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Sysatia.Installation;
 
 namespace Sysatia.Tests.Installation;
 
 /// <summary>
-/// The test plays the broker on the other end of a pipe, reading and writing the frames byte by
-/// byte as a broker program would.
+/// The installer's client code on one end of a pipe and Sysatia.Setup.Broker.exe's loop on the
+/// other; the test plays the helper the broker runs.
 /// </summary>
 public sealed class BrokerProtocolTests : IAsyncLifetime
 {
@@ -29,57 +28,40 @@ public sealed class BrokerProtocolTests : IAsyncLifetime
         await connection.DisposeAsync();
     }
 
-    private async Task<JsonElement> ReadCommand()
-    {
-        byte[] header = new byte[4];
-        await broker.ReadExactlyAsync(header);
-        byte[] body = new byte[BinaryPrimitives.ReadInt32LittleEndian(header)];
-        await broker.ReadExactlyAsync(body);
-        return JsonDocument.Parse(body).RootElement.Clone();
-    }
-
-    private async Task Answer(string nonce, int exitCode, params string[] lines)
-    {
-        string context = $"{{\"Phase\":\"context\",\"OwnerSid\":\"{MachineClientTests.Owner}\",\"LocalAppData\":{JsonSerializer.Serialize(MachineClientTests.LocalAppData)}}}";
-        byte[] body = JsonSerializer.SerializeToUtf8Bytes(new
-        {
-            Protocol = 4, Version = 1, Nonce = nonce, ExitCode = exitCode, Reply = string.Join("\n", [context, .. lines]) + "\n"
-        });
-        byte[] header = new byte[4];
-        BinaryPrimitives.WriteInt32LittleEndian(header, body.Length);
-        await broker.WriteAsync(header);
-        await broker.WriteAsync(body);
-    }
+    /// <summary>A helper's JSON lines, after the context of the account that started it.</summary>
+    private static string Reply(params string[] lines) => string.Join("\n",
+        [$"{{\"Phase\":\"context\",\"OwnerSid\":\"{MachineClientTests.Owner}\",\"LocalAppData\":{JsonSerializer.Serialize(MachineClientTests.LocalAppData)}}}", .. lines]) + "\n";
 
     private Task<MachineResult> Run(MachineOperation operation, int? port = null, string? request = null) =>
         MachineClient.Exchange(connection, 2, operation, port is not null, port, MachineClientTests.Owner, MachineClientTests.LocalAppData,
             CancellationToken.None, request, request is not null);
 
     [Fact]
-    public async Task HelperRunsThroughTheBrokerConnection()
+    public async Task HelperRunsThroughTheBroker()
     {
-        Task<MachineResult> running = Run(MachineOperation.Prepare, 48732);
-        JsonElement command = await ReadCommand();
-        Assert.Equal(4, command.GetProperty("Protocol").GetInt32());
-        Assert.Equal(2u, command.GetProperty("Helper").GetUInt32());
-        Assert.Equal("Prepare", command.GetProperty("Operation").GetString());
-        Assert.True(command.GetProperty("Consent").GetBoolean());
-        Assert.Equal(48732, command.GetProperty("Port").GetInt32());
-        await Answer(command.GetProperty("Nonce").GetString()!, 3010,
-            "{\"Phase\":\"complete\",\"Code\":3010,\"Operation\":\"Prepare\",\"Version\":\"1.4.0.0\"}");
+        (uint Index, string[] Arguments)? ran = null;
+        Task<int> serving = SetupBroker.Serve(broker, (index, arguments) =>
+        {
+            ran = (index, arguments);
+            return Task.FromResult((3010, Reply("{\"Phase\":\"complete\",\"Code\":3010,\"Operation\":\"Prepare\",\"Version\":\"1.4.0.0\"}")));
+        });
 
-        MachineResult result = await running;
+        MachineResult result = await Run(MachineOperation.Prepare, 48732);
 
+        Assert.Equal(2u, ran!.Value.Index);
+        Assert.Equal(["Prepare", "--consent", "--server-port=48732"], ran.Value.Arguments);
         Assert.Equal(3010, result.ExitCode);
         Assert.Equal(2, result.Messages.Length);
+        await connection.DisposeAsync();
+        Assert.Equal(0, await serving);
     }
 
     [Fact]
     public async Task AnswerToAnotherCommandIsRefused()
     {
         Task<MachineResult> running = Run(MachineOperation.Remove);
-        await ReadCommand();
-        await Answer(new string('0', 32), 0, "{\"Phase\":\"complete\",\"Code\":0}");
+        await BrokerProtocol.ReadCommand(broker, CancellationToken.None);
+        await broker.WriteAsync(BrokerProtocol.AnswerFrame(new string('0', 32), 0, Reply("{\"Phase\":\"complete\",\"Code\":0}")));
 
         await Assert.ThrowsAsync<InvalidDataException>(() => running);
     }
@@ -88,13 +70,38 @@ public sealed class BrokerProtocolTests : IAsyncLifetime
     public async Task FailedHelperIsReportedWithItsMessage()
     {
         string request = Guid.NewGuid().ToString("N");
-        Task<MachineResult> running = Run(MachineOperation.UpgradeDokany, request: request);
-        JsonElement command = await ReadCommand();
-        Assert.Equal(request, command.GetProperty("RemovalRequest").GetString());
-        await Answer(command.GetProperty("Nonce").GetString()!, 1603, "{\"Phase\":\"error\",\"Message\":\"Dokany refuse.\"}");
+        string[]? ran = null;
+        _ = SetupBroker.Serve(broker, (_, arguments) =>
+        {
+            ran = arguments;
+            return Task.FromResult((1603, Reply("{\"Phase\":\"error\",\"Message\":\"Dokany refuse.\"}")));
+        });
 
-        IOException error = await Assert.ThrowsAsync<IOException>(() => running);
+        IOException error = await Assert.ThrowsAsync<IOException>(() => Run(MachineOperation.UpgradeDokany, request: request));
+
         Assert.Contains("Dokany refuse.", error.Message);
+        Assert.Equal(["UpgradeDokany", "--request=" + request, "--removal-consent"], ran);
+    }
+
+    [Fact]
+    public async Task BrokerRefusesAHelperThatIsNotTheCataloguedOne()
+    {
+        string directory = Directory.CreateTempSubdirectory("sysatia-broker-").FullName;
+        try
+        {
+            byte[] catalogued = [1, 2, 3];
+            File.WriteAllBytes(Path.Combine(directory, "helper-0.exe"), [1, 2, 4]);
+            using BrokerHelpers helpers = new(directory, new([new("1.4.0.0", 3, Convert.ToHexString(SHA256.HashData(catalogued)))]));
+            Task<int> serving = SetupBroker.Serve(broker, helpers.Run);
+
+            IOException error = await Assert.ThrowsAsync<IOException>(() => MachineClient.Exchange(connection, 0, MachineOperation.Probe, false, null,
+                MachineClientTests.Owner, MachineClientTests.LocalAppData, CancellationToken.None));
+
+            Assert.Contains("ne correspond pas à cette fabrication", error.Message);
+            await connection.DisposeAsync();
+            Assert.Equal(0, await serving);
+        }
+        finally { Directory.Delete(directory, true); }
     }
 
     [Fact]
@@ -106,7 +113,6 @@ public sealed class BrokerProtocolTests : IAsyncLifetime
         Assert.Throws<ArgumentException>(() => BrokerProtocol.Command(4, 1, 0, MachineOperation.Probe, "not-a-nonce", false, null, null, false));
         Assert.Throws<ArgumentException>(() => BrokerProtocol.Command(4, 1, 0, MachineOperation.Probe, nonce, false, null, request, true));
         Assert.Throws<ArgumentException>(() => BrokerProtocol.Command(4, 1, 0, MachineOperation.RemoveDokany, nonce, false, null, null, false));
-        Assert.Throws<ArgumentException>(() => BrokerProtocol.Command(4, 1, 0, MachineOperation.RemoveDokany, nonce, false, null, request.ToUpperInvariant(), true));
         Assert.Throws<ArgumentOutOfRangeException>(() => BrokerProtocol.Command(4, 1, 0, MachineOperation.Prepare, nonce, true, 0, null, false));
     }
 }

@@ -26,23 +26,15 @@ public sealed class MachineClientTests
     private static Task<MachineResult> Receipt(int exitCode, string status, int installerCode, string request) => Reply(exitCode,
         $"{{\"Phase\":\"complete\",\"Code\":{exitCode},\"Operation\":\"RemoveDokany\",\"Version\":\"{Version}\",\"Request\":\"{request}\",\"Status\":\"{status}\",\"InstallerCode\":{installerCode}}}");
 
-    private static WindowsInstallationSystem Removing(Func<Task<MachineResult>> reply, List<string>? seen = null) =>
-        new(null, (helper, hash, operation, request) =>
-        {
-            seen?.Add($"{operation} {request}");
-            return reply();
-        });
+    private static WindowsInstallationSystem Removing(Func<Task<MachineResult>> reply) =>
+        new(null, (helper, hash, operation, request) => reply());
 
     [Fact]
     public void RequestsMustBeCanonicalGuids()
     {
         MachineClient.RequireDokanyRequest(Request);
-        MachineClient.RequireCertificateRequest(Request);
         foreach (string bad in new[] { Request.ToUpperInvariant(), Guid.NewGuid().ToString("B"), Guid.Empty.ToString("N"), Request + " " })
-        {
             Assert.Throws<ArgumentException>(() => MachineClient.RequireDokanyRequest(bad));
-            Assert.Throws<ArgumentException>(() => MachineClient.RequireCertificateRequest(bad));
-        }
     }
 
     [Fact]
@@ -64,18 +56,6 @@ public sealed class MachineClientTests
         MachineClient.RequireDokanyResultProtocol(accepted, 2);
         Assert.Throws<IOException>(() => MachineClient.RequireDokanyResultProtocol(accepted, 1));
         Assert.Throws<IOException>(() => MachineClient.RequireDokanyResultProtocol(new(DokanyRemovalStatus.Removed, 0), 3));
-    }
-
-    [Fact]
-    public async Task DokanyRemovalReturnsTheHelpersReceipt()
-    {
-        List<string> seen = [];
-        var system = Removing(() => Receipt(3010, "RestartRequired", 3010, Request), seen);
-
-        DokanyRemovalResult result = await system.RemoveDokany("helper.exe", Certificate, Version, Request, 1);
-
-        Assert.Equal(new DokanyRemovalResult(DokanyRemovalStatus.RestartRequired, 3010), result);
-        Assert.Equal([$"RemoveDokany {Request}"], seen);
     }
 
     [Fact]

@@ -27,9 +27,10 @@ public sealed class SysatiaMachineTests
     public async Task ReceiptIsTheOneTheInstallerAccepts()
     {
         string request = Guid.NewGuid().ToString("N");
-        MachineRequest removal = new(MachineOperation.RemoveDokany, false, null, false, request, true, "Sysatia.Machine.test");
         WindowsInstallationSystem system = new(null, async (helper, hash, operation, requested) =>
         {
+            // The helper reads the command line a direct removal run writes for what it was handed.
+            MachineRequest removal = MachineRequest.Read([.. MachineClient.Arguments(operation, false, null, false, requested, true), Reply]);
             using MemoryStream pipe = new();
             MachineAnswer answer = new(pipe);
             await answer.Context(MachineClientTests.Owner, MachineClientTests.LocalAppData);
