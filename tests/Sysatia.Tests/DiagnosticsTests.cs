@@ -17,7 +17,12 @@ public sealed class DiagnosticsTests : IDisposable
         Directory.CreateDirectory(Queue);
     }
 
-    public void Dispose() => Directory.Delete(root, true);
+    // A disposed session still persists once in the background, so its folder may be in use.
+    public void Dispose()
+    {
+        try { Directory.Delete(root, true); }
+        catch (IOException) { }
+    }
 
     private DiagnosticSession Session(Collector collector) =>
         new(Settings, "1.2.3.4", "desktop", options: new DiagnosticSessionOptions { Handler = collector, BackgroundEnabled = false, CanSend = () => true });
@@ -76,7 +81,57 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.False(DiagnosticConsent.IsEnabled(Settings));
     }
 
-    private sealed class Collector : HttpMessageHandler
+    [Fact]
+    public async Task TheProgramsEventsAreKeptOnlyWithConsentAndNotSentWhileTransportIsOff()
+    {
+        // As the Desktop and the installer: DiagnosticEvents.Start, then the static calls.
+        DiagnosticEvents.ConfigureTransport(false);
+        try
+        {
+            var refused = DiagnosticEvents.Start(Settings, "1.2.3.4", "desktop");
+            DiagnosticEvents.Record("mount", "ok");
+            await refused.CheckpointAsync(TimeSpan.FromMilliseconds(500));
+            Assert.Empty(Directory.GetFiles(Queue, "*.json"));
+
+            Assert.True(DiagnosticConsent.TrySetEnabled(Settings, true));
+            var session = DiagnosticEvents.Start(Settings, "1.2.3.4", "desktop");
+            DiagnosticEvents.RecordFailure("pairing", new IOException("lost"));
+            await session.CheckpointAsync(TimeSpan.FromMilliseconds(500));
+            await DiagnosticEvents.StopAsync(TimeSpan.FromSeconds(3));
+
+            var batch = JsonDocument.Parse(File.ReadAllBytes(Assert.Single(Directory.GetFiles(Queue, "*.json"))));
+            var counter = batch.RootElement.GetProperty("counters").EnumerateArray().Single(c => c.GetProperty("operation").GetString() == "pairing");
+            Assert.Equal("failed", counter.GetProperty("outcome").GetString());
+            Assert.Equal("io", counter.GetProperty("error").GetString());
+            Assert.False(File.Exists(Path.Combine(Queue, "attempt.state")));
+        }
+        finally { DiagnosticEvents.ConfigureTransport(true); }
+    }
+
+    [Fact]
+    public async Task ASessionThatDidNotEndIsReportedAsAnUnconfirmedShutdown()
+    {
+        Assert.True(DiagnosticConsent.TrySetEnabled(Settings, true));
+        var collector = new Collector();
+        using (var crashed = Session(collector))
+        {
+            crashed.Record("mount", "ok", null, null, "none", null);
+            await crashed.CheckpointAsync(TimeSpan.FromMilliseconds(500));
+            // The marker of a process that died stays on disk as it was while it ran.
+            var marker = Assert.Single(Directory.GetFiles(Queue, "*.session"));
+            var generation = Path.GetFileName(marker).Split('.')[0];
+            File.Copy(marker, Path.Combine(Queue, generation + "." + Guid.NewGuid().ToString("N") + ".session"));
+        }
+
+        using var next = Session(collector);
+        await next.FlushAsync();
+        var sent = collector.Bodies.Select(body => JsonDocument.Parse(body).RootElement).Single(batch =>
+            batch.GetProperty("counters").EnumerateArray().Any(c => c.GetProperty("operation").GetString() == "shutdown"));
+        var counter = sent.GetProperty("counters").EnumerateArray().Single(c => c.GetProperty("operation").GetString() == "shutdown");
+        Assert.Equal("unconfirmed", counter.GetProperty("outcome").GetString());
+    }
+
+    internal sealed class Collector : HttpMessageHandler
     {
         public List<byte[]> Bodies { get; } = [];
         public HttpStatusCode Status { get; init; } = HttpStatusCode.OK;

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using Sysatia.Diagnostics;
 
@@ -12,13 +10,18 @@ public sealed class SetupDiagnosticsTests : IDisposable
 
     public SetupDiagnosticsTests() => Directory.CreateDirectory(Path.Combine(root, "diagnostics-v2"));
 
-    public void Dispose() => Directory.Delete(root, true);
+    // A disposed session still persists once in the background, so its folder may be in use.
+    public void Dispose()
+    {
+        try { Directory.Delete(root, true); }
+        catch (IOException) { }
+    }
 
     [Fact]
     public async Task RemovalSendsItsLastBatchWhenItStopsEvenRightAfterAnotherSend()
     {
         Assert.True(DiagnosticConsent.TrySetEnabled(Settings, true));
-        var collector = new Collector();
+        var collector = new DiagnosticsTests.Collector();
         var options = new DiagnosticSessionOptions { Handler = collector, BackgroundEnabled = false, CanSend = () => true };
         using (var desktop = new DiagnosticSession(Settings, "1.2.3.4", "desktop", options: options))
         {
@@ -39,21 +42,5 @@ public sealed class SetupDiagnosticsTests : IDisposable
         Assert.Equal(["started", "ok"], batch.RootElement.GetProperty("counters").EnumerateArray()
             .Where(counter => counter.GetProperty("operation").GetString() == "uninstall")
             .Select(counter => counter.GetProperty("outcome").GetString()).Order().Reverse());
-    }
-
-    private sealed class Collector : HttpMessageHandler
-    {
-        public List<byte[]> Bodies { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            var body = await request.Content!.ReadAsByteArrayAsync(cancellationToken);
-            Bodies.Add(body);
-            var batchId = JsonDocument.Parse(body).RootElement.GetProperty("batchId").GetString();
-            return new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(new { accepted = true, batchId }), Encoding.UTF8, "application/json")
-            };
-        }
     }
 }
