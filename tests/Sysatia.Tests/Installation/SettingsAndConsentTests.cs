@@ -42,6 +42,26 @@ public sealed class SettingsAndConsentTests : IDisposable
     }
 
     [Fact]
+    public void PortIsTheDefaultWithoutSettingsAndAnInvalidOneIsRefused()
+    {
+        Assert.Equal(48732, InstallationNetwork.ReadPort(Settings));
+        File.WriteAllText(Settings, """{"Port":65536}""");
+        Assert.Throws<InvalidDataException>(() => InstallationNetwork.ReadPort(Settings));
+        File.WriteAllText(Settings, """{"SchemaVersion":2,"Port":50123}""");
+        Assert.Throws<InvalidDataException>(() => InstallationNetwork.ReadPort(Settings));
+    }
+
+    [Fact]
+    public void AccountPortIsReadOnlyFromACompletePreparationOfThisApplication()
+    {
+        var application = Path.Combine(InstallationLayout.MachineVersion("1.2.0.0"), "app", "Sysatia.exe");
+        Assert.Equal(50123, AccountNetworkEndpoint.Resolve(Path.Combine(root, "Sysatia.exe"), null, 50123));
+        Assert.Equal(48732, AccountNetworkEndpoint.Validate("1", "NetworkPrepared", application.ToUpperInvariant(), "48732", application));
+        Assert.Throws<IOException>(() => AccountNetworkEndpoint.Validate("1", "NetworkPrepared", application, "048732", application));
+        Assert.Throws<IOException>(() => AccountNetworkEndpoint.Validate("1", "Preparing", application, "48732", application));
+    }
+
+    [Fact]
     public void TermsShipWithTheirUppercaseDigest()
     {
         var terms = DistributionTerms.Read();

@@ -57,4 +57,16 @@ public sealed class SysatiaMachineTests
         Assert.NotEqual(0, code);
         Assert.Throws<IOException>(() => reply.Finish(code));
     }
+
+    [Fact]
+    public async Task AHelperThatStopsBeforeItsCompletionIsRefused()
+    {
+        using MemoryStream pipe = new();
+        await new MachineAnswer(pipe).Context(MachineClientTests.Owner, MachineClientTests.LocalAppData);
+
+        pipe.Position = 0;
+        MachineReply reply = await MachineReply.Read(pipe, MachineClientTests.Owner, MachineClientTests.LocalAppData);
+        Assert.False(reply.Complete);
+        Assert.Throws<IOException>(() => reply.Finish(0));
+    }
 }
