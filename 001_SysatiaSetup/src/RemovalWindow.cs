@@ -316,9 +316,11 @@ internal sealed class RemovalWindow : Window
     }
 
     /// <summary>
-    /// A null pending value keeps the fields already recorded and only hides the buttons. Retrying
-    /// with a restart acknowledgement is offered only after RestartRequired or Failed; other pending
-    /// states only allow keeping the driver.
+    /// A null pending value keeps the fields already recorded and only hides the buttons. Accepting
+    /// the restart with a new request is offered only after RestartRequired, the one pending status
+    /// that DokanyRetirementPlan.NeedsConfirmation accepts; after the others the primary button runs
+    /// the same request again (the machine helper takes it as the confirmation that DokanyMessage
+    /// asks for), or the driver is kept.
     /// </summary>
     private void SetDokanyRecovery(RemovalPreferences? pending)
     {
@@ -328,7 +330,7 @@ internal sealed class RemovalWindow : Window
         continueWithoutDokany.Visibility = pending?.DokanyPending == true
             ? Visibility.Visible : Visibility.Collapsed;
         confirmDokany.Visibility = pending?.DokanyPending == true &&
-            pending.DokanyStatus is DokanyRemovalStatus.RestartRequired or DokanyRemovalStatus.Failed
+            pending.DokanyStatus is DokanyRemovalStatus.RestartRequired
                 ? Visibility.Visible : Visibility.Collapsed;
     }
 
