@@ -518,9 +518,9 @@ sealed partial class InstallerWindow : Window
         conditions.ShowDialog();
     }
 
-    void OnNextPage(object sender, RoutedEventArgs args) => ShowPreparationPage(true);
+    void OnNextPage(object sender, RoutedEventArgs args) => ShowPreparationPage(false);
 
-    void OnPreviousPage(object sender, RoutedEventArgs args) => ShowPreparationPage(false);
+    void OnPreviousPage(object sender, RoutedEventArgs args) => ShowPreparationPage(true);
 
     void OnDecline(object sender, RoutedEventArgs args)
     {
