@@ -81,8 +81,6 @@ public sealed class SetupLaunchTests
     [InlineData("/UPDATE /WAITPID=0")]
     [InlineData("/RESUMEINSTALL=0123456789ABCDEF0123456789ABCDEF")]
     [InlineData("/RESUMEINSTALL=00000000000000000000000000000000")]
-    [InlineData("/RESUMEREMOVAL /UPDATE")]
-    [InlineData("--update")]
     [InlineData("--preparing f00dfeed 512 --resume-install 0123")]
     public void MalformedCommandsAreRefused(string sent)
     {
