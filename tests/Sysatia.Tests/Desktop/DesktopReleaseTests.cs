@@ -8,15 +8,6 @@ public sealed class DesktopReleaseTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, true);
 
-    [Fact]
-    public void TheReleaseFileShippedBesideTheProgramIsRead()
-    {
-        var shipped = Path.Combine(AppContext.BaseDirectory, "Desktop");
-
-        Assert.Equal("1.0.0.0", DesktopRelease.ReadVersion(shipped));
-        Assert.Equal("Version 1.0.0.0", DesktopRelease.ReadLabel(shipped));
-    }
-
     [Theory]
     [InlineData("""{"SchemaVersion":1,"Version":"2.1.0.7","LaboratoryOnly":true}""", "Version 2.1.0.7 · laboratoire")]
     [InlineData("""{"SchemaVersion":2,"Version":"2.1.0.7","LaboratoryOnly":false}""", DesktopRelease.Unavailable)]

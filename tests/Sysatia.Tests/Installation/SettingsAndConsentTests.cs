@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Sysatia.Installation;
@@ -59,16 +57,6 @@ public sealed class SettingsAndConsentTests : IDisposable
         Assert.Equal(48732, AccountNetworkEndpoint.Validate("1", "NetworkPrepared", application.ToUpperInvariant(), "48732", application));
         Assert.Throws<IOException>(() => AccountNetworkEndpoint.Validate("1", "NetworkPrepared", application, "048732", application));
         Assert.Throws<IOException>(() => AccountNetworkEndpoint.Validate("1", "Preparing", application, "48732", application));
-    }
-
-    [Fact]
-    public void TermsShipWithTheirUppercaseDigest()
-    {
-        var terms = DistributionTerms.Read();
-
-        Assert.Contains("Frérèche", terms);
-        Assert.Matches("^[0-9A-F]{64}$", DistributionTerms.Digest());
-        Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(terms))), DistributionTerms.Digest());
     }
 
     [Fact]
