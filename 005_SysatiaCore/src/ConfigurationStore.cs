@@ -58,8 +58,8 @@ public sealed class ConfigurationStore
     /// stored yet) and returns what was written, at the next revision. Only the store issues
     /// epochs: a grant that is added gets new read and modify epochs, a grant whose right changes
     /// a new modify epoch, and a computer that is added or paired again (stored under another
-    /// address or certificate) a new association epoch. A new share's folder is checked and its
-    /// identity captured.
+    /// address or certificate) a new association epoch. A new or renamed share needs a name, and a
+    /// new share's folder is checked and its identity captured.
     /// </summary>
     public HostConfiguration Save(HostConfiguration proposed, long expectedRevision)
     {
@@ -121,6 +121,8 @@ public sealed class ConfigurationStore
 
     private static LocalShare Stamp(LocalShare share, LocalShare? before)
     {
+        if (string.IsNullOrWhiteSpace(share.Name) && share.Name != before?.Name)
+            throw new ArgumentException("Donnez un nom à ce partage.");
         var epochs = new Dictionary<string, GrantEpoch>();
         foreach (var (grantee, right) in share.Permissions)
         {

@@ -50,6 +50,17 @@ public sealed class ConfigurationStoreTests : IDisposable
     }
 
     [Fact]
+    public void AShareWithABlankNameIsRefusedAndNothingIsWritten()
+    {
+        var store = fixture.Store("Hôte", identity);
+        var snapshot = store.Read();
+        var before = File.ReadAllText(store.FilePath);
+
+        Assert.Throws<ArgumentException>(() => store.Save(snapshot with { Shares = [new LocalShare(Guid.NewGuid(), " ", fixture.Root, [])] }, snapshot.Revision));
+        Assert.Equal(before, File.ReadAllText(store.FilePath));
+    }
+
+    [Fact]
     public void ARenameKeepsTheAssociationEpochAndANewAddressRenewsIt()
     {
         var known = CoreFixture.Known("Pair", peer);
