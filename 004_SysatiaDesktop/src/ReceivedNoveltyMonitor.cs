@@ -129,6 +129,7 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
                 return false;
             }
             dirty.Add(observation.Key);
+            owner.Status = Counted(owner.Tracker.NewPaths.Count);
             // Bumping the generation invalidates every other outstanding consultation, so a second
             // acknowledgement needs a fresh capture.
             presentationGeneration++;
@@ -270,6 +271,7 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
                 item.Tracker.MarkSeen())
             {
                 dirty.Add(Key(pin, share));
+                item.Status = Counted(item.Tracker.NewPaths.Count);
                 presentationGeneration++;
             }
         }
@@ -425,11 +427,13 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
             if (!tracked.TryGetValue(key, out var current) || current != item) return;
             if (item.Tracker.ApplySnapshot(snapshot)) { dirty.Add(key); presentationGeneration++; }
             if (item.Suppressed) { item.Suppressed = false; presentationGeneration++; }
-            var count = item.Tracker.NewPaths.Count;
-            item.Status = count == 0 ? "Aucune nouveauté" : $"{count} nouveauté(s) à consulter";
+            item.Status = Counted(item.Tracker.NewPaths.Count);
             item.Due = utcNow() + ScanInterval;
         }
     }
+
+    /// <summary>The status of a share whose paths are known: how many of them are still new.</summary>
+    private static string Counted(int count) => count == 0 ? "Aucune nouveauté" : $"{count} nouveauté(s) à consulter";
 
     /// <summary>
     /// Reads the share's saved state into its tracker. A missing state starts a new baseline, and

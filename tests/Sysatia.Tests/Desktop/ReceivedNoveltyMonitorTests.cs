@@ -72,6 +72,7 @@ public sealed class ReceivedNoveltyMonitorTests : IAsyncDisposable
         Assert.Equal("1 nouveauté(s) à consulter", monitor.Status(peer.Fingerprint, shareId));
 
         monitor.MarkSeen(peer.Fingerprint, shareId);
+        Assert.Equal("Aucune nouveauté", monitor.Status(peer.Fingerprint, shareId));
         Answered(monitor, Listed());
         Assert.False(monitor.HasNew(peer.Fingerprint, shareId));
     }
