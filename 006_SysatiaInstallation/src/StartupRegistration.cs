@@ -56,6 +56,13 @@ public static class StartupRegistration
         return key is not null && Matches(key, RegistrationName, Command(executable));
     }
 
+    /// <summary>True when the Run value under this name starts another program than this executable.</summary>
+    internal static bool Foreign(string executable)
+    {
+        using var key = Registry.CurrentUser.OpenSubKey(RunKey);
+        return key?.GetValue(RegistrationName) is not null && !Matches(key, RegistrationName, Command(executable));
+    }
+
     /// <summary>
     /// True only for a plain string value holding exactly this command; an expandable or other
     /// value under the same name is someone else's.
