@@ -21,7 +21,7 @@ internal static class MachineNetwork
     {
         if (!consent) throw new InvalidOperationException("L'accord pour le certificat de confiance Frérèche est nécessaire.");
         string version = MachineHelper.Version;
-        string application = Path.Combine(InstallationLayout.MachineVersion(version), "app", "Sysatia.exe");
+        string application = Path.Combine(InstallationLayout.Application(MachinePayload.Manifest(false), MachinePayload.Source(version)), "Sysatia.exe");
         int serverPort = port ?? InstallationNetwork.ReadDefaultPort();
         ProductCertificate.Trust();
         int code = await DokanyPackage.EnsureInstalled();

@@ -96,20 +96,21 @@ internal static class MachinePayload
 
     /// <summary>
     /// The manifest the installer kept with this account's copy of the release; it must name this
-    /// very helper, so that only its own release's files are placed.
+    /// very helper, so that only its own release's files are placed; only they ask for the
+    /// application in Program Files (payload protocol 1).
     /// </summary>
-    private static PayloadManifest Manifest()
+    internal static PayloadManifest Manifest(bool shared = true)
     {
         string version = MachineHelper.Version;
         PayloadManifest manifest = InstallJournal.Read<PayloadManifest>(Path.Combine(Source(version), "payload.json"));
         InstallPayload.Validate(manifest);
-        if (manifest.Version != version || manifest.MachinePayloadProtocol != 1
+        if (manifest.Version != version || shared && manifest.MachinePayloadProtocol != 1
             || !string.Equals(manifest.MachineSHA256, MachineHelper.OwnSHA256(), StringComparison.OrdinalIgnoreCase))
             throw new IOException("La description de cette version ne correspond pas à son auxiliaire.");
         return manifest;
     }
 
-    private static string Source(string version) => Path.Combine(
+    internal static string Source(string version) => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Sysatia", "versions", version);
 
     /// <summary>
