@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO.Pipes;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
 
 namespace Sysatia.Installation;
@@ -39,8 +38,7 @@ internal static class MachineHelper
         try
         {
             MachineRequest request = MachineRequest.Read(args);
-            using WindowsIdentity identity = WindowsIdentity.GetCurrent();
-            string owner = identity.User?.Value ?? throw new IOException("Le compte Windows est inconnu.");
+            string owner = InstallationResumePlatform.User();
             await answer.Context(owner, Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
             MachineReceipt receipt = await Perform(request, owner);
             await answer.Complete(request, receipt);

@@ -53,15 +53,6 @@ internal static class SettingsFile
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var settings = Read(path) ?? new JsonObject();
         settings[name] = value;
-        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(settings, new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporary, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporary)) File.Delete(temporary);
-        }
+        CandidateInstall.SaveBytes(path, JsonSerializer.SerializeToUtf8Bytes(settings, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -789,7 +789,7 @@ public static class CandidateInstall
     /// Bytes are written to a uniquely named temporary file, flushed to disk, then moved over the
     /// target. Readers therefore see either the old file or the whole new one.
     /// </summary>
-    private static void SaveBytes(string path, byte[] bytes)
+    internal static void SaveBytes(string path, byte[] bytes)
     {
         string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         using (FileStream stream = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))

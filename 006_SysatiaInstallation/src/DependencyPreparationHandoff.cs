@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace Sysatia.Installation;
 
 /// <summary>
@@ -24,8 +22,7 @@ internal static class DependencyPreparationHandoff
     {
         if (!CanConsider(journal)) throw new IOException("Cette tentative interrompue ne peut pas être reprise par cette fabrication. Elle est conservée.");
         journal.Verify(release, predecessor, root);
-        using var identity = WindowsIdentity.GetCurrent();
-        var account = identity.User?.Value ?? throw new IOException("Le compte Windows est inconnu.");
+        var account = InstallationResumePlatform.User();
         if (await system.Inspect() is not null ||
             PayloadRemoval.Exists(Path.Combine(root, "versions", release.Version)) ||
             release.MachinePayloadProtocol == 1 && (PayloadRemoval.Exists(InstallationLayout.MachineVersion(release.Version)) || system.HasPayloadClaim(release.Version)) ||

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
 
 namespace Sysatia.Installation;
@@ -139,10 +138,6 @@ internal static class MachineClient
     /// <summary>
     /// The account the helper must report in its "context" line: the one that started it.
     /// </summary>
-    private static (string Owner, string LocalAppData) Account()
-    {
-        using WindowsIdentity identity = WindowsIdentity.GetCurrent();
-        return (identity.User?.Value ?? throw new IOException("Le compte Windows est inconnu."),
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
-    }
+    private static (string Owner, string LocalAppData) Account() =>
+        (InstallationResumePlatform.User(), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
 }
