@@ -65,12 +65,13 @@ public sealed class PeerDrive : IDokanOperations
   /// never serve a path that now resolves elsewhere, so a mismatch is InvalidHandle rather than a
   /// fresh lease.
   /// </summary>
-  NtStatus Resolve(string name, IDokanFileInfo info, out PeerPath path, out ShareContext? context)
+  NtStatus Resolve(string name, IDokanFileInfo info, out PeerPath path, out ShareContext? context,
+    PeerNamespaceSnapshot? snapshot = null)
   {
     context = null;
     // A bound handle whose name no longer resolves (its share was withdrawn) reports AccessDenied;
     // an unbound lookup reports ObjectNameNotFound.
-    if (!catalogue.Current.TryResolve(name, out path))
+    if (!(snapshot ?? catalogue.Current).TryResolve(name, out path))
       return info.Context is ShareContext ? NtStatus.AccessDenied : NtStatus.ObjectNameNotFound;
     if (path.IsRoot)
       return info.Context is ShareContext ? NtStatus.InvalidHandle : NtStatus.Success;
@@ -118,9 +119,10 @@ public sealed class PeerDrive : IDokanOperations
     string name,
     IDokanFileInfo info,
     Func<RemoteDrive, string, IDokanFileInfo, NtStatus> action,
-    bool mutate = false)
+    bool mutate = false,
+    PeerNamespaceSnapshot? snapshot = null)
   {
-    var status = Resolve(name, info, out var path, out var context);
+    var status = Resolve(name, info, out var path, out var context, snapshot);
     if (status != NtStatus.Success)
       return status;
     try
@@ -187,8 +189,15 @@ public sealed class PeerDrive : IDokanOperations
   public void Cleanup(string name, IDokanFileInfo info)
   {
     if (info.Context is ShareContext context)
-      context.Drive.Cleanup(name, new ForwardInfo(info, context));
+      context.Drive.Cleanup(Relative(name), new ForwardInfo(info, context));
   }
+
+  /// <summary>
+  /// The share-relative path that a bound handle's drive path names; a name that no longer
+  /// resolves (its share was withdrawn) passes as it is, since the share's drive closes by handle.
+  /// </summary>
+  string Relative(string name) =>
+    catalogue.Current.TryResolve(name, out var path) && !path.IsRoot ? path.RelativePath : name;
 
   /// <summary>
   /// Release runs in finally so the lease is disposed even if the inner CloseFile throws, and the
@@ -199,7 +208,7 @@ public sealed class PeerDrive : IDokanOperations
     try
     {
       if (info.Context is ShareContext context)
-        context.Drive.CloseFile(name, new ForwardInfo(info, context));
+        context.Drive.CloseFile(Relative(name), new ForwardInfo(info, context));
     }
     finally
     {
@@ -313,7 +322,8 @@ public sealed class PeerDrive : IDokanOperations
   public NtStatus DeleteFile(string name, IDokanFileInfo info) =>
     Forward(name, info, (drive, path, inner) => drive.DeleteFile(path, inner), true);
 
-  public NtStatus DeleteDirectory(string name, IDokanFileInfo info) => DeleteFile(name, info);
+  public NtStatus DeleteDirectory(string name, IDokanFileInfo info) =>
+    Forward(name, info, (drive, path, inner) => drive.DeleteDirectory(path, inner), true);
 
   public NtStatus MoveFile(string oldName, string newName, bool replace, IDokanFileInfo info)
   {
@@ -329,7 +339,7 @@ public sealed class PeerDrive : IDokanOperations
     if (source.Folder!.ShareId != target.Folder!.ShareId)
       return NtStatus.NotSameDevice;
     return Forward(oldName, info, (drive, path, inner) =>
-      drive.MoveFile(path, target.RelativePath, replace, inner), true);
+      drive.MoveFile(path, target.RelativePath, replace, inner), true, namespaceSnapshot);
   }
 
   public NtStatus SetEndOfFile(string name, long length, IDokanFileInfo info) =>

@@ -97,7 +97,9 @@ public sealed class PeerNamespace
                 ? '_'
                 : rune.ToString());
         }
-        var normalized = output.ToString().Trim().TrimEnd('.', ' ');
+        // Dots and any white space are trimmed from the end together, so "Photos\u00A0." ends as "Photos".
+        var normalized = output.ToString().TrimStart();
+        while (normalized.Length > 0 && (normalized[^1] == '.' || char.IsWhiteSpace(normalized[^1]))) normalized = normalized[..^1];
         if (normalized.Length == 0) normalized = "Dossier";
         // Device names stay reserved with any extension and with spaces before the dot. "con .txt"
         // becomes "_con .txt".

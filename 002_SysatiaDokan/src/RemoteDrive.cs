@@ -33,11 +33,12 @@ public sealed class RemoteDrive(MountSessions sessions,
         response.Error == 0 ? NtStatus.Success : DokanNtStatusFromWin32(response.Error);
 
     /// <summary>
-    /// Normalizes UTC instants before the Windows file-time epoch through a file-time round trip.
+    /// Normalizes UTC instants before the Windows file-time epoch to that epoch, the earliest time a
+    /// file time holds.
     /// </summary>
     private static DateTime? DokanTime(DateTime? value) =>
-        value is { Kind: DateTimeKind.Utc } time && time < DateTime.FromFileTime(0)
-            ? DateTime.FromFileTime(time.ToFileTime())
+        value is { Kind: DateTimeKind.Utc } time && time < DateTime.FromFileTimeUtc(0)
+            ? DateTime.FromFileTimeUtc(0)
             : value;
 
     /// <summary>Converts protocol metadata to a Dokan information record.</summary>

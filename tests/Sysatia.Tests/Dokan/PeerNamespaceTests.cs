@@ -27,6 +27,9 @@ public sealed class PeerNamespaceTests : IDisposable
         Assert.True(later.TryResolve(@"\PHOTOS (3)\a\b", out var resolved));
         Assert.Equal((third, @"\a\b"), (resolved.Folder!.ShareId, resolved.RelativePath));
         Assert.False(later.TryResolve(@"\photos (2)\..\Photos (3)", out _));
+
+        // A name ending in a no-break space and a dot loses both, so its alias passes the history check.
+        Assert.Equal("Photos", new PeerNamespace().Publish([new(first, "Photos\u00A0.", ShareRight.Read)]).Folders[0].Alias);
     }
 
     [Fact]
