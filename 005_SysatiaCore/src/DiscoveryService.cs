@@ -266,12 +266,12 @@ public sealed partial class DiscoveryService : IAsyncDisposable {
             var value = JsonSerializer.Deserialize<SignedAnnouncement>(data, Json);
             // These checks run before relaying, so only well-formed signed announcements whose
             // host matches the real packet source reach the loopback group. A 2048-bit RSA
-            // signature is 344 Base64 characters, so the length check accepts exactly 512.
+            // signature is 344 Base64 characters, so the length check accepts exactly 344.
             if (value is null || value.Protocol != "Sysatia/2" || value.Host != source.ToString() ||
                 value.Port is < 1 or > 65535 ||
                 value.PairingPort is < 1 or > 65535 || value.Fingerprint is null ||
                 value.Fingerprint.Length != 64 || !value.Fingerprint.All(char.IsAsciiHexDigit) ||
-                value.Signature is null || value.Signature.Length != 512) return;
+                value.Signature is null || value.Signature.Length != 344) return;
             await SendLocal(JsonSerializer.SerializeToUtf8Bytes(new SignedLocalRelay(
                 "Sysatia/SignedRelay/1", value.Host, value, observed)));
         } catch (JsonException) { }

@@ -65,6 +65,8 @@ public sealed partial class FileServer
                 Task<bool> retirement;
                 lock (operations) retirement = RetireLocked(live);
                 await retirement;
+                // Its queue token is no longer read once retirement has drained the requests.
+                live.QueueStop.Dispose();
             }
             // Disposed only after retirement has drained the requests that reply through it.
             tls?.Dispose();

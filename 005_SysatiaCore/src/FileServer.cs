@@ -165,9 +165,15 @@ public sealed partial class FileServer : IAsyncDisposable
         {
             while (!stop.IsCancellationRequested)
             {
-                var client = await listener!.AcceptTcpClientAsync(stop.Token); client.NoDelay = true;
+                TcpClient client;
+                IPAddress source;
+                // A failed accept, or a connection reset as it is accepted, ends only that
+                // connection; the loop goes on accepting.
+                try { client = await listener!.AcceptTcpClientAsync(stop.Token); }
+                catch (SocketException) when (!stop.IsCancellationRequested) { continue; }
+                try { client.NoDelay = true; source = ((IPEndPoint)client.Client.RemoteEndPoint!).Address; }
+                catch (SocketException) { client.Dispose(); continue; }
                 var id = Interlocked.Increment(ref nextClient);
-                var source = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
                 lock (admission)
                 {
                     // A source with 4 pending connections loses its oldest one; otherwise, with 32

@@ -660,7 +660,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
     }
     /// <summary>
     /// Cleanup keeps going after individual failures. Only the first failure is rethrown, wrapped
-    /// in an AggregateException.
+    /// in an AggregateException, and only once.
     /// </summary>
     public void Dispose()
     {
@@ -671,8 +671,11 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         // when the call reports cleanup failures as an AggregateException.
         foreach (var open in handles.Values) try { CloseOpened(open); } catch (Exception exception) when (exception is not OutOfMemoryException) { RememberCleanupFailure(exception); }
         handles.Clear();
-        if (cleanupFailure is not null)
-            throw new AggregateException("File session cleanup failed", cleanupFailure);
+        if (cleanupFailure is { } failure)
+        {
+            cleanupFailure = null;
+            throw new AggregateException("File session cleanup failed", failure);
+        }
     }
     void RememberCleanupFailure(Exception error)
     {

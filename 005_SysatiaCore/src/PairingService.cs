@@ -89,9 +89,15 @@ public sealed class PairingService : IAsyncDisposable
         {
             while (!stop.IsCancellationRequested)
         {
-            TcpClient client = await listener!.AcceptTcpClientAsync(stop.Token);
+            TcpClient client;
+            IPAddress source;
+            // A failed accept, or a connection reset as it is accepted, ends only that connection;
+            // the loop goes on accepting.
+            try { client = await listener!.AcceptTcpClientAsync(stop.Token); }
+            catch (SocketException) when (!stop.IsCancellationRequested) { continue; }
+            try { source = ((IPEndPoint)client.Client.RemoteEndPoint!).Address; }
+            catch (SocketException) { client.Dispose(); continue; }
             int id = Interlocked.Increment(ref next);
-            IPAddress source = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
             Admission? displaced = null;
             PairingInvitation? current;
             lock (gate)
@@ -125,6 +131,7 @@ public sealed class PairingService : IAsyncDisposable
             {
                 try { await cleanup.WaitAsync(TimeSpan.FromSeconds(2), stop.Token); }
                 catch (TimeoutException) { client.Dispose(); continue; }
+                catch (OperationCanceledException) { client.Dispose(); throw; }
             }
             lock (gate)
             {

@@ -239,7 +239,7 @@ public sealed partial class RemoteConnection : IDisposable
                     // be closed; any other request on it fails.
                     var confirmingSnapshot = request.Handle != 0 &&
                         request.Op is not ("close" or "unlock" or
-                            "list-cancel");
+                            "list-cancel" or "search-cancel");
                     if (confirmingSnapshot && uncertainHandles.Contains(request.Handle))
                         throw new UncertainHandleException();
                     // Identities start at 1 and only grow, so a reply id of 0 or below can never

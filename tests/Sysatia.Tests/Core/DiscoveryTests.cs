@@ -39,6 +39,36 @@ public sealed class DiscoveryTests
     }
 
     [Fact]
+    public async Task ASignedRouteHeardOnTheOldPortIsRelayedToAnotherLocalInstance()
+    {
+        using var ownIdentity = CoreFixture.Certificate("own");
+        using var relayIdentity = CoreFixture.Certificate("relay");
+        using var peerIdentity = CoreFixture.Certificate("peer");
+        var port = Random.Shared.Next(10_000, 32_000) * 2;
+        var paired = CoreFixture.Known("Pair", peerIdentity);
+        // The relay starts first and holds the old port; this instance only hears the loopback relays.
+        await using var relay = new DiscoveryService(() => Configuration("Relais"), relayIdentity, 48733, Transport(port));
+        relay.Start();
+        for (var wait = 0; relay.Error is not null && wait < 100; wait++) await Task.Delay(50);
+        await using var own = new DiscoveryService(() => Configuration("Ici", paired), ownIdentity, 48733, Transport(port));
+        own.Start();
+        await Task.Delay(200);
+
+        using var sender = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var announcement = new DiscoveryService.Announcement("Sysatia/1", "Pair", 50_000, 50_001, paired.Fingerprint);
+        DiscoveredComputer? found = null;
+        for (var wait = 0; found is null && wait < 20; wait++)
+        {
+            await sender.SendAsync(DiscoveryService.SignRoute(announcement, IPAddress.Loopback, peerIdentity, DateTimeOffset.UtcNow),
+                new IPEndPoint(IPAddress.Loopback, port + 1));
+            await Task.Delay(100);
+            found = own.Snapshot().SingleOrDefault(computer => computer.Fingerprint == paired.Fingerprint);
+        }
+
+        Assert.Equal(("Pair", "127.0.0.1", 50_000), (found?.Name, found?.Host, found?.Port));
+    }
+
+    [Fact]
     public async Task SignedRoutesThatAreOlderForgedOrFromAnotherHostAreRefused()
     {
         using var ownIdentity = CoreFixture.Certificate("own");

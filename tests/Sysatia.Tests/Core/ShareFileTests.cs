@@ -149,6 +149,21 @@ public sealed class ShareFileTests : IDisposable
     }
 
     [Fact]
+    public void AFailedCleanupIsReportedOnce()
+    {
+        var session = new FileSession(share, () => ShareRight.Modify);
+        var folder = session.Execute(new Request { Op = "open", Path = @"\dossier", Access = ReadWrite, Mode = FileMode.CreateNew, Directory = true, Options = FileOptions.DeleteOnClose });
+        File.WriteAllText(Local(@"dossier/reste.txt"), "");
+
+        // The folder is no longer empty, so its deletion at the session's end fails and is reported;
+        // a second end has nothing more to report.
+        Assert.Equal(0, folder.Error);
+        Assert.Throws<AggregateException>(session.Dispose);
+        session.Dispose();
+        Assert.True(File.Exists(Local(@"dossier/reste.txt")));
+    }
+
+    [Fact]
     public async Task ARenameOntoAnExistingNameNeedsReplace()
     {
         File.WriteAllText(Local("a.txt"), "a");
