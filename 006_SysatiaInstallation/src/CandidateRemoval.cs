@@ -380,7 +380,7 @@ public static class CandidateRemoval
         var path = Path.Combine(root, "pending-removal.json");
         if (!PayloadRemoval.Exists(path)) return null;
         var journal = InstallJournal.Read<RemovalJournal>(path);
-        journal.Verify(manifest, root, history, identity);
+        journal.Verify(manifest, root, history ?? [], identity);
         return new(journal.Id, journal.InstallationId, journal.Phase == "Complete");
     }
     internal static void RequireRecoveryAt(string root, PayloadManifest manifest, TrustedRelease[]? history, MaintenanceMsiIdentity? identity, RemovalRecoveryToken expected)

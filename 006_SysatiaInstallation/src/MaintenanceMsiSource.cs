@@ -44,26 +44,35 @@ internal static class MaintenanceMsiSource
       directory,
       "preparing-" + Guid.NewGuid().ToString("N") + ".msi"
     );
-    using (var input = new ExecutableLease(source.Path))
-    using (
-      var output = new FileStream(
-        temporary,
-        FileMode.CreateNew,
-        FileAccess.Write,
-        FileShare.None
+    try
+    {
+      using (var input = new ExecutableLease(source.Path))
+      using (
+        var output = new FileStream(
+          temporary,
+          FileMode.CreateNew,
+          FileAccess.Write,
+          FileShare.None
+        )
       )
-    )
-    {
-      await input.Stream.CopyToAsync(output);
-      output.Flush(flushToDisk: true);
+      {
+        await input.Stream.CopyToAsync(output);
+        output.Flush(flushToDisk: true);
+      }
+      // The temporary copy is checked against the descriptor again, because it could differ from
+      // the leased source.
+      using (var verified = MaintenanceMsiPackage.Verify(temporary, source.Descriptor))
+      {
+        verified.CatalogueFor(root, manifest);
+      }
+      File.Move(temporary, destination);
     }
-    // The temporary copy is checked against the descriptor again, because it could differ from the
-    // leased source.
-    using (var verified = MaintenanceMsiPackage.Verify(temporary, source.Descriptor))
+    finally
     {
-      verified.CatalogueFor(root, manifest);
+      // The temporary copy remains only if the copy, its check or the move failed; it goes, so
+      // that removal can delete the version folder.
+      if (File.Exists(temporary)) File.Delete(temporary);
     }
-    File.Move(temporary, destination);
     return Open(root, manifest, source.Descriptor);
   }
 
