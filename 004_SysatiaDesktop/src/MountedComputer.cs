@@ -47,10 +47,12 @@ internal sealed class MountedComputer : IDisposable
             if (disposed)
                 return;
             Listings.RetainOnly(Access.Catalogue.Current);
+            // Shares that vanished from the catalogue are dropped, as the drive no longer shows them.
+            foreach (var gone in folders.Keys.Where(id => Access.Catalogue.Current.Find(id) is null).ToArray())
+                folders.Remove(gone);
             foreach (var share in Access.Catalogue.Current.Folders)
             {
-                // Folders are keyed by share id and overwritten with fresh share data. Entries for
-                // shares that vanished from the catalogue stay in the dictionary.
+                // Folders are keyed by share id and overwritten with fresh share data.
                 folders[share.ShareId] = new MountedFolder(
                     this,
                     new(share.ShareId, share.Name, share.Right),

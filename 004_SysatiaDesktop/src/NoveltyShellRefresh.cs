@@ -14,7 +14,7 @@ internal static class NoveltyShellRefresh
     {
       // Sends one item-update notification per path with the path given as a string and flushed,
       // so Explorer redraws that item's badge.
-      SHChangeNotify(0x00002000, 0x00002000 | 0x00000004 | 0x00000001, path, IntPtr.Zero);
+      SHChangeNotify(0x00002000, 0x00001000 | 0x00000004 | 0x00000001, path, IntPtr.Zero);
     }
   }
 }
