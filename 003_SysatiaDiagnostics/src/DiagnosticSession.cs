@@ -686,9 +686,15 @@ public sealed class DiagnosticSession : IDisposable
     {
         if (!File.Exists(path)) return new();
         // An unreadable, oversized or reparse-point state file counts as four tries today, which
-        // blocks sending until the next day.
+        // blocks sending until the next day: it is rewritten as such where it can be, so that the
+        // next day reads it afresh.
         try { if (DiagnosticConsent.IsReparse(path) || new FileInfo(path).Length > 256) throw new InvalidDataException(); return JsonSerializer.Deserialize<AttemptState>(File.ReadAllBytes(path)) ?? throw new InvalidDataException(); }
-        catch { return new() { Day = today, Count = 4 }; }
+        catch
+        {
+            var blocked = new AttemptState { Day = today, Count = 4 };
+            try { DiagnosticConsent.AtomicWrite(path, JsonSerializer.SerializeToUtf8Bytes(blocked)); } catch { }
+            return blocked;
+        }
     }
     private void PurgeWithdrawn()
     {
