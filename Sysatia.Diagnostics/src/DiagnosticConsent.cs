@@ -91,7 +91,7 @@ public static class DiagnosticConsent
         if (!SafeDirectory(directory, true)) return null;
         // This is the start tick; the loop retries sharing violations every 10 ms until the
         // budget, 250 ms by default, has passed.
-        var deadline = Environment.TickCount64;
+        var start = Environment.TickCount64;
         while (true)
         {
             try
@@ -103,7 +103,7 @@ public static class DiagnosticConsent
             }
             catch (IOException)
             {
-                if (Environment.TickCount64 - deadline >= budgetMilliseconds) return null;
+                if (Environment.TickCount64 - start >= budgetMilliseconds) return null;
                 System.Threading.Thread.Sleep(10);
             }
         }
