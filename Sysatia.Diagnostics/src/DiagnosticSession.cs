@@ -590,8 +590,8 @@ public sealed class DiagnosticSession : IDisposable
     private async Task SendOneAsync(bool explicitFlush, CancellationToken cancellationToken)
     {
         // send.lock with zero wait allows one uploader across processes; others skip this pass.
-        using var session = DiagnosticConsent.Acquire(directory, "send.lock", 0);
-        if (session is null) return;
+        using var sendLock = DiagnosticConsent.Acquire(directory, "send.lock", 0);
+        if (sendLock is null) return;
         var today = options.UtcNow().UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture); string? file = null; string? attemptId = null; byte[]? serialized = null;
         using (var queueLock = DiagnosticConsent.Acquire(directory, "queue.lock", 250))
         {
