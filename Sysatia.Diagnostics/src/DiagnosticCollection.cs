@@ -11,7 +11,7 @@ internal static class DiagnosticValidation {
  internal static DiagnosticBatch? Read(string path, DateTime today, bool allowExpired=false){
   // The exact-property checks run on the raw JSON before deserializing, because a missing member
   // would otherwise arrive as a default and an extra one would be dropped without notice.
-  try { var info=new FileInfo(path); if(info.Length>16*1024 || DiagnosticConsent.IsReparse(path)) return null; var bytes=File.ReadAllBytes(path); using var document=JsonDocument.Parse(bytes); var root=document.RootElement; if(!UniqueProperties(root) || !Properties(root,"schema","batchId","appVersion","component","windows","dokany","dokanySource","dokanyState","fromVersion","toVersion","day","losses","counters","incidents")) return null; foreach(var item in root.GetProperty("counters").EnumerateArray()) if(!Properties(item,"operation","outcome","error","nativeKind","nativeCode","pattern","count","duration","size")) return null; foreach(var item in root.GetProperty("incidents").EnumerateArray()){ if(!Properties(item,"operation","outcome","error","nativeKind","nativeCode","pattern","duration","size","stages","context")) return null; foreach(var stage in item.GetProperty("stages").EnumerateArray()) if(!Properties(stage,"stage","duration")) return null; foreach(var context in item.GetProperty("context").EnumerateArray()) if(!Properties(context,"operation","outcome","age")) return null; }
+  try { var info=new FileInfo(path); if(info.Length>DiagnosticSchema.MaximumBatchBytes || DiagnosticConsent.IsReparse(path)) return null; var bytes=File.ReadAllBytes(path); using var document=JsonDocument.Parse(bytes); var root=document.RootElement; if(!UniqueProperties(root) || !Properties(root,"schema","batchId","appVersion","component","windows","dokany","dokanySource","dokanyState","fromVersion","toVersion","day","losses","counters","incidents")) return null; foreach(var item in root.GetProperty("counters").EnumerateArray()) if(!Properties(item,"operation","outcome","error","nativeKind","nativeCode","pattern","count","duration","size")) return null; foreach(var item in root.GetProperty("incidents").EnumerateArray()){ if(!Properties(item,"operation","outcome","error","nativeKind","nativeCode","pattern","duration","size","stages","context")) return null; foreach(var stage in item.GetProperty("stages").EnumerateArray()) if(!Properties(stage,"stage","duration")) return null; foreach(var context in item.GetProperty("context").EnumerateArray()) if(!Properties(context,"operation","outcome","age")) return null; }
    foreach(var loss in root.GetProperty("losses").EnumerateArray()) if(!Properties(loss,"unit","reason","count")) return null;
    var batch=JsonSerializer.Deserialize<DiagnosticBatch>(bytes,DiagnosticSchema.Json);
    // The day window is inclusive on both ends: with today at the 10th, days from the 4th to the
@@ -22,13 +22,13 @@ internal static class DiagnosticValidation {
    // A counter's identity tuple may appear only once per batch; each histogram's buckets must add
    // up to exactly its count, so a count of 5 needs nine duration buckets and eight size buckets
    // that each sum to 5.
-   foreach(var counter in batch.Counters){ if(counter is null || !Identity(counter.Operation,counter.Outcome,counter.Error,counter.NativeKind,counter.NativeCode,counter.Pattern) || !identities.Add((counter.Operation,counter.Outcome,counter.Error,counter.NativeKind,counter.NativeCode,counter.Pattern)) || counter.Count is <1 or >1_000_000 || !Histogram(counter.Duration,9,counter.Count) || !Histogram(counter.Size,8,counter.Count)) return null; }
+   foreach(var counter in batch.Counters){ if(counter is null || !Identity(counter.Operation,counter.Outcome,counter.Error,counter.NativeKind,counter.NativeCode,counter.Pattern) || !identities.Add((counter.Operation,counter.Outcome,counter.Error,counter.NativeKind,counter.NativeCode,counter.Pattern)) || counter.Count is <1 or >DiagnosticSchema.MaximumCount || !Histogram(counter.Duration,9,counter.Count) || !Histogram(counter.Size,8,counter.Count)) return null; }
    // Incident duration, size and stage duration are bucket indexes, so they stay inside the
    // histogram widths used for counters: 0 to 8 and 0 to 7.
    foreach(var incident in batch.Incidents){ if(incident is null || !Identity(incident.Operation,incident.Outcome,incident.Error,incident.NativeKind,incident.NativeCode,incident.Pattern) || incident.Duration is <0 or >8 || incident.Size is <0 or >7 || incident.Context is null || incident.Context.Count>32 || incident.Stages is null || incident.Stages.Count>6 || incident.Stages.Any(s=>s is null || s.Stage is not ("client-lease" or "client-admission" or "remote-exchange" or "owner-lane" or "owner-gate" or "owner-read") || s.Duration is <0 or >7) || incident.Stages.Select(s=>s.Stage).Distinct(StringComparer.Ordinal).Count()!=incident.Stages.Count) return null; foreach(var context in incident.Context) if(context is null || !DiagnosticSchema.IsOperation(context.Operation) || !DiagnosticSchema.IsOutcome(context.Outcome) || context.Age is <0 or >7) return null; }
    // Each unit and reason pair may be reported only once, and a count must be between 1 and
    // 1,000,000.
-   var losses=new HashSet<(string,string)>(); foreach(var loss in batch.Losses) if(loss is null || loss.Unit is not ("events" or "batches" or "examples") || loss.Reason is not ("invalid" or "capacity" or "expired" or "persistence" or "sampling") || loss.Count is <1 or >1_000_000 || !losses.Add((loss.Unit,loss.Reason))) return null;
+   var losses=new HashSet<(string,string)>(); foreach(var loss in batch.Losses) if(loss is null || loss.Unit is not ("events" or "batches" or "examples") || loss.Reason is not ("invalid" or "capacity" or "expired" or "persistence" or "sampling") || loss.Count is <1 or >DiagnosticSchema.MaximumCount || !losses.Add((loss.Unit,loss.Reason))) return null;
    return batch;
   } catch { return null; }
  }
@@ -37,7 +37,7 @@ internal static class DiagnosticValidation {
  /// Summing as long keeps nine values of up to 1,000,000 each from overflowing before they are
  /// compared with count.
  /// </summary>
- private static bool Histogram(int[]? values,int size,int count)=>values is not null && values.Length==size && values.All(v=>v>=0 && v<=1_000_000) && values.Sum(v=>(long)v)==count;
+ private static bool Histogram(int[]? values,int size,int count)=>values is not null && values.Length==size && values.All(v=>v>=0 && v<=DiagnosticSchema.MaximumCount) && values.Sum(v=>(long)v)==count;
  /// <summary>
  /// Matching the property count and every name together demands exactly this set; it is exact only
  /// because UniqueProperties has already turned away repeated names.

@@ -124,7 +124,7 @@ public sealed class DiagnosticSession : IDisposable
             }
             // Each counter stops at one million; further events become capacity losses so the
             // batch size stays bounded.
-            if (counter.Count >= 1_000_000) { Loss("events", "capacity", 1); return; }
+            if (counter.Count >= DiagnosticSchema.MaximumCount) { Loss("events", "capacity", 1); return; }
             counter.Count++;
             counter.Duration[DiagnosticSchema.Duration(elapsed)]++;
             counter.Size[DiagnosticSchema.Size(bytes)]++;
@@ -344,8 +344,8 @@ public sealed class DiagnosticSession : IDisposable
         var loss = target.FirstOrDefault(l => l.Unit == unit && l.Reason == reason);
         // Counts saturate at one million. The long addition avoids an int overflow before the
         // clamp.
-        if (loss is null) target.Add(new() { Unit = unit, Reason = reason, Count = Math.Min(1_000_000, count) });
-        else loss.Count = (int)Math.Min(1_000_000L, (long)loss.Count + count);
+        if (loss is null) target.Add(new() { Unit = unit, Reason = reason, Count = Math.Min(DiagnosticSchema.MaximumCount, count) });
+        else loss.Count = (int)Math.Min(DiagnosticSchema.MaximumCount, (long)loss.Count + count);
     }
     private DiagnosticBatch? CaptureWindow()
     {
@@ -412,12 +412,12 @@ public sealed class DiagnosticSession : IDisposable
             current.Counters.Add(item);
             // When adding an item goes past 16 KB, the partial batch is written and the item
             // starts a new one. Losses stay only in the first part, so they are counted once.
-            if (JsonSerializer.SerializeToUtf8Bytes(current, DiagnosticSchema.Json).Length > 16 * 1024) { current.Counters.RemoveAt(current.Counters.Count - 1); WriteBatch(current, epoch); current = EmptyLike(window); current.Counters.Add(item); }
+            if (JsonSerializer.SerializeToUtf8Bytes(current, DiagnosticSchema.Json).Length > DiagnosticSchema.MaximumBatchBytes) { current.Counters.RemoveAt(current.Counters.Count - 1); WriteBatch(current, epoch); current = EmptyLike(window); current.Counters.Add(item); }
         }
         foreach (var item in incidents)
         {
             current.Incidents.Add(item);
-            if (JsonSerializer.SerializeToUtf8Bytes(current, DiagnosticSchema.Json).Length > 16 * 1024) { current.Incidents.RemoveAt(current.Incidents.Count - 1); WriteBatch(current, epoch); current = EmptyLike(window); current.Incidents.Add(item); }
+            if (JsonSerializer.SerializeToUtf8Bytes(current, DiagnosticSchema.Json).Length > DiagnosticSchema.MaximumBatchBytes) { current.Incidents.RemoveAt(current.Incidents.Count - 1); WriteBatch(current, epoch); current = EmptyLike(window); current.Incidents.Add(item); }
         }
         WriteBatch(current, epoch);
     }
@@ -435,7 +435,7 @@ public sealed class DiagnosticSession : IDisposable
         if (batch.Counters.Count == 0 && batch.Incidents.Count == 0 && batch.Losses.Count == 0) return;
         var bytes = JsonSerializer.SerializeToUtf8Bytes(batch, DiagnosticSchema.Json);
         // A single item too large for one batch is dropped and counted; the write is skipped.
-        if (bytes.Length > 16 * 1024) { lock (memory) Loss("batches", "capacity", 1); return; }
+        if (bytes.Length > DiagnosticSchema.MaximumBatchBytes) { lock (memory) Loss("batches", "capacity", 1); return; }
         try
         {
             if (TryMergeUnattempted(batch, epoch)) return;
@@ -461,7 +461,7 @@ public sealed class DiagnosticSession : IDisposable
                 // A failed merge leaves changes in the in-memory copy only; the file is rewritten
                 // only on success.
                 if (current is null) { if (existing.Counters.Count >= 64) { merged = false; break; } existing.Counters.Add(next); continue; }
-                if ((long)current.Count + next.Count > 1_000_000) { merged = false; break; }
+                if ((long)current.Count + next.Count > DiagnosticSchema.MaximumCount) { merged = false; break; }
                 current.Count += next.Count;
                 for (var i = 0; i < current.Duration.Length; i++) current.Duration[i] += next.Duration[i];
                 for (var i = 0; i < current.Size.Length; i++) current.Size[i] += next.Size[i];
@@ -470,7 +470,7 @@ public sealed class DiagnosticSession : IDisposable
             foreach (var item in incoming.Losses) AddLoss(existing.Losses, item.Unit, item.Reason, item.Count);
             existing.Incidents.AddRange(incoming.Incidents);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(existing, DiagnosticSchema.Json);
-            if (bytes.Length <= 16 * 1024) { DiagnosticConsent.AtomicWrite(path, bytes); return true; }
+            if (bytes.Length <= DiagnosticSchema.MaximumBatchBytes) { DiagnosticConsent.AtomicWrite(path, bytes); return true; }
         }
         return false;
     }
@@ -487,7 +487,7 @@ public sealed class DiagnosticSession : IDisposable
         var today = options.UtcNow().UtcDateTime.Date; var retained = new List<(FileInfo File, DiagnosticBatch? Parsed)>();
         foreach (var file in files)
         {
-            var invalid = !file.Name.StartsWith(epoch + ".", StringComparison.Ordinal) || file.Length > 16 * 1024 || DiagnosticConsent.IsReparse(file.FullName);
+            var invalid = !file.Name.StartsWith(epoch + ".", StringComparison.Ordinal) || file.Length > DiagnosticSchema.MaximumBatchBytes || DiagnosticConsent.IsReparse(file.FullName);
             var reason = "invalid";
             DiagnosticBatch? parsed = null;
             if (!invalid)
@@ -508,7 +508,7 @@ public sealed class DiagnosticSession : IDisposable
         // When over 256 KB, unimportant batches are deleted first, oldest first within each group.
         foreach (var entry in retained.OrderBy(e => Important(e.Parsed!)).ThenBy(e => e.File.LastWriteTimeUtc))
         {
-            if (total <= 256 * 1024) break;
+            if (total <= DiagnosticSchema.MaximumQueueBytes) break;
             try { File.Delete(entry.File.FullName); total -= entry.File.Length; lock (memory) Loss("batches", "capacity", 1); } catch { }
         }
     }
