@@ -25,11 +25,11 @@ public readonly record struct DiagnosticStages(
         {
             // Null and negative durations are left out, so the snapshot lists only measured stages
             // in a fixed order.
-            if (duration is var value && value is not null && value.GetValueOrDefault() >= TimeSpan.Zero)
+            if (duration is not null && duration.GetValueOrDefault() >= TimeSpan.Zero)
                 result.Add(new()
                 {
                     Stage = stage,
-                    Duration = DiagnosticSchema.Duration(value)
+                    Duration = DiagnosticSchema.Duration(duration)
                 });
         }
     }
