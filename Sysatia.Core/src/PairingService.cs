@@ -198,20 +198,20 @@ public sealed class PairingService : IAsyncDisposable
                 // Only checks that the nonce is 32 bytes of hex. The value itself enters the SRP
                 // context through hello.
                 PairingProtocol.Hex(hello.Nonce, 32);
-                HostConfiguration current_configuration = store.Read();
+                HostConfiguration configuration = store.Read();
                 peer = new KnownComputer(hello.Name!, ((IPEndPoint)client.Client.RemoteEndPoint!).Address.ToString(), hello.Port, clientPin, clientCertificate);
-                PairingProtocol.Challenge challenge = new(current.Id, current_configuration.Name, filePort ?? current_configuration.Port, PairingProtocol.RandomHex(32), PairingProtocol.RandomHex(32), "");
+                PairingProtocol.Challenge challenge = new(current.Id, configuration.Name, filePort ?? configuration.Port, PairingProtocol.RandomHex(32), PairingProtocol.RandomHex(32), "");
                 // The copied code is wiped as soon as the verifier is built, so the plain code
                 // lives only for this step.
-                byte[] invitation = current.CopyCode();
+                byte[] code = current.CopyCode();
                 Org.BouncyCastle.Crypto.Agreement.Srp.Srp6Server srp;
                 try
                 {
-                    srp = PairingProtocol.NewServer(PairingProtocol.Hex(challenge.Salt, 32), PairingProtocol.Context(hello, challenge, clientPin, serverPin), invitation);
+                    srp = PairingProtocol.NewServer(PairingProtocol.Hex(challenge.Salt, 32), PairingProtocol.Context(hello, challenge, clientPin, serverPin), code);
                 }
                 finally
                 {
-                    CryptographicOperations.ZeroMemory(invitation);
+                    CryptographicOperations.ZeroMemory(code);
                 }
                 challenge = challenge with { Public = PairingProtocol.EncodePublic(srp.GenerateServerCredentials()) };
                 await PairingProtocol.Send(tls, challenge, deadline.Token);
@@ -325,8 +325,8 @@ public sealed class PairingService : IAsyncDisposable
         }, deadline.Token);
         if (serverPin is null || serverCertificate is null)
             throw new AuthenticationException();
-        HostConfiguration current_configuration = store.Read();
-        PairingProtocol.Hello hello = new(1, current_configuration.Name, advertisedFilePort ?? current_configuration.Port, PairingProtocol.RandomHex(32));
+        HostConfiguration configuration = store.Read();
+        PairingProtocol.Hello hello = new(1, configuration.Name, advertisedFilePort ?? configuration.Port, PairingProtocol.RandomHex(32));
         await PairingProtocol.Send(tls, hello, deadline.Token);
         PairingProtocol.Challenge challenge = await PairingProtocol.Receive<PairingProtocol.Challenge>(tls, deadline.Token);
         PairingProtocol.ValidatePeer(challenge.Name, challenge.Port);
