@@ -318,18 +318,18 @@ public sealed partial class DiscoveryService : IAsyncDisposable {
         // ignored.
         if(!Valid(announcement)||announcement.Fingerprint.Equals(ownFingerprint,StringComparison.OrdinalIgnoreCase))return;
         lock(gate){Expire(now);
-            var known=computers.TryGetValue(announcement.Fingerprint,out var previous);
+            var listed=computers.TryGetValue(announcement.Fingerprint,out var previous);
             RememberRoute(announcement.Fingerprint,route,announcement.Port,routeObserved);
             // The route is recorded before this check, so an older relayed sighting can still
             // refresh routes without rolling the visible entry back to a stale host.
-            if(known && previous!.LastSeen>routeObserved)return;
+            if(listed && previous!.LastSeen>routeObserved)return;
             // Room is only made when a new identity appears or a known one changes host. A plain
             // refresh from the same host never evicts anyone.
-            if(!known || previous!.Host!=route){
-                if(!MakeRoom(announcement.Fingerprint,route,!known))return;}
+            if(!listed || previous!.Host!=route){
+                if(!MakeRoom(announcement.Fingerprint,route,!listed))return;}
             // Admission order is assigned once per identity and kept across refreshes. Eviction
             // ranks by it, so the oldest admitted unknown entry goes first.
-            if(!known) admitted[announcement.Fingerprint]=++admissionOrder;
+            if(!listed) admitted[announcement.Fingerprint]=++admissionOrder;
             computers[announcement.Fingerprint]=new(announcement.Name,route,announcement.Port,
                 announcement.PairingPort,announcement.Fingerprint,routeObserved);
             // Sightings from the old port are queued to be re-sent over loopback on the next
@@ -479,9 +479,9 @@ public sealed partial class DiscoveryService : IAsyncDisposable {
             foreach(var address in network.GetIPProperties().UnicastAddresses
                 .Where(a=>a.Address.AddressFamily==AddressFamily.InterNetwork)) {
                 var value=address.Address.GetAddressBytes(); var mask=address.IPv4Mask.GetAddressBytes();
-                var legacy = !mask.All(b => b == byte.MaxValue) && !mask.All(b => b == 0)
+                var broadcast = !mask.All(b => b == byte.MaxValue) && !mask.All(b => b == 0)
                     ? new IPAddress([.. value.Select((b,i)=>(byte)(b|~mask[i]))]) : null;
-                items.Add(new(address.Address,legacy,address.IPv4Mask));
+                items.Add(new(address.Address,broadcast,address.IPv4Mask));
             }
         return [.. items.DistinctBy(i=>i.Address).Take(16)];
     }
