@@ -98,10 +98,10 @@ public sealed partial class FileServer
         LiveSession live;
         lock (operations)
         {
-            var (global, statePeer) = OccupiedCapacityLocked(peer);
+            var (global, peerSessions) = OccupiedCapacityLocked(peer);
             live = new LiveSession(peer, files, client, stop.Token)
             {
-                ReplacementOnly = global >= ordinaryLimit || statePeer >= peerLimit,
+                ReplacementOnly = global >= ordinaryLimit || peerSessions >= peerLimit,
                 LastUse = ++activityOrder
             };
             activeSessions.Add(live);

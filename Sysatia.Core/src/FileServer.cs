@@ -56,7 +56,7 @@ public sealed partial class FileServer : IAsyncDisposable
     public FileServer(string root, X509Certificate2 identity, Func<string, ShareRight?> permission)
     {
         legacyRoot = root; this.identity = identity; authorized = peer => permission(peer) != null;
-        session = _ => new FileSession(root, () => permission(_), null);
+        session = peer => new FileSession(root, () => permission(peer), null);
     }
     public FileServer(ConfigurationStore store, X509Certificate2 identity)
     {
@@ -93,7 +93,7 @@ public sealed partial class FileServer : IAsyncDisposable
     private (int Global, int Peer) OccupiedCapacityLocked(string peer)
     {
         var global = 0;
-        var statePeer = 0;
+        var peerSessions = 0;
         foreach (var live in activeSessions)
         {
             // A replacement-only session counts against capacity only once its reserved
@@ -101,9 +101,9 @@ public sealed partial class FileServer : IAsyncDisposable
             // replacing a session at the limit never needs a second one.
             if (live.ReplacementOnly && (live.ReservedPredecessor is not { } predecessor || activeSessions.Contains(predecessor))) continue;
             global++;
-            if (live.Peer.Equals(peer, StringComparison.OrdinalIgnoreCase)) statePeer++;
+            if (live.Peer.Equals(peer, StringComparison.OrdinalIgnoreCase)) peerSessions++;
         }
-        return (global, statePeer);
+        return (global, peerSessions);
     }
     public void Start(IPAddress address, int port)
     {
@@ -210,10 +210,10 @@ public sealed partial class FileServer : IAsyncDisposable
         LiveSession[] candidates;
         lock (operations)
         {
-            var (global, statePeer) = OccupiedCapacityLocked(peer);
+            var (global, peerSessions) = OccupiedCapacityLocked(peer);
             // Eviction is attempted only when the server is full and this peer is still under its
             // own limit; a peer at its limit must not push others out.
-            if (global < ordinaryLimit || statePeer >= peerLimit) return;
+            if (global < ordinaryLimit || peerSessions >= peerLimit) return;
             // Candidates are idle sessions of the peer with the most live sessions first, then
             // least recently used, so the heaviest peer gives up capacity before others.
             candidates = activeSessions
