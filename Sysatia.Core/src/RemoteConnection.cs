@@ -237,10 +237,10 @@ public sealed partial class RemoteConnection : IDisposable
                 {
                     // Teardown requests on an uncertain handle are still allowed so the handle can
                     // be closed; any other request on it fails.
-                    var confirmingSnapshot = request.Handle != 0 &&
+                    var needsCertainHandle = request.Handle != 0 &&
                         request.Op is not ("close" or "unlock" or
                             "list-cancel" or "search-cancel");
-                    if (confirmingSnapshot && uncertainHandles.Contains(request.Handle))
+                    if (needsCertainHandle && uncertainHandles.Contains(request.Handle))
                         throw new UncertainHandleException();
                     // Identities start at 1 and only grow, so a reply id of 0 or below can never
                     // match a pending call.
@@ -336,7 +336,7 @@ public sealed partial class RemoteConnection : IDisposable
                 ValidateResponse(pendingCall.Request, response);
                 // The call is removed from pending before completion, so BreakConnection cannot
                 // complete it a second time; the permit of a delivered call is not returned here.
-                if (pending.TryRemove(response.RequestId, out var removed))
+                if (pending.TryRemove(response.RequestId, out _))
                     pendingCall.Completion.TrySetResult(response);
             }
         }
