@@ -4,9 +4,9 @@ using System.IO;
 namespace Sysatia.Core;
 
 /// <summary>
-/// A sysatia request envelope (wire-protocol §3.2): the operation name plus
+/// A sysatia request envelope: the operation name plus
 /// exactly one payload, all optional fields meaningful per operation. The codec
-/// validates presence and sizes (§4.2) before any Core call.
+/// validates presence and sizes before any Core call.
 /// </summary>
 public sealed record Request
 {
