@@ -22,7 +22,7 @@ public static class ShareRootIdentity
         SafeFileHandle? handle = null;
         try
         {
-            handle = guard.Open(160, FileShare.ReadWrite, out _, 3, 0, false, true);
+            handle = guard.Open(PathGuard.DirectoryPinAccess, FileShare.ReadWrite, out _, 3, 0, false, true);
             PathGuard.CheckLeaf(handle);
             var info = NativeFiles.Information(handle);
             // Attribute bit 16 is the directory flag; the identity string is volume serial, then
@@ -45,7 +45,7 @@ public static class ShareRootIdentity
     public static string Capture(string root)
     {
         using var guard = new PathGuard(root, "\\");
-        using SafeFileHandle handle = guard.Open(128, FileShare.ReadWrite | FileShare.Delete, 3, 0, false);
+        using SafeFileHandle handle = guard.Open((uint)FileAccessRights.ReadAttributes, FileShare.ReadWrite | FileShare.Delete, 3, 0, false);
         PathGuard.CheckLeaf(handle);
         var info = NativeFiles.Information(handle);
         if ((info.Attributes & 16u) == 0)
