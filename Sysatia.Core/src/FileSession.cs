@@ -534,13 +534,13 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             var info = NativeFiles.Information(handle);
             var token = IdentityToken(info);
             var description = NativeFiles.Describe(handle, Path.GetFileName(guard.FullPath));
-            // longLived marks handles that ReleaseUnauthorizedHandles closes when the right drops
+            // requiresModify marks handles that ReleaseUnauthorizedHandles closes when the right drops
             // to Read.
-            var longLived = r.RequireModify || (access & 0x500D0156U) != 0 || deleteOnClose || !allowedShare.HasFlag(ReadSharing);
+            var requiresModify = r.RequireModify || (access & 0x500D0156U) != 0 || deleteOnClose || !allowedShare.HasFlag(ReadSharing);
             long id = ++nextHandle; handles.Add(id, new(handle, guard.FullPath, r.Access,
-                directory, deleteOnClose, longLived, FileObjectId.From(info)));
+                directory, deleteOnClose, requiresModify, FileObjectId.From(info)));
             return new Response { Handle = id, Flag = existed, Entry = description, IdentityToken = token,
-                OpenAuthority = new OpenAuthority(Guid.Empty, Guid.Empty, longLived) };
+                OpenAuthority = new OpenAuthority(Guid.Empty, Guid.Empty, requiresModify) };
         }
         catch { handle.Dispose(); throw; }
     }
