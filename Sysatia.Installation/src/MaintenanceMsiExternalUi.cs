@@ -73,10 +73,10 @@ public sealed class MaintenanceMsiExternalUi : IDisposable
 		}
 		// The cache is re-verified after any reinstall so the catalogue read reflects the repaired
 		// package.
-		using (MaintenanceMsiPackage _ = MaintenanceMsiPackage.Verify(
+		using (MaintenanceMsiPackage cached = MaintenanceMsiPackage.Verify(
 			MaintenanceMsiController.InstalledCache(descriptor.Identity), descriptor))
 			// Read inside the serialized transaction to see the repaired external protocol.
-			_.CatalogueFor(installationRoot, manifest);
+			cached.CatalogueFor(installationRoot, manifest);
 		using MaintenanceMsiController controller = MaintenanceMsiController.Protect(manifest, descriptor.Identity, installationRoot,
 			Path.Combine(installationRoot, "maintenance", manifest.Version));
 		controller.RequireExternalUi();
@@ -292,10 +292,10 @@ internal static class MaintenanceMsiFinalization
 		{
 			try
 			{
-				using var _ = MaintenanceMsiController.Protect(manifest, descriptor.Identity, root, Path.Combine(root, "maintenance", manifest.Version));
+				using var installed = MaintenanceMsiController.Protect(manifest, descriptor.Identity, root, Path.Combine(root, "maintenance", manifest.Version));
 				// A failed check reinstalls from the original package only while the product is
 				// still advertised; any other failure propagates.
-				_.RequireSeparateRetirement();
+				installed.RequireSeparateRetirement();
 			}
 			catch (IOException) when (WindowsMaintenanceMsiState.Instance.IsAdvertised(descriptor.Identity))
 			{
