@@ -368,9 +368,9 @@ public static class CandidateInstall
                 catch (Exception previousCleanupFailure)
                 {
                     maintenancePending = true;
-                    string warning_ = "La nouvelle version est installée, mais le retrait des anciennes règles réseau reste à terminer. " +
+                    string cleanupWarning = "La nouvelle version est installée, mais le retrait des anciennes règles réseau reste à terminer. " +
                         previousCleanupFailure.Message;
-                    warning = warning is null ? warning_ : warning + "\n" + warning_;
+                    warning = warning is null ? cleanupWarning : warning + "\n" + cleanupWarning;
                 }
             }
             // "Complete" is recorded only when no follow-up step failed. Otherwise the journal
@@ -393,7 +393,7 @@ public static class CandidateInstall
             byte[]? currentNow = ReadCurrent(currentFile);
             // A missing file counts as matching only if it was also missing originally. Otherwise
             // the bytes on disk must equal the saved bytes exactly.
-            bool originalRecoverySuffix = currentNow is null
+            bool currentIsOriginal = currentNow is null
                 ? originalCurrent is null
                 : originalCurrent is not null && currentNow.SequenceEqual(originalCurrent);
             bool visibleRelease = false;
@@ -408,7 +408,7 @@ public static class CandidateInstall
             }
             // The tracking file must still be either the untouched original or already point at
             // this release. Any other content stops the resume before files are touched.
-            if (!originalRecoverySuffix && !visibleRelease)
+            if (!currentIsOriginal && !visibleRelease)
                 throw new IOException(
                     "Le suivi de la version a changé. La reprise est arrêtée sans retirer de fichiers.");
             if (alreadyEnabled)
@@ -483,7 +483,7 @@ public static class CandidateInstall
         // so that only one controller drives it.
         if (recovered is null) journal.Begin(root);
         else journal = journal.Claim(root);
-        bool entered = false, registered = false, machineAttempted = false, stateCommitted = false, dokanyAttempted = false, dokanyPrepared = false;
+        bool payloadAttempted = false, registered = false, machineAttempted = false, stateCommitted = false, dokanyAttempted = false, dokanyPrepared = false;
         Phase("Preparing");
         try
         {
@@ -542,7 +542,7 @@ public static class CandidateInstall
             if (manifest.MachinePayloadProtocol == 1)
             {
                 progress.Report("Windows prépare les fichiers de Frérèche dans Program Files…");
-                entered = true;
+                payloadAttempted = true;
                 Phase("PayloadPrepareAttempted");
                 await Machine(helper, manifest, MachineOperation.PreparePayload);
                 Phase("PayloadPrepared");
@@ -678,7 +678,7 @@ public static class CandidateInstall
             }
             // The protected payload is released under the same conditions as the network rules:
             // the identity must be restored and the user must not have cancelled elevation.
-            if (entered && currentRestored &&
+            if (payloadAttempted && currentRestored &&
                 (failure is not Win32Exception protectedPayloadCancelled ||
                  protectedPayloadCancelled.NativeErrorCode != 1223))
             {
