@@ -144,13 +144,13 @@ public static class CandidateRemoval
                     // most three, matching the limits in Verify.
                     foreach (var m in new[] { "payload.json", "machine-result.json", "installation-owner.json" })
                         if (File.Exists(Path.Combine(directory, m))) metadata.Add(Snapshot(Path.Combine(directory, m), m));
-                    using (var command = Process.GetCurrentProcess()) {
+                    using (var controller = Process.GetCurrentProcess()) {
                         var historyRemoval = await ReleaseHistory.Capture(root, history);
                         // The schema version is picked by the most demanding feature in use: 5
                         // with certificate removal, 4 with Dokany removal, 3 with a maintenance
                         // MSI, 2 with release history, 1 otherwise. Verify recomputes the same
                         // ladder at line 546, so the two must change together.
-                        journal = new(options?.RemoveCertificate == true ? 5 : options?.RemoveDokany == true ? 4 : msiIdentity is not null ? 3 : history.Length == 0 ? 1 : 2, Guid.NewGuid().ToString("N"), manifest.Version, InstallJournal.Digest(manifest), pendingInstall.Id, current, original, metadata.ToArray(), "Preparing", command.Id, command.StartTime.ToUniversalTime(), null, ReleaseHistory.Digest(history), history.Length == 0 ? null : historyRemoval, msiIdentity, options, removeSettings ? ProfileRemovalPlan.Capture(profileDirectory!) : null, false, false, options?.RemoveDokany == true ? new(Guid.NewGuid().ToString("N"), null, false) : null, options?.RemoveCertificate == true ? new(Guid.NewGuid().ToString("N"), null, false) : null);
+                        journal = new(options?.RemoveCertificate == true ? 5 : options?.RemoveDokany == true ? 4 : msiIdentity is not null ? 3 : history.Length == 0 ? 1 : 2, Guid.NewGuid().ToString("N"), manifest.Version, InstallJournal.Digest(manifest), pendingInstall.Id, current, original, metadata.ToArray(), "Preparing", controller.Id, controller.StartTime.ToUniversalTime(), null, ReleaseHistory.Digest(history), history.Length == 0 ? null : historyRemoval, msiIdentity, options, removeSettings ? ProfileRemovalPlan.Capture(profileDirectory!) : null, false, false, options?.RemoveDokany == true ? new(Guid.NewGuid().ToString("N"), null, false) : null, options?.RemoveCertificate == true ? new(Guid.NewGuid().ToString("N"), null, false) : null);
                         // The journal is capped at 786,432 bytes (768 KiB) before it is first
                         // written, mainly because of the profile plan. Failing here leaves nothing
                         // started.
@@ -323,7 +323,7 @@ public static class CandidateRemoval
                     // Older application instances must be closed before settings are deleted.
                     // Entries that could not be removed leave SettingsPending set so the user can
                     // later keep them.
-                    try { ProfileUsage.EnsureOlderInstancesClosed(); var restore = await journal.Profile.Remove(profileDirectory); if (restore.Length != 0) { cleanupIncomplete = true; settingsPending = true; warnings.AddRange(restore); } }
+                    try { ProfileUsage.EnsureOlderInstancesClosed(); var kept = await journal.Profile.Remove(profileDirectory); if (kept.Length != 0) { cleanupIncomplete = true; settingsPending = true; warnings.AddRange(kept); } }
                     catch (Exception ex) { cleanupIncomplete = true; settingsPending = true; warnings.Add("Les réglages restent à retirer : " + ex.Message); }
                 }
                 // Settings already deleted before the keep choice are not restored; the warning
