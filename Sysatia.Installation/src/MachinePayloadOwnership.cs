@@ -100,8 +100,8 @@ internal static class MachinePayloadOwnership
         // entries fit within the 1,030-line cap.
         if (lines.Length < start + 1 || lines.Length > 1_030 || lines[^1] != ""
             || !current && lines[0] != "SysatiaMachinePayload/1"
-            || lines[1] != version || !Guid.TryParseExact(lines[2], "B", out var request)
-            || request == Guid.Empty || request.ToString("B").ToUpperInvariant() != lines[2]
+            || lines[1] != version || !Guid.TryParseExact(lines[2], "B", out var copy)
+            || copy == Guid.Empty || copy.ToString("B").ToUpperInvariant() != lines[2]
             || !Hex(lines[3], 64) || current && !Hex(lines[4], 32))
             throw new IOException("Le suivi machine ne correspond pas à cette version.");
         var seen = new HashSet<string>(StringComparer.Ordinal);

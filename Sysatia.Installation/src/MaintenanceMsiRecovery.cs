@@ -87,7 +87,7 @@ internal static class MaintenanceMsiRecovery
     {
       return false;
     }
-    string prefix = MaintenanceMsiPackage.VisibleEntryName(
+    string displayName = MaintenanceMsiPackage.VisibleEntryName(
       package.Path,
       package.Descriptor.Identity
     );
@@ -101,7 +101,7 @@ internal static class MaintenanceMsiRecovery
       root,
       manifest,
       package.Descriptor.Identity,
-      prefix,
+      displayName,
       repair: true
     );
     if (key is null)
@@ -116,7 +116,7 @@ internal static class MaintenanceMsiRecovery
         root,
         manifest,
         package.Descriptor.Identity,
-        prefix,
+        displayName,
         repair: false
       );
       return false;

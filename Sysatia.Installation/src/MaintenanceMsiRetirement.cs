@@ -33,15 +33,15 @@ public static class MaintenanceMsiRetirement
     ReleaseHistory.Validate(current, history);
     // Only releases that carry an MSI maintenance package need retiring; when none do there is
     // nothing to remove.
-    TrustedRelease[] logged = [.. history.Where(release => release.MsiMaintenance is not null)];
-    if (logged.Length == 0)
+    TrustedRelease[] msiReleases = [.. history.Where(release => release.MsiMaintenance is not null)];
+    if (msiReleases.Length == 0)
     {
       return;
     }
     // A replacement whose product code matches a retired one would uninstall itself, so this stops
     // before anything changes.
     if (
-      logged.Any(release => string.Equals(
+      msiReleases.Any(release => string.Equals(
         release.MsiMaintenance!.Identity.ProductCode,
         replacement.ProductCode,
         StringComparison.OrdinalIgnoreCase
@@ -61,7 +61,7 @@ public static class MaintenanceMsiRetirement
     // The current maintenance must be visibly installed before any older one is removed, so the
     // user always keeps an uninstall route.
     installed.RequireVisibleApplicationEntry();
-    foreach (TrustedRelease release in logged)
+    foreach (TrustedRelease release in msiReleases)
     {
       MaintenanceMsiIdentity identity = release.MsiMaintenance!.Identity;
       MaintenanceMsiInstallation.RequireIdle();

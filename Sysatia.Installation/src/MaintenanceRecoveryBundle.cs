@@ -234,18 +234,18 @@ public sealed class MaintenanceRecoveryContext : IDisposable
     {
         InstallPayload.RequireOrdinaryUser();
         authority.Validate(manifest, history);
-        var current = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Sysatia");
+        var installRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Sysatia");
         var runtime = Path.TrimEndingDirectorySeparator(Path.GetFullPath(runtimeDirectory));
         var parent = Path.GetDirectoryName(runtime) ?? throw new IOException("La copie de reprise est mal placée.");
         var temporaryRoot = Path.GetDirectoryName(parent) ?? throw new IOException("Le dossier temporaire manque.");
         // The runtime must sit at <temp>/prepared-recovery/controller, and the temporary tree must
         // neither contain nor lie inside the install folder.
         if (Path.GetFileName(runtime) != "controller" || Path.GetFileName(parent) != "prepared-recovery" ||
-            IsWithin(temporaryRoot, current) || IsWithin(current, temporaryRoot))
+            IsWithin(temporaryRoot, installRoot) || IsWithin(installRoot, temporaryRoot))
             throw new IOException("La reprise doit utiliser sa copie temporaire distincte.");
         var archiveSource = Path.Combine(temporaryRoot, "Recovery.Runtime.msi");
-        using var archive = MaintenanceMsiPackage.VerifySignedRecoverySource(archiveSource, manifest, authority.Archive, current);
-        return OpenVerifiedAt(authority, manifest, history, current, runtime, Path.Combine(temporaryRoot, "broker"), archive);
+        using var archive = MaintenanceMsiPackage.VerifySignedRecoverySource(archiveSource, manifest, authority.Archive, installRoot);
+        return OpenVerifiedAt(authority, manifest, history, installRoot, runtime, Path.Combine(temporaryRoot, "broker"), archive);
     }
     internal static MaintenanceRecoveryContext OpenVerifiedAt(RemovalRecoveryAuthority authority, PayloadManifest manifest, TrustedRelease[] history, string root, string runtime, string brokerDirectory, MaintenanceMsiPackage archive)
     {
