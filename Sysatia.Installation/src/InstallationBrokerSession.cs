@@ -140,7 +140,7 @@ internal sealed class InstallationBrokerSession(
                 throw new InvalidDataException("Le lanceur produit ne prépare pas une installation de laboratoire.");
             // The command is built only to validate the arguments before any helper is prepared or
             // the broker is started; its result is discarded.
-            BrokerProtocol.Command(4, 1, index, operation, new string('0', 32), consent, port, removalRequest, removalConsent);
+            BrokerProtocol.Command(BrokerProtocol.Protocol, BrokerProtocol.Version, index, operation, new string('0', 32), consent, port, removalRequest, removalConsent);
             // A broker start that already failed or was cancelled is rethrown here, so later calls
             // report the original error instead of retrying the launch.
             if (started?.IsFaulted == true || started?.IsCanceled == true) await started;
