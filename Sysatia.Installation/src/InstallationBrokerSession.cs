@@ -228,7 +228,7 @@ internal sealed class InstallationBrokerSession(
                     throw new InvalidDataException("Taille d'auxiliaire inattendue.");
                 }
             }
-            for (var i = 0; i < (int)package.Helpers.Count; i++)
+            for (var i = 0; i < package.Helpers.Count; i++)
             {
                 var recovery = package.Helpers[i].ReleaseRecovery;
                 if (recovery is null)
