@@ -149,7 +149,7 @@ public static class CandidateRemoval
                         // The schema version is picked by the most demanding feature in use: 5
                         // with certificate removal, 4 with Dokany removal, 3 with a maintenance
                         // MSI, 2 with release history, 1 otherwise. Verify recomputes the same
-                        // ladder at line 546, so the two must change together.
+                        // ladder, so the two must change together.
                         journal = new(options?.RemoveCertificate == true ? 5 : options?.RemoveDokany == true ? 4 : msiIdentity is not null ? 3 : history.Length == 0 ? 1 : 2, Guid.NewGuid().ToString("N"), manifest.Version, InstallJournal.Digest(manifest), pendingInstall.Id, current, original, metadata.ToArray(), "Preparing", controller.Id, controller.StartTime.ToUniversalTime(), null, ReleaseHistory.Digest(history), history.Length == 0 ? null : historyRemoval, msiIdentity, options, removeSettings ? ProfileRemovalPlan.Capture(profileDirectory!) : null, false, false, options?.RemoveDokany == true ? new(Guid.NewGuid().ToString("N"), null, false) : null, options?.RemoveCertificate == true ? new(Guid.NewGuid().ToString("N"), null, false) : null);
                         // The journal is capped at 786,432 bytes (768 KiB) before it is first
                         // written, mainly because of the profile plan. Failing here leaves nothing
