@@ -160,7 +160,7 @@ public sealed class RemoteDrive(MountSessions sessions,
         // the generic Win32 translation.
         if (response.Error == 5 && ((uint)access & (uint)FileAccess.Delete) != 0)
         {
-            return unchecked((NtStatus)0xC0000121L);
+            return NtStatus.CannotDelete;
         }
         if (response.Error != 0)
         {
@@ -174,7 +174,7 @@ public sealed class RemoteDrive(MountSessions sessions,
         // Flag reports that the object already existed. For Create and OpenOrCreate, Dokan expects
         // 0xC0000035 in that case so the caller can tell an overwrite from a new file.
         return response.Flag && mode is FileMode.Create or FileMode.OpenOrCreate
-            ? unchecked((NtStatus)0xC0000035L)
+            ? NtStatus.ObjectNameCollision
             : NtStatus.Success;
     }
 
@@ -219,7 +219,7 @@ public sealed class RemoteDrive(MountSessions sessions,
         bytesRead = 0;
         // Starts as STATUS_UNSUCCESSFUL so an exception from ReadFileCore is still recorded as a
         // failed read in the finally block.
-        var status = unchecked((NtStatus)0xC0000001L);
+        var status = NtStatus.Unsuccessful;
         ReadPattern observedPattern = ReadPattern.Unknown;
         TimeSpan? leaseWait = null;
         try
@@ -231,8 +231,8 @@ public sealed class RemoteDrive(MountSessions sessions,
         {
             string drive = status == NtStatus.Success ? "ok" :
                 status == NtStatus.AccessDenied ? "denied" :
-                status == unchecked((NtStatus)0xC00000B5L) ? "timeout" :
-                status == unchecked((NtStatus)0xC0000120L) ? "cancelled" : "failed";
+                status == NtStatus.IoTimeout ? "timeout" :
+                status == NtStatus.Cancelled ? "cancelled" : "failed";
             // The RPC category is derived from the drive outcome. For example, a denied read
             // records "access", and any unmapped failure records "native".
             string rpc = drive is not "ok" ? drive switch
@@ -422,7 +422,7 @@ public sealed class RemoteDrive(MountSessions sessions,
         var result = Status(ForFile(info, new Request { Op = "flush" }));
         // A server without flush support is reported as STATUS_UNSUCCESSFUL instead of
         // NotImplemented.
-        return result == NtStatus.NotImplemented ? unchecked((NtStatus)0xC0000001L) : result;
+        return result == NtStatus.NotImplemented ? NtStatus.Unsuccessful : result;
     }
 
     /// <summary>Fetches metadata.</summary>
