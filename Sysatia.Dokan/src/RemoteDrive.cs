@@ -158,7 +158,7 @@ public sealed class RemoteDrive(MountSessions sessions,
         }, connection);
         // An access-denied error on an open requesting delete access maps to 0xC0000121 instead of
         // the generic Win32 translation.
-        if (response.Error == 5 && ((uint)access & (uint)FileAccess.Delete) != 0)
+        if (response.Error == 5 && (access & FileAccess.Delete) != 0)
         {
             return NtStatus.CannotDelete;
         }
