@@ -24,7 +24,7 @@ public sealed class PeerSessionPool(Func<Guid, RemoteConnection> create, int cap
     /// Once any connection has been seen as interrupted, this stays true, including for entries
     /// already evicted.
     /// </summary>
-    public bool Interrupted { get { lock (gate) { interrupted |= entries.Values.Any(e => e.Value.IsValueCreated && e.Value.Value.Item1.Interrupted); return interrupted; } } }
+    public bool Interrupted { get { lock (gate) { interrupted |= entries.Values.Any(e => e.Value.IsValueCreated && e.Value.Value.sessions.Interrupted); return interrupted; } } }
     public Guid[] CachedShares { get { lock (gate) return [.. entries.Keys]; } }
 
     public PeerShareLease? TryAcquireCached(Guid id)
@@ -37,7 +37,7 @@ public sealed class PeerSessionPool(Func<Guid, RemoteConnection> create, int cap
             entry.Pins++;
             entry.LastUse = ++clock;
             var value = entry.Value.Value;
-            return new(value.Item2, () => Release(entry), value.Item1);
+            return new(value.drive, () => Release(entry), value.sessions);
         }
     }
 
@@ -58,7 +58,7 @@ public sealed class PeerSessionPool(Func<Guid, RemoteConnection> create, int cap
                     // pinned, a new share is refused rather than cutting off an open one.
                     evicted = entries.Values.Where(e => e.Pins == 0).MinBy(static e => e.LastUse);
                     if (evicted is null) throw new PeerSessionCapacityException();
-                    interrupted |= evicted.Value.IsValueCreated && evicted.Value.Value.Item1.Interrupted;
+                    interrupted |= evicted.Value.IsValueCreated && evicted.Value.Value.sessions.Interrupted;
                     evicted.Retired = true; entries.Remove(evicted.Id);
                 }
                 entry = new(id, create);
@@ -77,7 +77,7 @@ public sealed class PeerSessionPool(Func<Guid, RemoteConnection> create, int cap
             // connection just made must then be closed, not leased.
             lock (gate) retired = entry.Retired;
             if (retired) { entry.DisposeCreated(); throw new ObjectDisposedException(nameof(PeerSessionPool)); }
-            return new(value.Item2, () => Release(entry), value.Item1);
+            return new(value.drive, () => Release(entry), value.sessions);
         }
         catch
         {
@@ -94,7 +94,7 @@ public sealed class PeerSessionPool(Func<Guid, RemoteConnection> create, int cap
         lock (gate)
         {
             entry.Pins--; entry.LastUse = ++clock;
-            interrupted |= entry.Value.IsValueCreated && entry.Value.Value.Item1.Interrupted;
+            interrupted |= entry.Value.IsValueCreated && entry.Value.Value.sessions.Interrupted;
             if (entry.Pins == 0 && entry.Faulted)
             {
                 entry.Retired = true;
