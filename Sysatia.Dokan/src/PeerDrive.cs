@@ -4,7 +4,6 @@ using System.Security.Authentication;
 using System.Security.Principal;
 using DokanNet;
 using Sysatia.Core;
-using RemoteFileAttributes = System.IO.FileAttributes;
 
 namespace Sysatia.Dokan;
 
@@ -54,7 +53,7 @@ public sealed class PeerDrive : IDokanOperations
   FileInformation DirectoryEntry(string name) => new()
   {
     FileName = name,
-    Attributes = RemoteFileAttributes.Directory,
+    Attributes = FileAttributes.Directory,
     CreationTime = created,
     LastWriteTime = created,
     LastAccessTime = created
@@ -308,7 +307,7 @@ public sealed class PeerDrive : IDokanOperations
     return status;
   }
 
-  public NtStatus SetFileAttributes(string name, RemoteFileAttributes attributes, IDokanFileInfo info) =>
+  public NtStatus SetFileAttributes(string name, FileAttributes attributes, IDokanFileInfo info) =>
     Forward(name, info, (drive, path, inner) => drive.SetFileAttributes(path, attributes, inner), true);
 
   public NtStatus SetFileTime(
