@@ -401,7 +401,7 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
             using (close)
             {
                 var selected = call(new Request { Op = "select", ShareId = item.Share });
-                if (selected.Error == 5) throw new UnauthorizedAccessException();
+                if (selected.Error == Win32Error.ERROR_ACCESS_DENIED) throw new UnauthorizedAccessException();
                 if (selected.Error != 0) throw new IOException("Relevé des nouveautés indisponible.");
                 snapshot = ShareNoveltyScan.Read(call, stopping.Token);
             }
