@@ -177,9 +177,9 @@ internal sealed partial class ReceivedNoveltyMonitor : IAsyncDisposable
     private static string Key(string pin, Guid share) => pin.ToUpperInvariant() + "-" + share.ToString("N");
     private string StatePath(string key) => Path.Combine(directory, key + ".json");
     /// <summary>
-    /// A pin is valid only at exactly MaxTracked (64) hex digits.
+    /// A pin is valid only at exactly 64 hex digits.
     /// </summary>
-    private static bool ValidPin(string pin) => pin.Length == MaxTracked && pin.All(Uri.IsHexDigit);
+    private static bool ValidPin(string pin) => pin.Length == 64 && pin.All(Uri.IsHexDigit);
     internal void Reconcile(HostConfiguration config, PeerResult[] peers, MountedFolder[] folders)
         => Reconcile(config, peers,
             folders.Where(f => f.Running && !f.Failed)
