@@ -200,7 +200,7 @@ public partial class MainWindow:Window{
  /// The vertical offset is restored after layout, at Loaded priority, because changing ItemsSource
  /// resets scrolling.
  /// </summary>
- private static void ReplaceRows<T>(ListView list,T[] rows){var viewer=FindScrollViewer<T>(list);var offset=viewer?.VerticalOffset??0;list.ItemsSource=rows;list.Dispatcher.BeginInvoke(()=>viewer?.ScrollToVerticalOffset(offset),DispatcherPriority.Loaded);}
+ private static void ReplaceRows<T>(ListView list,T[] rows){var viewer=FindScrollViewer(list);var offset=viewer?.VerticalOffset??0;list.ItemsSource=rows;list.Dispatcher.BeginInvoke(()=>viewer?.ScrollToVerticalOffset(offset),DispatcherPriority.Loaded);}
  private void RenderOwn(){
   var selected=(OwnList.SelectedItem as OwnRow)?.Share.Id;
   var labels=new ComputerLabels(configuration.Computers);
@@ -507,5 +507,5 @@ public partial class MainWindow:Window{
   if(accepted&&!closing)await ShowUpdates(available,true);
  }
  private void StopActivityOnRender(object? sender,EventArgs e)=>activity.Stop();
- internal static ScrollViewer? FindScrollViewer<T>(DependencyObject parent){if(parent is ScrollViewer viewer)return viewer;for(int i=0;i<VisualTreeHelper.GetChildrenCount(parent);i++){var child=FindScrollViewer<T>(VisualTreeHelper.GetChild(parent,i));if(child!=null)return child;}return null;}
+ internal static ScrollViewer? FindScrollViewer(DependencyObject parent){if(parent is ScrollViewer viewer)return viewer;for(int i=0;i<VisualTreeHelper.GetChildrenCount(parent);i++){var child=FindScrollViewer(VisualTreeHelper.GetChild(parent,i));if(child!=null)return child;}return null;}
 }
