@@ -7,12 +7,12 @@ using Sysatia.Core;
 namespace Sysatia.Desktop;
 
 /// <summary>
-/// Ligne d'un informaticien dans le panneau des informaticiens du menu, complétée en arrière-plan par
+/// Ligne d'un ordinateur dans le panneau des ordinateurs associés, complétée en arrière-plan par
 /// l'énumération de ses dossiers : l'état qui y figure peut donc changer après coup, d'où l'évènement.
 /// </summary>
 internal sealed class ComputerRow : INotifyPropertyChanged
 {
-    /// <summary>État affiché avant la première réponse de l'informaticien.</summary>
+    /// <summary>État affiché avant la première réponse de l'ordinateur.</summary>
     public const string CheckingStatus = "Vérification en cours…";
 
     public ComputerRow(PeerResult result, string? displayName = null)
@@ -21,17 +21,17 @@ internal sealed class ComputerRow : INotifyPropertyChanged
         DisplayName = displayName;
     }
 
-    /// <summary>Le résultat de l'énumération de l'informaticien, actualisé sur place à mesure des réponses.</summary>
+    /// <summary>Le résultat de l'énumération de l'ordinateur, actualisé sur place à mesure des réponses.</summary>
     public PeerResult Result { get; private set; }
 
     /// <summary>
-    /// Le nom d'affichage qui remplace celui de l'informaticien ; <c>null</c> montre son nom.
+    /// Le nom d'affichage qui remplace celui de l'ordinateur ; <c>null</c> montre son nom.
     /// </summary>
     public string? DisplayName { get; private set; }
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
-    /// Rend les lignes des informaticiens, triées par nom puis par empreinte.
+    /// Rend les lignes des ordinateurs, triées par nom puis par empreinte.
     /// </summary>
     internal static ComputerRow[] Present(IEnumerable<PeerResult> results, ComputerLabels labels) =>
         results.Select(r => new ComputerRow(r, labels.For(r.Computer)))
@@ -113,7 +113,7 @@ internal sealed class ComputerRow : INotifyPropertyChanged
     public string CountText => Result.Error is not null ? ""
         : $"{Result.Shares.Length} dossier{(Result.Shares.Length != 1 ? "s" : "")} accessible{(Result.Shares.Length != 1 ? "s" : "")}";
 
-    /// <summary>Le genre d'état de l'informaticien : disponible, hors ligne ou en erreur.</summary>
+    /// <summary>Le genre d'état de l'ordinateur : disponible, hors ligne ou en erreur.</summary>
     public string StatusKind => Result.Error is null ? "Available"
         : Result.Error is CheckingStatus || Result.Error.StartsWith("Injoignable", System.StringComparison.Ordinal) ? "Offline"
         : "Error";

@@ -2,7 +2,7 @@ using Sysatia.Core;
 
 namespace Sysatia.Desktop;
 
-/// <summary>Un de ses dossiers, tel qu'il apparaît dans la fenêtre « Mes dossiers ».</summary>
+/// <summary>Un dossier partagé par ce PC, tel qu'il apparaît dans la vue « Mes partages ».</summary>
 internal sealed record OwnRow(LocalShare Share, string Grants)
 {
     /// <summary>

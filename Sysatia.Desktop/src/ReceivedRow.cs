@@ -3,7 +3,7 @@ using Sysatia.Core;
 namespace Sysatia.Desktop;
 
 /// <summary>
-/// Un dossier reçu d'un informaticien, dont le nom d'informaticien peut être remplacé à l'affichage
+/// Un dossier reçu d'un ordinateur, dont le nom d'ordinateur peut être remplacé à l'affichage
 /// par <see cref="DisplayName"/>.
 /// </summary>
 internal sealed record ReceivedRow(
@@ -12,7 +12,7 @@ internal sealed record ReceivedRow(
 {
     public string Name => Share.Name;
 
-    /// <summary>Le nom sous lequel l'informaticien figure dans la colonne « Informaticien » : le remplaçant s'il est choisi, sinon son nom.</summary>
+    /// <summary>Le nom sous lequel l'ordinateur figure dans la colonne « Ordinateur » : le remplaçant s'il est choisi, sinon son nom.</summary>
     public string ComputerName => DisplayName ?? Computer.Name;
 
     /// <summary>
