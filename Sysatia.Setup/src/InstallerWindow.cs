@@ -91,7 +91,7 @@ sealed partial class InstallerWindow : Window
             : "Diagnostics et accords");
         step.Text = $"Étape {(options ? 1 : 2)} sur 2 · Version {manifest.Version}";
         SetupSurface.ScrollToTop(this);
-        (options ? (UIElement)nextPage : previousPage).Focus();
+        (options ? nextPage : previousPage).Focus();
     }
 
     /// <summary>
