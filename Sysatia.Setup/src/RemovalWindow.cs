@@ -31,17 +31,17 @@ internal sealed class RemovalWindow : Window
         "Certains réglages n’ont pas pu être supprimés. Vous pouvez réessayer, ou conserver ces éléments restants et terminer. Les réglages déjà supprimés ne seront pas restaurés. Vos documents restent conservés.";
     private readonly CheckBox removeSettings = new()
     {
-        Content = new StackPanel { Children = { Text("Réinitialiser Frérèche sur cet ordinateur", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Réinitialiser Frérèche sur cet ordinateur", Font.TitleSize, "Ink"),
             Text("Accessibilité, estimation des temps de lecture, volume, raccourcis, favoris et ouvrages récents sur cet ordinateur.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly CheckBox removeDokany = new()
     {
-        Content = new StackPanel { Children = { Text("Retirer le pilote Dokany fourni avec Frérèche", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Retirer le pilote Dokany fourni avec Frérèche", Font.TitleSize, "Ink"),
             Text("Laissez ce choix décoché si une autre application installée sur cet ordinateur utilise Dokany.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly CheckBox removeCertificate = new()
     {
-        Content = new StackPanel { Children = { Text("Retirer le certificat de signature fourni avec Frérèche", Font.SubtleSize, "Ink"),
+        Content = new StackPanel { Children = { Text("Retirer le certificat de signature fourni avec Frérèche", Font.TitleSize, "Ink"),
             Text("Vérifiez qu’aucun logiciel du fabricant ou d’un tiers ne comporte une signature lisible avec ce certificat.", Font.SmallSize, "TextSecondary") } }
     };
     private readonly Button continueWithoutCertificate;
@@ -173,7 +173,7 @@ internal sealed class RemovalWindow : Window
     /// </summary>
     private static class Font
     {
-        internal const double BodySize = 14, SubtleSize = 15, SmallSize = 12;
+        internal const double BodySize = 14, TitleSize = 15, SmallSize = 12;
     }
 
     private static TextBlock Text(string text, double size, string brush)
