@@ -36,7 +36,7 @@ internal static unsafe class LinuxNativeFiles
     internal static SafeFileHandle OpenRelative(SafeFileHandle? parent, string name, uint access, FileShare share,
         out bool created, uint disposition, uint attributes, bool directory, bool asynchronous)
     {
-        if (disposition is < 1 or > 5) throw new Win32Exception(87);
+        if (disposition is < 1 or > 5) throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
         var at = parent is null ? AT_FDCWD : Fd(parent);
         var create = disposition is 1 or 2 or 4;
         var flags = O_NOFOLLOW | O_NONBLOCK | O_CLOEXEC | (directory ? O_DIRECTORY
@@ -122,7 +122,7 @@ internal static unsafe class LinuxNativeFiles
     {
         if (!delete) return;
         var status = Status(handle);
-        if (!IsDirectory(status) && (status.stx_mode & (ushort)S_IWUSR) == 0) throw new Win32Exception(5);
+        if (!IsDirectory(status) && (status.stx_mode & (ushort)S_IWUSR) == 0) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
         if (!IsDirectory(status)) return;
         using var listing = OpenRelative(handle, ".", 1, FileShare.ReadWrite, out _, 3, 0, true, false);
         if (Records(listing).Any(entry => entry.Name is not ("." or ".."))) throw new Win32Exception(145);

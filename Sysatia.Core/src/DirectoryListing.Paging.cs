@@ -28,7 +28,7 @@ public static partial class DirectoryListing
             entries.AddRange(found);
             unverified |= page.Flag;
             if (page.ListComplete) return page with { Entries = [.. entries], Flag = unverified, ListToken = null };
-            if (page.ListToken is not { } next) return new Response { Error = 87 };
+            if (page.ListToken is not { } next) return new Response { Error = Win32Error.ERROR_INVALID_PARAMETER };
             token = next;
             // Each entry is charged its name as UTF-16 plus a fixed share for its metadata.
             payload += found.Sum(entry => 64L + 2L * (entry?.Name?.Length ?? 0));

@@ -311,12 +311,12 @@ public sealed partial class FileServer : IAsyncDisposable
         var version = request.Op is "write" or "length" ? 2 : 1;
         if (request.Version != version) return 1306;
         if (string.IsNullOrEmpty(request.Op) || request.Op.Length > 32 || request.Path == null ||
-            request.Path.Length > 2048 || request.Target?.Length > 2048 || request.Query?.Length > 120) return 87;
+            request.Path.Length > 2048 || request.Target?.Length > 2048 || request.Query?.Length > 120) return Win32Error.ERROR_INVALID_PARAMETER;
         if (request.Op == "write" && (request.Data == null || request.Data.Length > 1024 * 1024 || request.Offset < 0))
-            return 87;
-        if (request.Op != "write" && request.Data != null) return 87;
+            return Win32Error.ERROR_INVALID_PARAMETER;
+        if (request.Op != "write" && request.Data != null) return Win32Error.ERROR_INVALID_PARAMETER;
         if (request.Op == "read" && (request.Length < 0 || request.Length > 1024 * 1024 || request.Offset < 0))
-            return 87;
+            return Win32Error.ERROR_INVALID_PARAMETER;
         return 0;
     }
     // Maximum materialized payload; search bounds per-entry path expansion too.
@@ -364,12 +364,12 @@ public sealed partial class FileServer : IAsyncDisposable
                  FindGenerationLocked(predecessor) is not { ReplacementOnly: false } target ||
                  target.ShareId != request.ShareId ||
                  !target.Peer.Equals(live.Peer, StringComparison.OrdinalIgnoreCase)))
-                return new Response { Error = 5 };
+                return new Response { Error = Win32Error.ERROR_ACCESS_DENIED };
             if (request.ReplacesSession is { } predecessorToken)
             {
                 if (request.Version != 1 || request.Op != "select" ||
                     request.ShareId == null || predecessorToken == Guid.Empty)
-                    return new Response { Error = 87 };
+                    return new Response { Error = Win32Error.ERROR_INVALID_PARAMETER };
                 previous = FindGenerationLocked(predecessorToken);
                 // Replacement is refused for self, a different share, another peer, or a
                 // predecessor already claimed; an unknown token is accepted and simply replaces
@@ -378,7 +378,7 @@ public sealed partial class FileServer : IAsyncDisposable
                     previous.ShareId != request.ShareId ||
                     !previous.Peer.Equals(live.Peer, StringComparison.OrdinalIgnoreCase) ||
                     previous.ReplacementBy != null))
-                    return new Response { Error = 5 };
+                    return new Response { Error = Win32Error.ERROR_ACCESS_DENIED };
                 if (previous != null)
                 {
                     previous.ReplacementBy = live;

@@ -186,13 +186,13 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             }
             var current = CurrentRight();
             ReleaseUnauthorizedHandles(current);
-            if (current is null) { Dispose(); return new Response { Error = 5 }; }
+            if (current is null) { Dispose(); return new Response { Error = Win32Error.ERROR_ACCESS_DENIED }; }
             bool writes = r.Op is "write" or "length" or "basic" or "delete" or "rename" or "lock" ||
                 r.Op == "open" && (r.RequireModify || r.Mode != FileMode.Open ||
                     (r.Access & 0x500D0156U) != 0 || (r.Options & FileOptions.DeleteOnClose) != 0);
             bool requiresModify = writes && current != ShareRight.Modify;
             if (requiresModify)
-                return new Response { Error = 5 };
+                return new Response { Error = Win32Error.ERROR_ACCESS_DENIED };
             // Path-based requests probe the object's identity before any gate is taken. Later
             // opens compare against this id, so a swap of the entry between probe and open is
             // rejected.
@@ -201,7 +201,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                 : null;
             var expected = probe?.Id;
             var expectedTarget = r.Op == "rename" && r.Handle != 0
-                ? ProbeTargetObjectId(r.Target ?? throw new Win32Exception(87)) : null;
+                ? ProbeTargetObjectId(r.Target ?? throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER)) : null;
             var readStart = OperationDiagnostics.ReadStarted(r);
             using var gate = r.Handle != 0 && r.Op == "rename"
                 ? FileObjectGate.EnterPair(Find(r.Handle).ObjectId, expectedTarget)
@@ -223,20 +223,20 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             if (afterGate is null || (current == ShareRight.Modify && afterGate != ShareRight.Modify))
             {
                 gate?.Dispose(); ReleaseUnauthorizedHandles(afterGate);
-                return new Response { Error = 5 };
+                return new Response { Error = Win32Error.ERROR_ACCESS_DENIED };
             }
             Volatile.Read(ref AfterAuthorizationForTest)?.Invoke(r.Op);
             using var lease = rootIdentity is null ? null : ShareRootIdentity.Lease(root, rootIdentity);
             var rootHandle = lease?.Handle;
             if (r.Handle != 0 && r.Op is not ("stat" or "list" or "read" or "lock" or "write" or "flush" or
                 "basic" or "length" or "delete" or "rename" or "unlock"))
-                return new Response { Error = 87 };
+                return new Response { Error = Win32Error.ERROR_INVALID_PARAMETER };
             // Scope drops and closes a handle whose file has moved outside the share. The gate
             // flag tells it whether the object gate is already held.
             using var scoped = r.Handle != 0 && r.Op != "unlock" ? Scope(r.Handle, gate is not null) : null;
             if (scoped is not null) Volatile.Read(ref AfterScopeForTest)?.Invoke(r.Op, scoped.FullPath);
             if (scoped is not null && writes && IsRoot(scoped.FullPath))
-                return new Response { Error = 5 };
+                return new Response { Error = Win32Error.ERROR_ACCESS_DENIED };
             switch (r.Op)
             {
                 case "hello": return new Response { Flag = current == ShareRight.Modify };
@@ -250,7 +250,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                         try
                         {
                             actual = FileObjectId.From(handle);
-                            if (actual != expected) throw new Win32Exception(5);
+                            if (actual != expected) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                             using var backing = new HandleScope(root, handle); PathGuard.CheckLeaf(handle);
                             return new Response { Entry = NativeFiles.Describe(handle, Path.GetFileName(guard.FullPath)) };
                         }
@@ -264,13 +264,13 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                         search = new NameSearch(root, r.Query ?? "", SearchScanLimitForTest, QueueTemporaryClose);
                     }
                     else if (search is null || search.Token != r.SearchToken || r.Query is not null)
-                        return new Response { Error = 87 };
+                        return new Response { Error = Win32Error.ERROR_INVALID_PARAMETER };
                     var page = search.Next(rootHandle: rootHandle);
                     if (page.Complete) { search.Dispose(); search = null; }
                     return new Response { Search = page };
                 case "search-cancel": search?.Dispose(); search = null; return new Response();
                 case "read":
-                    if (r.Offset < 0 || r.Length < 0 || r.Length > 1048576) throw new Win32Exception(87);
+                    if (r.Offset < 0 || r.Length < 0 || r.Length > 1048576) throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
                     // The cast is safe because Length was capped at 1048576 just above.
                     var data = new byte[(int)r.Length];
                     var subject = Find(r.Handle).Handle;
@@ -295,9 +295,9 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                     // A short read near end of file is trimmed to the bytes actually read.
                     return new Response { Data = data[..read] };
                 case "write":
-                    if (r.Offset < 0 || r.Data is null || r.Data.Length > 1048576) throw new Win32Exception(87);
+                    if (r.Offset < 0 || r.Data is null || r.Data.Length > 1048576) throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
                     var opened = Find(r.Handle);
-                    if ((opened.Access & 0x50000006U) == 0) throw new Win32Exception(5);
+                    if ((opened.Access & 0x50000006U) == 0) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                     // With Flag set, the write appends at the current end of file and Offset is
                     // ignored.
                     var at = r.Flag ? RandomAccess.GetLength(opened.Handle) : r.Offset;
@@ -320,7 +320,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                         NativeFiles.Check(NativeFiles.FlushFileBuffers(f.Handle));
                     return new Response();
                 case "length":
-                    if (r.Length < 0) throw new Win32Exception(87);
+                    if (r.Length < 0) throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
                     var resize = Find(r.Handle);
                     // With Flag set, the length can only shrink. Example: a file of 100 with a
                     // request of 50 is cut to 50, while a request of 200 leaves it unchanged.
@@ -332,15 +332,15 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                     return new Response();
                 case "basic":
                     if ((r.Attributes & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
-                        throw new Win32Exception(87);
+                        throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
                     if (r.Handle != 0)
                         NativeFiles.SetBasic(Find(r.Handle).Handle, r);
                     else using (var guard = new PathGuard(root, r.Path, rootHandle))
                     {
-                        if (IsRoot(guard.FullPath)) throw new Win32Exception(5);
+                        if (IsRoot(guard.FullPath)) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                         using var handle = guard.Open((uint)FileAccessRights.WriteAttributes, ReadSharing, out _, (uint)FileMode.Open, 0, false, true);
                         var actual = FileObjectId.From(NativeFiles.Information(handle));
-                        if (expected != actual) throw new Win32Exception(5);
+                        if (expected != actual) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                         using var backing = new HandleScope(root, handle); PathGuard.CheckLeaf(handle);
                         NativeFiles.SetBasic(handle, r);
                     }
@@ -349,22 +349,22 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                     var doomed = Find(r.Handle);
                     if (listing?.Handle == r.Handle) CancelListing();
                     // The share root can never be deleted or renamed.
-                    if (scoped!.FullPath.Equals(root, StringComparison.OrdinalIgnoreCase)) throw new Win32Exception(5);
+                    if (scoped!.FullPath.Equals(root, StringComparison.OrdinalIgnoreCase)) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                     NativeFiles.Disposition(doomed.Handle, r.Flag);
                     doomed.PendingDisposition = r.Flag;
                     return new Response();
                 case "rename":
                     var rename = Find(r.Handle);
                     if (listing?.Handle == r.Handle) CancelListing();
-                    if (scoped!.FullPath.Equals(root, StringComparison.OrdinalIgnoreCase)) throw new Win32Exception(5);
-                    using (var guard = new PathGuard(root, r.Target ?? throw new Win32Exception(87), rootHandle))
+                    if (scoped!.FullPath.Equals(root, StringComparison.OrdinalIgnoreCase)) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
+                    using (var guard = new PathGuard(root, r.Target ?? throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER), rootHandle))
                     {
-                        if (IsRoot(guard.FullPath)) throw new Win32Exception(5);
+                        if (IsRoot(guard.FullPath)) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                         // Check the lexical target in the same parent handle handed to OS rename.
                         var actualTarget = NativeFiles.ObjectIdAt(guard.ParentHandle, guard.LeafName);
                         // The target's identity must equal the one probed before the gates were
                         // taken. A null on both sides means the target was absent both times.
-                        if (actualTarget != expectedTarget) throw new Win32Exception(5);
+                        if (actualTarget != expectedTarget) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                         NativeFiles.Rename(rename.Handle, guard.ParentHandle, guard.LeafName, r.Flag && expectedTarget is not null);
                         // The record is replaced with the new path because Opened is immutable.
                         // The Locks set carries over with the copied reference.
@@ -390,9 +390,9 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             }
         }
         catch (Win32Exception error) { if (r.Op == "list") CancelListing(); return new Response { Error = error.NativeErrorCode }; }
-        catch (UnauthorizedAccessException) { if (r.Op == "list") CancelListing(); return new Response { Error = 5 }; }
+        catch (UnauthorizedAccessException) { if (r.Op == "list") CancelListing(); return new Response { Error = Win32Error.ERROR_ACCESS_DENIED }; }
         catch (IOException error) { if (r.Op == "list") CancelListing(); return new Response { Error = error.HResult & 0xffff }; }
-        catch (ArgumentException) { if (r.Op == "list") CancelListing(); return new Response { Error = 87 }; }
+        catch (ArgumentException) { if (r.Op == "list") CancelListing(); return new Response { Error = Win32Error.ERROR_INVALID_PARAMETER }; }
         finally
         {
             // Temporary handles are closed only when the outermost Execute unwinds. Nested calls
@@ -463,8 +463,8 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
     Response Open(Request r, ShareRight right, SafeFileHandle? rootAnchor, FileObjectId? expectedPathObject)
     {
         if (handles.Count >= 4096) throw new Win32Exception(4);
-        if ((r.Attributes & FileAttributes.ReparsePoint) != 0) throw new Win32Exception(5);
-        if ((r.Access & 0x02000000U) != 0) throw new Win32Exception(5);
+        if ((r.Attributes & FileAttributes.ReparsePoint) != 0) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
+        if ((r.Access & 0x02000000U) != 0) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
         var access = r.Access;
         if ((access & 0x10000000U) != 0) access = (access & ~0x10000000U) | 0x1F01FFU;
         access &= ~0xC0000U;
@@ -473,7 +473,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         using var guard = new PathGuard(root, r.Path, rootAnchor); bool lexicalRoot = IsRoot(guard.FullPath);
         if (lexicalRoot
             && (r.Mode != FileMode.Open || (r.Access & 0x500D0110U) != 0 || deleteOnClose))
-            throw new Win32Exception(5); // ERROR_ACCESS_DENIED
+            throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
         bool existed = false, directory = false;
         try
         {
@@ -499,7 +499,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                 FileMode.Truncate => 3,
                 FileMode.Create => expectedPathObject is null ? 1u : 3u, // overwrite, not recreate
                 FileMode.OpenOrCreate or FileMode.Append => expectedPathObject is null ? 1u : 3u,
-                _ => throw new Win32Exception(87)
+                _ => throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER)
             };
         // A Read right or the share root always gets ReadSharing, whatever share mode the client
         // asked for.
@@ -511,10 +511,10 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             // When the probe found nothing, the open must actually have created the entry. An
             // entry that appeared in between is refused with 5.
             if ((expectedPathObject is not null && expectedPathObject != FileObjectId.From(handle))
-                || (expectedPathObject is null && !created)) throw new Win32Exception(5);
+                || (expectedPathObject is null && !created)) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
             if (!directory && r.Mode is FileMode.Create or FileMode.Truncate
                 && (expectedPathObject is { } expectedId ? expectedId != FileObjectId.From(NativeFiles.Information(handle)) : !created))
-                throw new Win32Exception(5);
+                throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
             // A newly created object had no probe id, so no gate was taken earlier. The gate is
             // entered here, before the share-scope check and truncation.
             using var gate = created ? FileObjectGate.Enter(FileObjectId.From(handle)) : null;
@@ -525,7 +525,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             PathGuard.CheckLeaf(handle); directory = (NativeFiles.Information(handle).Attributes & 0x10u) != 0; existed = !created;
             // A read-only file cannot be opened delete-on-close.
             if (deleteOnClose && (NativeFiles.Information(handle).Attributes & 1) != 0) // FILE_ATTRIBUTE_READONLY
-                throw new Win32Exception(5);
+                throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
             if (!directory && !created && r.Mode is FileMode.Create or FileMode.Truncate)
             {
                 // Truncation happens in place and is flushed, so the object id stays the same.
@@ -553,7 +553,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         {
             if (listing is null || listing.Token != token || listing.Handle != r.Handle ||
                 (r.Handle == 0 && !listing.Path.Equals(r.Path, StringComparison.OrdinalIgnoreCase)))
-                throw new Win32Exception(87);
+                throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER);
             if (r.Handle == 0)
                 using (var guard = new PathGuard(root, r.Path, rootAnchor))
                 using (var current = guard.Open((uint)(FileAccessRights.ReadAttributes | FileAccessRights.ListDirectory), ReadSharing, (uint)FileMode.Open, 0, false))
@@ -561,7 +561,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
                     PathGuard.CheckLeaf(current);
                     // The path is reopened on every page and must still name the same directory
                     // object.
-                    if (FileObjectId.From(current) != listing.ObjectId) throw new Win32Exception(5);
+                    if (FileObjectId.From(current) != listing.ObjectId) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                     using var directoryGate = new HandleScope(root, listing.Directory);
                     ConfirmListingPath(guard, r.Path, rootAnchor, listing.ObjectId);
                     return NextListingPage(r.ListPaged);
@@ -583,7 +583,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
             try
             {
                 opened = FileObjectId.From(handle);
-                if (opened != expectedPathObject) throw new Win32Exception(5);
+                if (opened != expectedPathObject) throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
                 PathGuard.CheckLeaf(handle);
                 listing = new(handle, true, 0, r.Path, listScanLimit, opened);
                 using var directoryGate = new HandleScope(root, handle);
@@ -600,7 +600,7 @@ public sealed partial class FileSession : IForkableRequestSession, IDisposable
         // The share root has no leaf name to recheck.
         if (rootAnchor is not null && path.Trim('\\').Length == 0) return;
         if (NativeFiles.ObjectIdAt(guard.ParentHandle, guard.LeafName) != expected)
-            throw new Win32Exception(5);
+            throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
     }
     Response NextListingPage(bool paged)
     {

@@ -12,7 +12,7 @@ namespace Sysatia.Core;
 internal sealed class HandleScope : IDisposable
 {
     /// <summary>The object has moved out of the share; the client is refused with access denied.</summary>
-    internal sealed class OutsideShareException() : Win32Exception(5);
+    internal sealed class OutsideShareException() : Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
 
     readonly SafeFileHandle rootHandle;
 

@@ -59,7 +59,7 @@ internal static unsafe class NativeFiles
         out bool created, uint disposition, uint attributes, bool directory, bool asynchronous)
     {
         if (!OperatingSystem.IsWindows()) return LinuxNativeFiles.OpenRelative(parent, name, access, share, out created, disposition, attributes, directory, asynchronous);
-        uint ntDisposition = disposition switch { 1 => 2, 2 => 5, 3 => 1, 4 => 3, 5 => 4, _ => throw new Win32Exception(87) };
+        uint ntDisposition = disposition switch { 1 => 2, 2 => 5, 3 => 1, 4 => 3, 5 => 4, _ => throw new Win32Exception(Win32Error.ERROR_INVALID_PARAMETER) };
         // FILE_DIRECTORY_FILE for a folder; FILE_SYNCHRONOUS_IO_NONALERT unless the caller wants overlapped I/O.
         uint options = OpenReparsePoint | (directory ? 1u : 0) | (asynchronous ? 0 : 0x20u);
         var added = false;

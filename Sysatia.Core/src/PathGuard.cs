@@ -19,10 +19,10 @@ internal sealed class PathGuard:IDisposable{
   if(rootEntry){
    // Only opening an existing root is allowed; creating or overwriting the root is refused with
    // access denied.
-   if(disposition!=3)throw new Win32Exception(5);
+   if(disposition!=3)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
    using var sibling=new PathGuard(rootPath,"\\");
    var handle=sibling.Open(access,share,out created,disposition,attributes,directory,asynchronous);
-   try{CheckLeaf(handle);var a=NativeFiles.Information(handle);var r=NativeFiles.Information(rootAnchor!);if(a.VolumeSerial!=r.VolumeSerial||a.IndexHigh!=r.IndexHigh||a.IndexLow!=r.IndexLow)throw new Win32Exception(5);return handle;}
+   try{CheckLeaf(handle);var a=NativeFiles.Information(handle);var r=NativeFiles.Information(rootAnchor!);if(a.VolumeSerial!=r.VolumeSerial||a.IndexHigh!=r.IndexHigh||a.IndexLow!=r.IndexLow)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);return handle;}
    catch{handle.Dispose();throw;}
   }
   return NativeFiles.OpenRelative(ParentHandle,LeafName,access,share,out created,disposition,attributes,directory,asynchronous);
@@ -36,19 +36,19 @@ internal sealed class PathGuard:IDisposable{
     rootEntry=parts.Length==0;
     LeafName=parts.Length==0?Path.GetFileName(root.TrimEnd(Path.DirectorySeparatorChar)):parts[^1];
     // The anchor must be a directory and not a reparse point; mask 0x410 checks both bits at once.
-    if((NativeFiles.Information(rootAnchor).Attributes&0x410u)!=0x10u)throw new Win32Exception(5);
+    if((NativeFiles.Information(rootAnchor).Attributes&0x410u)!=0x10u)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
     // Every intermediate folder is opened relative to the previous handle and kept open, so no
     // folder in the chain can be swapped for a link before the leaf is opened.
-    for(var p=0;p<parts.Length-1;p++){var h=NativeFiles.OpenRelative(ParentHandle,parts[p],DirectoryPinAccess,FileShare.ReadWrite,3,0,false,false);ancestors.Add(h);var attr=(FileAttributes)NativeFiles.Information(h).Attributes;if((attr&FileAttributes.ReparsePoint)!=0||(attr&FileAttributes.Directory)==0)throw new Win32Exception(5);}
+    for(var p=0;p<parts.Length-1;p++){var h=NativeFiles.OpenRelative(ParentHandle,parts[p],DirectoryPinAccess,FileShare.ReadWrite,3,0,false,false);ancestors.Add(h);var attr=(FileAttributes)NativeFiles.Information(h).Attributes;if((attr&FileAttributes.ReparsePoint)!=0||(attr&FileAttributes.Directory)==0)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);}
    }else{
     // Without an anchor the whole chain from the volume root down is pinned, one component at a
     // time.
     var normalized=Path.GetFullPath(root);var base0=Path.GetPathRoot(normalized)!;var components=normalized[base0.Length..].Split(Path.DirectorySeparatorChar,StringSplitOptions.RemoveEmptyEntries).Concat(parts).ToArray();
-    if(components.Length==0)throw new Win32Exception(5);
+    if(components.Length==0)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
     LeafName=components[^1];var prefix=base0;var chain=components[..^1];
     for(var i=0;i<=chain.Length;i++){
      var h=i==0?NativeFiles.Open(prefix,DirectoryPinAccess,FileShare.ReadWrite,3,0):NativeFiles.OpenRelative(ancestors[^1],chain[i-1],DirectoryPinAccess,FileShare.ReadWrite,3,0,false,false);
-     ancestors.Add(h);var a=(FileAttributes)NativeFiles.Information(h).Attributes;if((a&FileAttributes.ReparsePoint)!=0||(a&FileAttributes.Directory)==0)throw new Win32Exception(5);if(i<chain.Length)prefix=Path.Combine(prefix,chain[i]);
+     ancestors.Add(h);var a=(FileAttributes)NativeFiles.Information(h).Attributes;if((a&FileAttributes.ReparsePoint)!=0||(a&FileAttributes.Directory)==0)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);if(i<chain.Length)prefix=Path.Combine(prefix,chain[i]);
     }
    }
   }catch{Dispose();throw;}
@@ -57,7 +57,7 @@ internal sealed class PathGuard:IDisposable{
  /// Rejects reparse points and files with more than one hard link, since either could reach data
  /// outside the shared folder.
  /// </summary>
- internal static void CheckLeaf(SafeFileHandle handle){var a=NativeFiles.Information(handle);if((a.Attributes&0x400u)!=0||a.Links>1)throw new Win32Exception(5);}
+ internal static void CheckLeaf(SafeFileHandle handle){var a=NativeFiles.Information(handle);if((a.Attributes&0x400u)!=0||a.Links>1)throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);}
  /// <summary>The components of a share-relative path; a path the guard refuses throws 123.</summary>
  internal static string[] Parts(string path){
   // Forward slashes, colons and NUL are refused outright so alternate separators, drive letters

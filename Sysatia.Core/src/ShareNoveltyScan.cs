@@ -32,7 +32,7 @@ public static class ShareNoveltyScan
             }
             Response response = DirectoryListing.Read(call, directory, 0L, cancellation, true);
             // Error 5 is surfaced as an access failure, separate from other listing errors.
-            if (response.Error == 5)
+            if (response.Error == Win32Error.ERROR_ACCESS_DENIED)
             {
                 throw new UnauthorizedAccessException();
             }

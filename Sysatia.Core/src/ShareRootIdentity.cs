@@ -16,7 +16,7 @@ public static class ShareRootIdentity
     {
         if (identity is null || !IsValid(identity))
         {
-            throw new Win32Exception(5);
+            throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
         }
         var guard = new PathGuard(root, "\\");
         SafeFileHandle? handle = null;
@@ -30,7 +30,7 @@ public static class ShareRootIdentity
             if ((info.Attributes & 16u) == 0 ||
                 $"{info.VolumeSerial:X8}-{info.IndexHigh:X8}{info.IndexLow:X8}" != identity)
             {
-                throw new Win32Exception(5);
+                throw new Win32Exception(Win32Error.ERROR_ACCESS_DENIED);
             }
             return new RootLease(guard, handle);
         }
